@@ -1,0 +1,975 @@
+using DeviceConfigurator.Enums;
+using DeviceConfigurator.Impl.Data;
+using DeviceConfigurator.Impl.Data.BaseData;
+using DeviceConfigurator.Impl.DeviceDef;
+using DeviceConfigurator.Interfaces;
+using DeviceConfigurator.Interfaces.DataCreator;
+using DeviceConfigurator.Interfaces.DeviceDef;
+using WelriTro_3.Properties;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace DeviceConfigurator.Impl
+{
+	public class ConfLoader : IConfLoader
+	{
+		private XElement _xmlFile;
+
+		private string _confDirectoryPath;
+
+		private string _confFile;
+
+		private EnvironmentExtractor _envExtractor = new EnvironmentExtractor();
+
+		private CurrentCultureExtractor _cultureExtractor = new CurrentCultureExtractor();
+
+		public string SettingsCulture
+		{
+			get;
+			// Defaults to "pl-PL" until ExtractCulture replaces it during construction.
+			private set;
+		} = "pl-PL";
+
+
+		public string ConfDirectoryPath
+		{
+			get
+			{
+				return _confDirectoryPath;
+			}
+			set
+			{
+				_confDirectoryPath = value;
+			}
+		}
+
+		public string ConfFile
+		{
+			get
+			{
+				return _confFile;
+			}
+			set
+			{
+				_confFile = value;
+			}
+		}
+
+		public string EulaFilePath
+		{
+			get;
+			private set;
+		}
+
+		public ConfLoader()
+		{
+			// Order matters: LoadConfiguration sets the configuration directory that the EULA and
+			// culture lookups read.
+			_xmlFile = LoadConfiguration();
+			ExtractEula();
+			ExtractCulture();
+		}
+
+		protected void ExtractEula()
+		{
+			EulaFileExtractor eulaFileExtractor = new EulaFileExtractor();
+			eulaFileExtractor.ConfDirectoryPath = ConfDirectoryPath;
+			EulaFilePath = eulaFileExtractor.ExtractEulaPath();
+		}
+
+		protected void ExtractCulture()
+		{
+			_cultureExtractor.ConfPath = ConfDirectoryPath;
+			SettingsCulture = _cultureExtractor.ExtractCulture();
+		}
+
+		public XElement LoadConfiguration()
+		{
+			// This loads once and caches; later calls return the cached tree without reading the
+			// file again.
+			if (_xmlFile == null)
+			{
+				_confFile = FindConfigurationFile();
+				// The directory is taken before parsing, so ConfDirectoryPath is set even when the
+				// XML turns out invalid.
+				_confDirectoryPath = Path.GetDirectoryName(_confFile);
+				using (XmlReader reader = XmlReader.Create(_confFile))
+				{
+					try
+					{
+						_xmlFile = XElement.Load(reader);
+						return _xmlFile;
+					}
+					catch (Exception ex)
+					{
+						Console.WriteLine($"LoadConfiguration {ex.StackTrace}");
+						MessageBox.Show(ex.Message);
+						// The error is shown to the user and then rethrown, so the constructor
+						// fails too.
+						throw;
+					}
+				}
+			}
+			return _xmlFile;
+		}
+
+		public string FindConfigurationFile()
+		{
+			return _envExtractor.FindConfigurationFile();
+		}
+
+		private IEnumerable<XElement> LoadDevices()
+		{
+			return from el in _xmlFile.Element(Keys.AppName).Elements(Keys.Project).Elements(Keys.Members)
+				.Elements(Keys.Member)
+				select el;
+		}
+
+		/// <summary>
+		/// This loads only connection and info holders, enough to reach a device before its type,
+		/// firmware and variant are known.
+		/// </summary>
+		public IList<IDeviceDataHolder> LoadStartupConfiguration(CreateDeviceType deviceType)
+		{
+			IEnumerable<XElement> devDef = LoadDevices();
+			XElement element = FindDevConfiguration(deviceType, devDef);
+			return LoadHolders(element, new List<DeviceDataHolderType>
+			{
+				DeviceDataHolderType.ConnectionData,
+				DeviceDataHolderType.InfosData
+			});
+		}
+
+		private XElement FindDevConfiguration(CreateDeviceType deviceType, IEnumerable<XElement> devDef)
+		{
+			XElement result = null;
+			IEnumerator<XElement> enumerator = devDef.Elements().GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				IEnumerator<XElement> enumerator2 = enumerator.Current.Element(Keys.Parameters).Elements(Keys.Parameter).GetEnumerator();
+				while (enumerator2.MoveNext())
+				{
+					XElement current;
+					XElement xElement;
+					xElement = (current = enumerator2.Current.Element(Keys.ParamName));
+					if (!(current.Value == "Rodzaj urządzenia"))
+					{
+						continue;
+					}
+					// This matches on the parameter name, then parses the next ParamValue sibling
+					// as the type. It throws if that sibling is missing or holds an unknown name.
+					PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), xElement.ElementsAfterSelf(Keys.ParamValue).FirstOrDefault().Value);
+					CreateDeviceType createDeviceType = CreateDeviceType.OldType;
+					switch (pulsarDeviceType)
+					{
+					case PulsarDeviceType.PSBEN:
+					case PulsarDeviceType.EN54:
+						createDeviceType = CreateDeviceType.OldType;
+						break;
+					case PulsarDeviceType.EN54C:
+						createDeviceType = CreateDeviceType.EN54C;
+						break;
+					case PulsarDeviceType.DSO:
+						createDeviceType = CreateDeviceType.DSO;
+						break;
+					}
+					// PSBEN and EN54 both map to OldType, so the first of those in file order is
+					// returned for OldType.
+					if (deviceType == createDeviceType)
+					{
+						return result = enumerator.Current;
+					}
+				}
+			}
+			// Returns null when nothing matches, and LoadHolders would then throw on it.
+			return result;
+		}
+
+		private IList<IDeviceDataHolder> LoadHolders(XElement deviceElement, List<DeviceDataHolderType> acceptHolderTypes = null, List<DeviceDataHolderType> exceptHolderTypes = null)
+		{
+			List<IDeviceDataHolder> list = new List<IDeviceDataHolder>();
+			IEnumerator<XElement> enumerator = deviceElement.Elements(Keys.Members).Elements(Keys.Member).Elements().GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				string value = enumerator.Current.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> enumerator2 = enumerator.Current.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					.GetEnumerator();
+				// Parameters are read by position, not by name: name, then holder type, then
+				// type-specific fields. Reordering them in the XML breaks parsing.
+				enumerator2.MoveNext();
+				string value2 = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				DeviceDataHolderType deviceDataHolderType = (DeviceDataHolderType)Enum.Parse(typeof(DeviceDataHolderType), enumerator2.Current.Value);
+				// Filtering happens after the type is read but before the type-specific fields, so
+				// skipped holders never parse their remaining values.
+				if ((exceptHolderTypes != null && exceptHolderTypes.Contains(deviceDataHolderType)) || (acceptHolderTypes != null && !acceptHolderTypes.Contains(deviceDataHolderType)))
+				{
+					continue;
+				}
+				enumerator2.MoveNext();
+				Data.DeviceDataHolder deviceDataHolder = null;
+				if (deviceDataHolderType == DeviceDataHolderType.GraphicData)
+				{
+					string value3 = enumerator2.Current.Value;
+					Data.GraphicDeviceDataHolder.GraphicCreator graphicCreator = new Data.GraphicDeviceDataHolder.GraphicCreator();
+					graphicCreator.Type = deviceDataHolderType;
+					graphicCreator.Name = value2;
+					graphicCreator.InternalId = Guid.Parse(value);
+					// Relative image names are joined to the configuration directory, so the XML
+					// must hold paths relative to that directory.
+					graphicCreator.ImagePath = $"{_confDirectoryPath}{Path.DirectorySeparatorChar}{value3}";
+					Data.GraphicDeviceDataHolder graphicDeviceDataHolder = new Data.GraphicDeviceDataHolder(graphicCreator);
+					LoadGraphicDeviceData(graphicDeviceDataHolder, enumerator.Current);
+					deviceDataHolder = graphicDeviceDataHolder;
+				}
+				else if (deviceDataHolderType == DeviceDataHolderType.Order)
+				{
+					string value4 = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					OrderType typeOrder = (OrderType)Enum.Parse(typeof(OrderType), enumerator2.Current.Value);
+					DeviceDataOrder.OrderCreator orderCreator = new DeviceDataOrder.OrderCreator();
+					orderCreator.Type = deviceDataHolderType;
+					orderCreator.Name = value2;
+					orderCreator.OrderNumber = int.Parse(value4);
+					orderCreator.TypeOrder = typeOrder;
+					orderCreator.InternalId = Guid.Parse(value);
+					DeviceDataOrder deviceDataOrder = new DeviceDataOrder(orderCreator);
+					LoadOrderDeviceData(deviceDataOrder, enumerator.Current);
+					deviceDataHolder = deviceDataOrder;
+				}
+				else
+				{
+					string value5 = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					bool isInput = enumerator2.Current.Value == "1";
+					enumerator2.MoveNext();
+					bool isHigh = enumerator2.Current.Value == "1";
+					Data.DeviceDataHolder.Creator creator = new Data.DeviceDataHolder.Creator();
+					creator.Type = deviceDataHolderType;
+					creator.Name = value2;
+					creator.StartRegister = int.Parse(value5);
+					creator.IsInput = isInput;
+					creator.InternalId = Guid.Parse(value);
+					creator.IsHigh = isHigh;
+					deviceDataHolder = new Data.DeviceDataHolder(creator);
+					LoadDeviceData(deviceDataHolder, enumerator.Current);
+				}
+				list.Add(deviceDataHolder);
+			}
+			return list;
+		}
+
+		private void LoadOrderDeviceData(IDeviceDataHolder holder, XElement xml)
+		{
+			IEnumerator<XElement> enumerator = xml.Elements(Keys.Members).Elements(Keys.Member).GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				XElement xml2 = enumerator.Current.Element(Keys.DataDescendant);
+				string value = xml2.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> enumerator2 = xml2.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					.GetEnumerator();
+				enumerator2.MoveNext();
+				string value2 = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				int num = int.Parse(enumerator2.Current.Value);
+				// A stored -1 becomes the EndIndex value 1025; any other number is cast directly,
+				// so values not defined in EndIndex pass through unchecked.
+				EndIndex endIndex = (EndIndex)((num == -1) ? 1025 : num);
+				enumerator2.MoveNext();
+				RecordElementType orderElementType = (RecordElementType)Enum.Parse(typeof(RecordElementType), enumerator2.Current.Value);
+				enumerator2.MoveNext();
+				bool isVisible = enumerator2.Current.Value == "1";
+				enumerator2.MoveNext();
+				bool invertDataInLongRegisters = enumerator2.Current.Value == "1";
+				enumerator2.MoveNext();
+				bool swapBytes = enumerator2.Current.Value == "1";
+				OrderNumericDeviceData.OrderElementCreateData orderElementCreateData = new OrderNumericDeviceData.OrderElementCreateData();
+				orderElementCreateData.DeviceDataType = DeviceDataType.User;
+				orderElementCreateData.EndIndex = endIndex;
+				orderElementCreateData.Name = value2;
+				orderElementCreateData.OrderElementType = orderElementType;
+				orderElementCreateData.InternalId = Guid.Parse(value);
+				orderElementCreateData.IsVisible = isVisible;
+				orderElementCreateData.InvertDataInLongRegisters = invertDataInLongRegisters;
+				orderElementCreateData.SwapBytes = swapBytes;
+				OrderNumericDeviceData.OrderElementCreateData orderElementCreateData2 = orderElementCreateData;
+				Dictionary<string, string> dictionary = CreateDictionary(xml2);
+				if (dictionary != null)
+				{
+					orderElementCreateData2.ValuesDictionary = new Dictionary<int, string>();
+					Dictionary<string, string>.Enumerator enumerator3 = dictionary.GetEnumerator();
+					while (enumerator3.MoveNext())
+					{
+						// Dictionary keys must be integer text; a non-numeric key makes int.Parse
+						// throw and aborts loading.
+						orderElementCreateData2.ValuesDictionary.Add(int.Parse(enumerator3.Current.Key), enumerator3.Current.Value);
+					}
+				}
+				Data.BaseData.DeviceData deviceData = new OrderNumericDeviceData(orderElementCreateData2);
+				// Order data gets no formatter, unlike ordinary data, which reads one from the
+				// file.
+				IDeviceDataFormatter formatter = (deviceData.Formatter = null);
+				try
+				{
+					holder.AddDeviceData(deviceData, false);
+				}
+				catch (Exception)
+				{
+					throw;
+				}
+			}
+		}
+
+		private Dictionary<string, string> CreateDictionary(XElement dataMember)
+		{
+			Dictionary<string, string> dictionary = null;
+			IEnumerator<XElement> enumerator = dataMember.Elements(Keys.Dict).Elements(Keys.Parameters).Elements(Keys.Parameter)
+				.Elements(Keys.ParamValue)
+				.GetEnumerator();
+			enumerator.MoveNext();
+			// Only a first parameter of exactly "1" enables the dictionary; otherwise null is
+			// returned, not an empty dictionary. Duplicate keys make Add throw.
+			if (enumerator.Current.Value == "1")
+			{
+				dictionary = new Dictionary<string, string>();
+				IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Dict).Elements(Keys.DictValues).Elements(Keys.DictValue)
+					.GetEnumerator();
+				while (enumerator2.MoveNext())
+				{
+					string value = enumerator2.Current.Element(Keys.DictKey).Value;
+					string value2 = enumerator2.Current.Element(Keys.DictVal).Value;
+					dictionary.Add(value, value2);
+				}
+			}
+			return dictionary;
+		}
+
+		private IDeviceDataFormatter ReadFormatter(XElement dataMember)
+		{
+			IDeviceDataFormatter result = null;
+			IEnumerator<XElement> enumerator = dataMember.Elements(Keys.Formatter).Elements(Keys.Parameters).Elements(Keys.Parameter)
+				.Elements(Keys.ParamValue)
+				.GetEnumerator();
+			enumerator.MoveNext();
+			// Without the "1" flag the formatter is null and the remaining parameters are not
+			// read.
+			if (enumerator.Current.Value == "1")
+			{
+				try
+				{
+					result = new DeviceDataFormatter();
+					enumerator.MoveNext();
+					result.Prefix = enumerator.Current.Value;
+					enumerator.MoveNext();
+					result.PrefixVisibleWhenEmpty = IteratorToBool(enumerator);
+					enumerator.MoveNext();
+					result.Suffix = enumerator.Current.Value;
+					enumerator.MoveNext();
+					result.SuffixVisibleWhenEmpty = IteratorToBool(enumerator);
+					enumerator.MoveNext();
+					result.EmptyValueStr = enumerator.Current.Value;
+					enumerator.MoveNext();
+					result.DecimalSeparator = enumerator.Current.Value;
+					enumerator.MoveNext();
+					result.Precision = int.Parse(enumerator.Current.Value);
+					enumerator.MoveNext();
+					result.Padding = int.Parse(enumerator.Current.Value);
+					enumerator.MoveNext();
+					// The factor uses the invariant culture, so '.' is the decimal separator.
+					result.Factor = double.Parse(enumerator.Current.Value, CultureInfo.InvariantCulture);
+					enumerator.MoveNext();
+					result.IsEmptyValueVisible = enumerator.Current.Value == "1";
+					// Always set to true for formatters loaded from the file; there is no
+					// parameter for it.
+					result.EmptyStringOutOfRange = true;
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine($"{"ReadFormatter"} {ex.StackTrace}");
+					throw;
+				}
+			}
+			return result;
+		}
+
+		private void LoadDeviceData(IDeviceDataHolder holder, XElement xml)
+		{
+			try
+			{
+				IEnumerator<XElement> enumerator = xml.Elements(Keys.Members).Elements(Keys.Member).GetEnumerator();
+				while (enumerator.MoveNext())
+				{
+					XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
+					string value = dataMember.Attribute(Keys.ID).Value;
+					IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+						.GetEnumerator();
+					enumerator2.MoveNext();
+					string value2 = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					DeviceDataInputType deviceDataInputType = (DeviceDataInputType)Enum.Parse(typeof(DeviceDataInputType), enumerator2.Current.Value);
+					enumerator2.MoveNext();
+					EndIndex endIndex = (EndIndex)Enum.Parse(typeof(EndIndex), enumerator2.Current.Value);
+					enumerator2.MoveNext();
+					bool isAutoUpdate = enumerator2.Current.Value == "1";
+					enumerator2.MoveNext();
+					bool fireEventWhenChanged = enumerator2.Current.Value == "1";
+					enumerator2.MoveNext();
+					DeviceDataType deviceDataType = (DeviceDataType)Enum.Parse(typeof(DeviceDataType), enumerator2.Current.Value);
+					enumerator2.MoveNext();
+					int indexInGroupview = int.Parse(enumerator2.Current.Value);
+					enumerator2.MoveNext();
+					int indexInSynopticTableView = int.Parse(enumerator2.Current.Value);
+					enumerator2.MoveNext();
+					int errorCode = int.Parse(enumerator2.Current.Value);
+					CreateData createData = new CreateData();
+					createData.DeviceDataType = deviceDataType;
+					createData.EndIndex = endIndex;
+					createData.IsAutoUpdate = isAutoUpdate;
+					createData.IndexInGroupview = indexInGroupview;
+					createData.IndexInSynopticTableView = indexInSynopticTableView;
+					createData.ErrorCode = errorCode;
+					createData.Name = value2;
+					createData.InternalId = Guid.Parse(value);
+					Data.BaseData.DeviceData deviceData = null;
+					IDeviceDataFormatter formatter = ReadFormatter(dataMember);
+					IEnumerator<XElement> enumerator3 = dataMember.Elements(Keys.Depend).Elements(Keys.Parameters).Elements(Keys.Parameter)
+						.Elements(Keys.ParamValue)
+						.GetEnumerator();
+					enumerator3.MoveNext();
+					bool hasDependants = enumerator3.Current.Value == "1";
+					enumerator3.MoveNext();
+					bool isVisibleDependent = enumerator3.Current.Value == "1";
+					enumerator3.MoveNext();
+					string text = enumerator3.Current.Value;
+					enumerator3.MoveNext();
+					string visibleDataValue = enumerator3.Current.Value;
+					enumerator3 = dataMember.Elements(Keys.Val).Elements(Keys.Parameters).Elements(Keys.Parameter)
+						.Elements(Keys.ParamValue)
+						.GetEnumerator();
+					enumerator3.MoveNext();
+					// The order in the file is max, min, default index, while DeviceDataRange
+					// takes min, max, default.
+					int maxii = int.Parse(enumerator3.Current.Value);
+					enumerator3.MoveNext();
+					int minii = int.Parse(enumerator3.Current.Value);
+					enumerator3.MoveNext();
+					int defau = int.Parse(enumerator3.Current.Value);
+					enumerator3.MoveNext();
+					// Numeric defaults are parsed with the invariant culture, so the file must use
+					// '.' as the decimal separator whatever the UI culture.
+					double defaultValue = double.Parse(enumerator3.Current.Value, CultureInfo.InvariantCulture);
+					enumerator3.MoveNext();
+					string defaultStrValue = enumerator3.Current.Value;
+					switch (deviceDataInputType)
+					{
+					case DeviceDataInputType.numeric:
+					case DeviceDataInputType.nspin:
+						createData.DefaultValue = defaultValue;
+						deviceData = new NumericDeviceData(createData);
+						deviceData.Value = defaultValue;
+						deviceData.Range = new DeviceDataRange(minii, maxii, defau);
+						break;
+					case DeviceDataInputType.enumT:
+					{
+						IEnumerator<XElement> enumerator4 = dataMember.Elements(Keys.Enum).Elements(Keys.Parameters).Elements(Keys.Parameter)
+							.Elements(Keys.ParamValue)
+							.GetEnumerator();
+						enumerator4.MoveNext();
+						// The first enum parameter is read only to advance the iterator; the
+						// second holds the enum type name.
+						_ = enumerator4.Current.Value;
+						enumerator4.MoveNext();
+						string value3 = enumerator4.Current.Value;
+						try
+						{
+							Type enumType = Tools.GetEnumType(value3);
+							Type type = typeof(EnumDeviceData<>).MakeGenericType(enumType);
+							// Index 1 skips the value__ field that GetFields returns first for an
+							// enum, so the default is the first declared member. An enum with no
+							// members throws here.
+							createData.DefaultValue = enumType.GetFields()[1].Name;
+							deviceData = (Data.BaseData.DeviceData)Activator.CreateInstance(type, createData);
+							deviceData.Value = enumType.GetFields()[1].Name;
+						}
+						catch (Exception ex2)
+						{
+							Console.WriteLine($"Could not create enum field \"{value2}\" cause to {ex2.Message}");
+							throw;
+						}
+						break;
+					}
+					case DeviceDataInputType.dict:
+					{
+						Dictionary<string, string> dictionaryT = new Dictionary<string, string>();
+						switch (deviceDataType)
+						{
+						case DeviceDataType.PortRTU:
+						{
+							dictionaryT.Add("AUTO", "AUTO");
+							string[] portNames = SerialPort.GetPortNames();
+							foreach (string text2 in portNames)
+							{
+								// Port names come from the machine at load time, so the list
+								// reflects the ports present when the file was read.
+								dictionaryT.Add(text2, text2);
+							}
+							break;
+						}
+						case DeviceDataType.SpeedRTU:
+						{
+							dictionaryT.Add("AUTO", "AUTO");
+							foreach (object value4 in Enum.GetValues(typeof(BaudRates)))
+							{
+								// Keys are the numeric baud values of the enum members, so member
+								// values must be distinct or Add throws.
+								dictionaryT.Add(((int)value4).ToString(), ((int)value4).ToString());
+							}
+							break;
+						}
+						default:
+							// CreateDictionary returns null when its flag is not "1", and First()
+							// on the keys below then fails; dict entries of other data types need
+							// the flag set and at least one value.
+							dictionaryT = CreateDictionary(dataMember);
+							break;
+						}
+						deviceData = new DictionaryDeviceData<string>(new CreateDictionaryData<string>(createData)
+						{
+							DictionaryT = dictionaryT,
+							DefaultValue = dictionaryT.Keys.First()
+						});
+						deviceData.Value = dictionaryT.Keys.First();
+						break;
+					}
+					case DeviceDataInputType.text:
+						createData.DefaultValue = defaultStrValue;
+						deviceData = new StringDeviceData(createData);
+						deviceData.Value = defaultStrValue;
+						break;
+					case DeviceDataInputType.checkT:
+						// Any nonzero numeric default means checked.
+						createData.DefaultValue = defaultValue != 0.0;
+						deviceData = new BooleanSwitchDeviceData(createData);
+						deviceData.Value = (defaultValue != 0.0);
+						break;
+					case DeviceDataInputType.info:
+						// Info fields are rejected on purpose here; the file must not use this
+						// input type for loaded data.
+						throw new NotImplementedException($"{deviceDataInputType}");
+					default:
+						throw new NotImplementedException($"Unknown input type {deviceDataInputType}");
+					}
+					deviceData.InternalId = Guid.Parse(value);
+					deviceData.Formatter = formatter;
+					deviceData.HasDependants = hasDependants;
+					deviceData.VisibleDataValue = visibleDataValue;
+					deviceData.IsVisibleDependent = isVisibleDependent;
+					// An empty dependency text leaves DependencyOf unset; otherwise it must be a
+					// valid Guid or Parse throws.
+					if (!string.IsNullOrEmpty(text))
+					{
+						deviceData.DependencyOf = Guid.Parse(text);
+					}
+					deviceData.InputType = deviceDataInputType;
+					// Assigning Value above marks the data as changed; this reset makes the loaded
+					// default count as unchanged.
+					deviceData.ResetChangedState();
+					if (GlobalSettings.Instance.DataLogsOn)
+					{
+						Console.WriteLine($"Dodaję {deviceData.Name} o typie {deviceData.DataType} do {holder.Name} z {holder.HolderDataType}");
+					}
+					try
+					{
+						// The fireEventWhenChanged flag from the file is passed through, so the
+						// holder decides whether changes to this data raise events.
+						holder.AddDeviceData(deviceData, fireEventWhenChanged);
+					}
+					catch (Exception ex3)
+					{
+						Console.WriteLine(ex3.StackTrace);
+						throw;
+					}
+				}
+			}
+			catch (Exception ex4)
+			{
+				Console.WriteLine(ex4.Message);
+				throw;
+			}
+		}
+
+		private void LoadGraphicDeviceData(IDeviceDataHolder holder, XElement xml)
+		{
+			IEnumerator<XElement> enumerator = xml.Elements(Keys.Members).Elements(Keys.Member).GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
+				string value = dataMember.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					.GetEnumerator();
+				enumerator2.MoveNext();
+				string value2 = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				string x = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				string y = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				string value3 = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				string value4 = enumerator2.Current.Value;
+				// Two values are skipped here; their positions must still exist in the file for
+				// later fields to line up.
+				enumerator2.MoveNext();
+				enumerator2.MoveNext();
+				enumerator2.MoveNext();
+				string value5 = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				string value6 = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				bool alwaysOnTopInGroup = IteratorToBool(enumerator2);
+				enumerator2.MoveNext();
+				string groupName = enumerator2.Current.Value;
+				Data.BaseData.GraphicDeviceData.GraphicDataCreator graphicDataCreator = new Data.BaseData.GraphicDeviceData.GraphicDataCreator();
+				graphicDataCreator.DeviceDataType = DeviceDataType.User;
+				graphicDataCreator.EndIndex = EndIndex.Infinity;
+				graphicDataCreator.IsAutoUpdate = true;
+				graphicDataCreator.InternalId = Guid.Parse(value);
+				graphicDataCreator.AlwaysOnTopInGroup = alwaysOnTopInGroup;
+				graphicDataCreator.GroupName = groupName;
+				// Whitespace is removed before parsing so coordinates written with spaces still
+				// parse; the invariant culture needs '.' decimals.
+				graphicDataCreator.X = double.Parse(RemoveWhiteSpaces(x), CultureInfo.InvariantCulture);
+				graphicDataCreator.Y = double.Parse(RemoveWhiteSpaces(y), CultureInfo.InvariantCulture);
+				// Empty holder or data ids leave the link unset; a non-empty one must be a valid
+				// Guid.
+				if (!string.IsNullOrEmpty(value3))
+				{
+					graphicDataCreator.HolderId = Guid.Parse(value3);
+				}
+				if (!string.IsNullOrEmpty(value4))
+				{
+					graphicDataCreator.DataId = Guid.Parse(value4);
+				}
+				graphicDataCreator.FontFamily = value5;
+				graphicDataCreator.FontSize = double.Parse(value6, CultureInfo.InvariantCulture);
+				graphicDataCreator.ImageData = LoadImageData(dataMember.Element(Keys.ImageData));
+				graphicDataCreator.Name = value2;
+				Data.BaseData.DeviceData deviceData = null;
+				deviceData = new Data.BaseData.GraphicDeviceData(graphicDataCreator);
+				try
+				{
+					// Graphic data is always added with change events on, unlike other data, which
+					// takes the flag from the file.
+					holder.AddDeviceData(deviceData, true);
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine(ex.StackTrace);
+					throw;
+				}
+			}
+		}
+
+		private string RemoveWhiteSpaces(string src)
+		{
+			return new string((from c in src
+				where !char.IsWhiteSpace(c)
+				select c).ToArray());
+		}
+
+		private Data.BaseData.Graphic.ImageData LoadImageData(XElement xml)
+		{
+			Data.BaseData.Graphic.ImageData imageData = new Data.BaseData.Graphic.ImageData();
+			IEnumerator<XElement> enumerator = xml.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				.GetEnumerator();
+			enumerator.MoveNext();
+			imageData.IsUsed = IteratorToBool(enumerator);
+			enumerator.MoveNext();
+			imageData.Height = double.Parse(enumerator.Current.Value, CultureInfo.InvariantCulture);
+			enumerator.MoveNext();
+			imageData.Width = double.Parse(enumerator.Current.Value, CultureInfo.InvariantCulture);
+			enumerator.MoveNext();
+			imageData.Text = enumerator.Current.Value;
+			enumerator.MoveNext();
+			imageData.DrawFrame = IteratorToBool(enumerator);
+			LoadIconsToImage(imageData, xml);
+			return imageData;
+		}
+
+		private void LoadIconsToImage(Data.BaseData.Graphic.ImageData imageData, XElement xml)
+		{
+			// Element, not Elements: an image description without a Members child throws here.
+			IEnumerable<XElement> enumerable = xml.Element(Keys.Members).Elements(Keys.Member);
+			IEnumerator<XElement> enumerator = enumerable.GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				imageData.Icons.Add(LoadIcon(enumerator.Current));
+			}
+		}
+
+		private Data.BaseData.Graphic.IconData LoadIcon(XElement xml)
+		{
+			Data.BaseData.Graphic.IconData iconData = new Data.BaseData.Graphic.IconData();
+			IEnumerator<XElement> enumerator = xml.Element(Keys.DataDescendant).Element(Keys.Parameters).Elements(Keys.Parameter)
+				.Elements(Keys.ParamValue)
+				.GetEnumerator();
+			enumerator.MoveNext();
+			// The icon image path is joined to the configuration directory like holder images.
+			iconData.Image = $"{_confDirectoryPath}{Path.DirectorySeparatorChar}{enumerator.Current.Value}";
+			enumerator.MoveNext();
+			iconData.Text = enumerator.Current.Value;
+			enumerator.MoveNext();
+			// Min and max are decimals in invariant culture and are stored as written, with no
+			// check that min does not exceed max.
+			iconData.MinValue = decimal.Parse(enumerator.Current.Value, CultureInfo.InvariantCulture);
+			enumerator.MoveNext();
+			iconData.MaxValue = decimal.Parse(enumerator.Current.Value, CultureInfo.InvariantCulture);
+			enumerator.MoveNext();
+			iconData.Blinkable = enumerator.Current.Value == "1";
+			enumerator.MoveNext();
+			iconData.Blink = enumerator.Current.Value == "1";
+			enumerator.MoveNext();
+			iconData.ErrorIndicator = IteratorToBool(enumerator);
+			return iconData;
+		}
+
+		public IList<IDeviceDataHolder> LoadAdditionalConfiguration(IDeviceDataHolder infoHolder)
+		{
+			// LoadStartupConfiguration or the constructor must have loaded the file first.
+			if (_xmlFile == null)
+			{
+				throw new MissingMemberException("Configuration not loaded properly");
+			}
+			IEnumerable<XElement> enumerable = LoadDevices();
+			IList<IDeviceDataHolder> result = null;
+			foreach (XElement item in enumerable.Elements())
+			{
+				IEnumerator<XElement> enumerator2 = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					.GetEnumerator();
+				enumerator2.MoveNext();
+				string value = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), enumerator2.Current.Value);
+				// The device type read from the device arrives as a number and is cast straight to
+				// the enum, so its numeric values must match the ones the file names.
+				PulsarDeviceType pulsarDeviceType2 = (PulsarDeviceType)Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.DevType).Value);
+				if (pulsarDeviceType != pulsarDeviceType2)
+				{
+					continue;
+				}
+				// Only these two types are filtered by firmware range and variant; for any other
+				// type the first row with a matching type is taken.
+				if (pulsarDeviceType == PulsarDeviceType.PSBEN || pulsarDeviceType == PulsarDeviceType.EN54)
+				{
+					enumerator2.MoveNext();
+					_ = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					string value2 = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					string value3 = enumerator2.Current.Value;
+					int result2 = int.Parse(infoHolder.DeviceDataWithType(DeviceDataType.AppVersion).Value.ToString());
+					int num = int.Parse(value2);
+					// An empty upper-bound text means no upper limit and becomes -1. For example,
+					// min "5" and max "" accept any AppVersion of 5 or more; min "5" and max "9"
+					// accept 5 to 9 inclusive.
+					int num2 = (value3 == string.Empty) ? (-1) : int.Parse(value3);
+					// This skips the row when the device's firmware is below the minimum or, with
+					// a bound set, above the maximum.
+					if ((num2 != -1) ? (num > result2 || result2 > num2) : (num > result2))
+					{
+						continue;
+					}
+					enumerator2.MoveNext();
+					int num4 = int.Parse(enumerator2.Current.Value);
+					// The hardware variant must match exactly; a row with the right type and
+					// firmware but another variant is skipped.
+					short num3 = Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.Mutation).Value);
+					if (num4 != num3)
+					{
+						continue;
+					}
+				}
+				// The matched row's name is written into the info holder before loading, so that
+				// name is set even when LoadHolders later throws.
+				infoHolder.DeviceDataWithType(DeviceDataType.DevTypeName).Value = value;
+				result = LoadHolders(item);
+				// The first matching row wins, so rows for the same type must be ordered from most
+				// to least specific.
+				break;
+			}
+			// Returns null when no row matches; the caller must handle that.
+			return result;
+		}
+
+		public IDevicesDef LoadDeviceDefs()
+		{
+			DevicesDef devicesDef = new DevicesDef();
+			IEnumerable<XElement> xml = LoadDevices();
+			// One entry per device type; for PSBEN and EN54 the rule below picks which row
+			// survives, for other types the last row in file order wins.
+			Dictionary<PulsarDeviceType, TempDevDef> dictionary = new Dictionary<PulsarDeviceType, TempDevDef>();
+			foreach (XElement item in xml.Elements())
+			{
+				TempDevDef value = null;
+				IEnumerator<XElement> enumerator2 = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					.GetEnumerator();
+				enumerator2.MoveNext();
+				_ = enumerator2.Current.Value;
+				enumerator2.MoveNext();
+				PulsarDeviceType devType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), enumerator2.Current.Value);
+				dictionary.TryGetValue(devType, out value);
+				if (devType == PulsarDeviceType.PSBEN || devType == PulsarDeviceType.EN54)
+				{
+					enumerator2.MoveNext();
+					_ = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					string value2 = enumerator2.Current.Value;
+					enumerator2.MoveNext();
+					string value3 = enumerator2.Current.Value;
+					int num = int.Parse(value2);
+					int num2 = (value3 == string.Empty) ? (-1) : int.Parse(value3);
+					enumerator2.MoveNext();
+					int num3 = int.Parse(enumerator2.Current.Value);
+					if (value != null)
+					{
+						// An existing entry is replaced only when the stored Mutation equals this
+						// row's and this row's upper bound is higher or open (-1); otherwise the
+						// first-seen row stays.
+						if (value.Mutation == num3 && (value.SoftVersionMax < num2 || num2 == -1))
+						{
+							value.Element = item;
+							value.SoftVersionMax = num2;
+							// Min, max and element are replaced together so the entry always
+							// describes one row.
+							value.SoftVersionMin = num;
+							value.DevType = devType;
+						}
+					}
+					else
+					{
+						value = new TempDevDef
+						{
+							Element = item,
+							SoftVersionMax = num2,
+							SoftVersionMin = num,
+							DevType = devType
+						};
+					}
+				}
+				else
+				{
+					value = new TempDevDef
+					{
+						Element = item,
+						SoftVersionMax = -1,
+						SoftVersionMin = -1,
+						DevType = devType
+					};
+				}
+				dictionary[devType] = value;
+			}
+			foreach (TempDevDef value4 in dictionary.Values)
+			{
+				XElement element = value4.Element;
+				SingleDeviceDef singleDeviceDef = new SingleDeviceDef();
+				devicesDef.Devices.Add(singleDeviceDef);
+				// The display name repeats the type with the localized series label between.
+				singleDeviceDef.Name = $"{value4.DevType.ToString()} - {Resources.Serie} {value4.DevType.ToString()}";
+				List<DeviceDataHolderType> list = new List<DeviceDataHolderType>();
+				list.Add(DeviceDataHolderType.Order);
+				list.Add(DeviceDataHolderType.InfosData);
+				foreach (IDeviceDataHolder item2 in LoadHolders(element, list))
+				{
+					IDeviceDataOrderHolder deviceDataOrderHolder = item2 as IDeviceDataOrderHolder;
+					// Events come only from memory-read orders, and within them only from Type
+					// elements with a value dictionary.
+					if (deviceDataOrderHolder == null || deviceDataOrderHolder.TypeOrder != OrderType.MemoryRead)
+					{
+						continue;
+					}
+					foreach (IDeviceData datum in item2.Data)
+					{
+						OrderNumericDeviceData orderNumericDeviceData = datum as OrderNumericDeviceData;
+						// ValuesDictionary is null when the element's dictionary flag was off;
+						// this path expects it set for Type elements.
+						if (orderNumericDeviceData != null && orderNumericDeviceData.ElementType == RecordElementType.Type)
+						{
+							foreach (KeyValuePair<int, string> item3 in orderNumericDeviceData.ValuesDictionary)
+							{
+								SingleEventDef singleEventDef = new SingleEventDef
+								{
+									EventShortDesc = item3.Value,
+									EventValue = item3.Key
+								};
+								singleDeviceDef.Events.Add(singleEventDef);
+							}
+						}
+					}
+				}
+			}
+			return devicesDef;
+		}
+
+		/// <summary>
+		/// Only the exact text "1" is true; "true", " 1" or empty are false.
+		/// </summary>
+		private bool IteratorToBool(IEnumerator<XElement> iter)
+		{
+			if (!(iter.Current.Value == "1"))
+			{
+				return false;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Holds the row picked for one device type while the definition list is built.
+		/// </summary>
+		private class TempDevDef
+		{
+			public XElement Element
+			{
+				get;
+				set;
+			}
+
+			public PulsarDeviceType DevType
+			{
+				get;
+				set;
+			}
+
+			public int SoftVersionMin
+			{
+				get;
+				set;
+			}
+
+			public int SoftVersionMax
+			{
+				get;
+				set;
+			}
+
+			public int DevVersion
+			{
+				get;
+				set;
+			}
+
+			public int Mutation
+			{
+				get;
+				set;
+			}
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using Prism.Events;
+using ModbusConnector.Internal;
+using ModbusConnector.Interfaces;
+using ModbusConnector;
+
+namespace WelriTro_3.Events
+{
+    /// <summary>
+    /// Internal Modbus order event kept separate from the events and screen order events.
+    /// </summary>
+    class UpdateChartOrderEvent : PubSubEvent<IOrder>
+    {
+    }
+}

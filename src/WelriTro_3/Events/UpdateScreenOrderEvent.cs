@@ -1,0 +1,14 @@
+using Prism.Events;
+using ModbusConnector.Internal;
+using ModbusConnector.Interfaces;
+using ModbusConnector;
+
+namespace WelriTro_3.Events
+{
+    /// <summary>
+    /// Internal, carrying a Modbus order; only this assembly's subscribers can receive it.
+    /// </summary>
+    class UpdateScreenOrderEvent : PubSubEvent<IOrder>
+    {
+    }
+}

@@ -1,0 +1,163 @@
+using DeviceConfigurator.Interfaces;
+using WelriTro_3.Interfaces;
+using WelriTro_3.ViewModels.Groupview;
+using WelriTro_3.ViewModels.SynopticTable;
+using WelriTro_3.ViewModels.TreeViewModels;
+using Prism.Events;
+using Prism.Regions;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
+
+namespace WelriTro_3.ViewModels
+{
+    /// <summary>
+    /// Synoptic table that wraps devices and groups in view models, builds nested groups
+    /// recursively and follows changes in the groups' member lists.
+    /// </summary>
+    public class SynopticTableViewModel : GroupViewBaseViewModel
+    {
+        public SynopticTableViewModel(IRegionManager regionManager, IEventAggregator eventAggregator) : base(regionManager, eventAggregator)
+        {
+            _members.CollectionChanged += _members_CollectionChanged;
+        }
+
+        private void _members_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            switch (e.Action)
+            {
+                // Detaches from removed group views so later member changes no longer reach this
+                // table.
+                case NotifyCollectionChangedAction.Remove:
+                    foreach (var item in e.OldItems)
+                    {
+                        var deviceElem1 = item as SynopticTableGroupViewModel;
+                        if (deviceElem1 != null)
+                        {
+                            deviceElem1.Members.CollectionChanged -= Members_CollectionChanged;
+                        }
+                    }
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        protected override void AddElements(List<IShareableDataModel> listToAdd)
+        {
+            AddElementsToGroup(Name, listToAdd, this._members);
+        }
+
+        private void AddElementsToGroup(string path, List<IShareableDataModel> listToAdd, ObservableCollection<IShareableDataModel> members)
+        {
+            for (int i = 0; i < listToAdd.Count; i++)
+            {
+                var item = listToAdd[i];
+
+                var deviceElem = item as IPulsarDeviceDataModel;
+                if (deviceElem != null)
+                {
+                    // Devices are numbered from 1 by their position in the list being added.
+                    SynopticTableDeviceViewModel dev = new SynopticTableDeviceViewModel((i + 1), deviceElem, null, RegionManager, EventAggregator);
+                    members.Add(dev);
+                }
+                else
+                {
+                    var groupElem = item as IPulsarDevicesGroupDataModel;
+                    // Path is the parent path, the separator and the group name, so nested groups
+                    // carry their full path.
+                    var newgroupPath = String.Format("{0}{1}{2}", path, SynopticTableGroupViewModel.GroupNameSeparator, groupElem.Name);
+                    SynopticTableGroupViewModel dev = new SynopticTableGroupViewModel(newgroupPath, groupElem, null, RegionManager, EventAggregator);
+                    members.Add(dev);
+
+                    // subscribe for changes
+                    groupElem.Members.CollectionChanged += Members_CollectionChanged;
+
+                    // Recurses into the group's current members; later additions arrive through
+                    // Members_CollectionChanged.
+                    AddElementsToGroup(newgroupPath, groupElem.Members.ToList(), dev.Members);
+                }
+            }
+        }
+
+        private void Members_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            switch (e.Action)
+            {
+                case NotifyCollectionChangedAction.Add:
+                    var addedItems = e.NewItems.Cast<IShareableDataModel>();
+                    // Added items go to the top level via AddElements, not into the group they
+                    // joined.
+                    this.AddElements(addedItems.ToList());
+                    break;
+                case NotifyCollectionChangedAction.Remove:
+                    foreach (var item in e.OldItems)
+                    {
+                        RemoveMembers((IShareableDataModel)item);
+                    }
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        private void RemoveMembers(IShareableDataModel item)
+        {
+            var deviceElem = item as IPulsarDeviceDataModel;
+            if(deviceElem != null)
+            {
+                // If no top-level member matches, null is passed to Remove, which removes nothing.
+                var itemToRemove = _members.Where(m => m.InternalId == deviceElem.InternalId).FirstOrDefault();
+                _members.Remove(itemToRemove);
+            }
+            else
+            {
+                var groupElem = item as IPulsarDevicesGroupDataModel;
+                var itemToRemove = _members.Where(m => m.InternalId == groupElem.InternalId).FirstOrDefault() as SynopticTableGroupViewModel;
+                // A group not found at the top level is skipped.
+                if (itemToRemove == null)
+                {
+                    return;
+                }
+
+                _members.Remove(itemToRemove);
+
+                var itemsToDelete = new List<IShareableDataModel>();
+                foreach(var member in itemToRemove.Members)
+                {
+                    var itemr = _members.Where(m => m.InternalId == groupElem.InternalId).FirstOrDefault() as SynopticTableGroupViewModel;
+                    itemsToDelete.Add(itemr);
+                }
+
+                foreach(var item2 in itemsToDelete)
+                {
+                    _members.Remove(item2);
+                }
+            }
+        }
+
+        protected override IShareableDataModel GetDataModel(IShareableDataModel model)
+        {
+            // Unwraps device and group view models to their data models; anything else gives null.
+            var gmodel = model as SynopticTableDeviceViewModel;
+            if (gmodel == null)
+            {
+                var gGmodel = model as SynopticTableGroupViewModel;
+                if (gGmodel == null)
+                {
+                    return null;
+                }
+                else
+                {
+                    return gGmodel.DataModel;
+                }
+            }
+            else
+            {
+                return gmodel.DataModel;
+            }
+        }
+    }
+}

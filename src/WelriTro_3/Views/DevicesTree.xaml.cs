@@ -1,0 +1,70 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Data;
+
+namespace WelriTro_3.Views
+{
+    public partial class DevicesTree : TreeView
+    {
+
+        public DevicesTree() {
+            InitializeComponent();
+        }
+
+        private void etb_LostFocus(object sender, RoutedEventArgs e) {
+            TextBoxLostFocus(sender as TextBox);
+        }
+
+        private void etb_PreviewLostKeyboardFocus(object sender, RoutedEventArgs e) {
+            TextBoxLostFocus(sender as TextBox);
+        }
+
+        private void etb_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) {
+            TextBoxLostFocus(sender as TextBox);
+        }
+
+        /// <summary>
+        /// Name binds with an explicit trigger, so edits reach the source only here; hidden boxes
+        /// are skipped.
+        /// </summary>
+        private void TextBoxLostFocus(TextBox text) {
+            if (text.Visibility == Visibility.Visible) {
+                var bindingExpression = BindingOperations.GetBindingExpression(text, TextBox.TextProperty);
+                bindingExpression.UpdateSource();
+            }
+        }
+
+        /// <summary>
+        /// Clearing focus makes an open edit box lose focus, which commits its text.
+        /// </summary>
+        private void TreeView_MouseDown(object  sender, MouseButtonEventArgs e) {
+            Keyboard.ClearFocus();
+            FocusManager.SetFocusedElement(this, null);
+        }
+
+        #region TextBox in TreeView Auto Focus
+
+        private void OnTextBoxVisible(object sender, System.EventArgs e) {
+            var text = (TextBox)sender;
+            if (text.IsLoaded && text.Visibility == Visibility.Visible && FocusManager.GetFocusedElement(this) != text) {
+                text.Focus();
+                text.SelectAll();
+            }
+        }
+
+        /// <summary>
+        /// A box that turns visible gets focus with its text selected, so typing replaces the name;
+        /// the focus check avoids reselecting while editing.
+        /// </summary>
+        private void etb_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) {
+            var text = (TextBox)sender;
+            if (text.IsLoaded && text.Visibility == Visibility.Visible && FocusManager.GetFocusedElement(this) != text) {
+                text.Focus();
+                text.SelectAll();
+            }
+        }
+
+        #endregion
+    }
+}
