@@ -3,7 +3,7 @@ using DeviceConfigurator.Impl.Data;
 using DeviceConfigurator.Impl.Data.BaseData;
 using DeviceConfigurator.Impl.DeviceDef;
 using DeviceConfigurator.Interfaces;
-using DeviceConfigurator.Interfaces.DataCreator;
+using static DeviceConfigurator.Interfaces.DataCreator;
 using DeviceConfigurator.Interfaces.DeviceDef;
 using WelriTro_3.Properties;
 using System;
@@ -455,8 +455,7 @@ namespace DeviceConfigurator.Impl
 						.Elements(Keys.ParamValue)
 						.GetEnumerator();
 					enumerator3.MoveNext();
-					// The order in the file is max, min, default index, while DeviceDataRange
-					// takes min, max, default.
+					// The order in the file is max, min, default index, as DeviceDataRange takes them.
 					int maxii = int.Parse(enumerator3.Current.Value);
 					enumerator3.MoveNext();
 					int minii = int.Parse(enumerator3.Current.Value);
@@ -475,7 +474,7 @@ namespace DeviceConfigurator.Impl
 						createData.DefaultValue = defaultValue;
 						deviceData = new NumericDeviceData(createData);
 						deviceData.Value = defaultValue;
-						deviceData.Range = new DeviceDataRange(minii, maxii, defau);
+						deviceData.Range = new DeviceDataRange(maxii, minii, defau);
 						break;
 					case DeviceDataInputType.enumT:
 					{

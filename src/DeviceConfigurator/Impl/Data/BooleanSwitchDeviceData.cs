@@ -1,5 +1,5 @@
 using DeviceConfigurator.Impl.Data.BaseData;
-using DeviceConfigurator.Interfaces.DataCreator;
+using static DeviceConfigurator.Interfaces.DataCreator;
 
 namespace DeviceConfigurator.Impl.Data
 {

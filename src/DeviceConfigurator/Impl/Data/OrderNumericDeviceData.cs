@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using DeviceConfigurator;
 using DeviceConfigurator.Impl.Data.BaseData;
 using DeviceConfigurator.Interfaces;
-using DeviceConfigurator.Interfaces.DataCreator;
+using static DeviceConfigurator.Interfaces.DataCreator;
 
 using DeviceConfigurator.Enums;
 using System.Collections;

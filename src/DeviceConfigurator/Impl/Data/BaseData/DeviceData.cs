@@ -8,12 +8,12 @@ using DeviceConfigurator.Enums;
 using DeviceConfigurator.Impl.Data.BaseData.Graphic;
 using DeviceConfigurator.Impl.Data.Containers;
 using DeviceConfigurator.Interfaces;
-using DeviceConfigurator.Interfaces.DataCreator;
-using DeviceConfigurator.Tools;
+using static DeviceConfigurator.Interfaces.DataCreator;
 using ModbusConnector.Interfaces;
 
 namespace DeviceConfigurator.Impl.Data.BaseData
 {
+    using Tools = DeviceConfigurator.Impl;
     /// <summary>
     /// Base for every device value: holds the raw object in Data, decodes it from Modbus bit or
     /// register data, encodes it back to bits and raises change and visibility events.

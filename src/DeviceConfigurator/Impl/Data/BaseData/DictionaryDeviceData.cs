@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DeviceConfigurator.Impl.Data.Containers;
 using DeviceConfigurator.Interfaces;
-using DeviceConfigurator.Interfaces.DataCreator;
+using static DeviceConfigurator.Interfaces.DataCreator;
 using ModbusConnector.Interfaces;
 
 namespace DeviceConfigurator.Impl.Data.BaseData

@@ -4,7 +4,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
     using System.Collections.Generic;
     using DeviceConfigurator.Impl.Data.Containers;
     using DeviceConfigurator.Interfaces;
-    using DeviceConfigurator.Interfaces.DataCreator;
+    using static DeviceConfigurator.Interfaces.DataCreator;
 
     /// <summary>
     /// Data holds a T; strings are parsed by name and parsed numbers index the declared values.

@@ -1,7 +1,7 @@
 using System;
 using DeviceConfigurator.Impl.Data.BaseData.Graphic;
 using DeviceConfigurator.Interfaces;
-using DeviceConfigurator.Interfaces.DataCreator;
+using static DeviceConfigurator.Interfaces.DataCreator;
 
 namespace DeviceConfigurator.Impl.Data.BaseData
 {

@@ -1,6 +1,6 @@
 using System;
 using DeviceConfigurator.Interfaces;
-using DeviceConfigurator.Interfaces.DataCreator;
+using static DeviceConfigurator.Interfaces.DataCreator;
 
 namespace DeviceConfigurator.Impl.Data.BaseData
 {

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.Xml.Linq;
+using DeviceConfigurator.Enums;
+using DeviceConfigurator.Interfaces.DeviceDef;
+
+namespace DeviceConfigurator.Interfaces
+{
+    /// <summary>
+    /// Reads the device configuration file: the holders of each device type and the events it knows.
+    /// </summary>
+    public interface IConfLoader
+    {
+        string SettingsCulture { get; }
+        string EulaFilePath { get; }
+        string ConfDirectoryPath { get; set; }
+        string ConfFile { get; set; }
+        XElement LoadConfiguration();
+        string FindConfigurationFile();
+        IList<IDeviceDataHolder> LoadStartupConfiguration(CreateDeviceType deviceType);
+        IList<IDeviceDataHolder> LoadAdditionalConfiguration(IDeviceDataHolder infoHolder);
+        IDevicesDef LoadDeviceDefs();
+    }
+}

@@ -1,0 +1,10 @@
+namespace ModbusConnector.Enums
+{
+    public enum DeviceConnectionState
+    {
+        notConnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using DeviceConfigurator.Enums;
+using DeviceConfigurator.Interfaces;
+using ModbusConnector.Enums;
+
+namespace ModbusConnector.Interfaces
+{
+    public delegate void DeviceStatusEvent(IPulsarDevice sender, DeviceConnectionState state);
+    public delegate void DeviceLogLine(IPulsarDevice sender, string line, DiagnosticEventType type);
+    public delegate void LCDEvent(IPulsarDevice sender, bool present);
+
+    /// <summary>
+    /// One power supply reached over Modbus.
+    /// </summary>
+    public interface IPulsarDevice
+    {
+        IList<IDeviceDataHolder> DeviceDataHolders { get; }
+        PulsarDeviceType DeviceType { get; }
+        DeviceConnectionState ConnectionState { get; }
+        CreateDeviceType CreateDeviceType { get; set; }
+        bool IsOldDeviceType { get; }
+        bool IsConnectionRefused { get; }
+        bool IsConnected { get; }
+        bool IsRunning { get; }
+        bool ConnectionProblem { get; }
+        bool LCDPresent { get; }
+        bool ReadOnlyLowRegisters { get; }
+
+        event DeviceStatusEvent StatusChanged;
+        event EventHandler Response;
+        event DeviceLogLine LogLineEvent;
+        event LCDEvent LcdEvent;
+
+        IDeviceDataHolder DataHolder(DeviceDataHolderType dataHolderType);
+        IDeviceDataHolder DataHolder(Guid holderId);
+        IDeviceData DataByType(DeviceDataType dataType);
+        void Connect();
+        void Run();
+        void BreakConnection();
+        void Disconnect();
+        void Reconnect();
+        void AddOrderToExecute(IOrder order);
+        ReadOnlyObservableCollection<IOrder> GetOrders();
+    }
+
+    public interface IPulsarDeviceFactory
+    {
+        IPulsarDevice CreateDevice(CreateDeviceType type);
+        IDeviceData CreateDeviceData(DeviceDataType dataType);
+        IOrder CreateOrder(IDeviceDataHolder orderHolder);
+    }
+}

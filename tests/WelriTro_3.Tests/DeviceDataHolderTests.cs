@@ -1,0 +1,71 @@
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using DeviceConfigurator.Enums;
+using DeviceConfigurator.Impl.Data;
+using DeviceConfigurator.Interfaces;
+using Xunit;
+
+namespace WelriTro_3.Tests
+{
+    public class DeviceDataHolderTests
+    {
+        private static DeviceDataHolder[] Holders()
+        {
+            var info = GlobalConfLoader.Instance.LoadStartupConfiguration(CreateDeviceType.EN54C)
+                .Single(h => h.HolderDataType == DeviceDataHolderType.InfosData);
+            info.DeviceDataWithType(DeviceDataType.DevType).Value = (int)PulsarDeviceType.EN54C;
+            return GlobalConfLoader.Instance.LoadAdditionalConfiguration(info).Cast<DeviceDataHolder>().ToArray();
+        }
+
+        [Fact]
+        public void HolderParsesItsSliceOfABlockAndPacksItBack()
+        {
+            var holders = Holders();
+            var info = holders.Single(h => h.HolderDataType == DeviceDataHolderType.InfosData);
+            var block = new ushort[23];
+            block[20] = 3;
+            block[21] = 12;
+            block[22] = 1;
+
+            var end = info.ParseData(block, 0, 0);
+
+            Assert.Equal(23 * 16, end);
+            Assert.Equal(new[] { 3.0, 12.0, 1.0 }, new[] { DeviceDataType.DevType, DeviceDataType.AppVersion, DeviceDataType.Mutation }
+                .Select(t => System.Convert.ToDouble(info.DeviceDataWithType(t).Value)));
+            Assert.Equal(new ushort[] { 3, 12, 1 }, info.GetRegisterValues());
+
+            var settings = holders.Single(h => h.IsInput && h.StartRegister == 0);
+            var changes = 0;
+            settings.DataChanged += (sender, value) => changes++;
+            settings.ParseData(new ushort[] { 7, 0x0101 }, 0, 0);
+            Assert.Equal(0, changes);
+            Assert.Equal(new ushort[] { 7, 0x0101 }, settings.GetRegisterValues());
+
+            settings.Data[0].Value = 9;
+            Assert.Equal(1, changes);
+            Assert.Equal(new ushort[] { 9, 0x0101 }, settings.GetRegisterValues());
+        }
+
+        [Fact]
+        public void NumericValueShowsThroughItsFormatterOnlyInRange()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pl-PL");
+            try
+            {
+                var voltage = Holders().Single(h => h.HolderDataType == DeviceDataHolderType.User && !h.IsInput && h.StartRegister == 0).Data[0];
+
+                voltage.Value = 2760;
+                Assert.Equal("27,60 V", voltage.StringValue());
+
+                voltage.Value = -100;
+                Assert.Equal(voltage.Formatter.EmptyValueStr, voltage.StringValue().Trim());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+    }
+}
