@@ -82,7 +82,7 @@ namespace DeviceConfigurator.Impl.Data
                                     {
                                         // An all-ones 32-bit timestamp is rejected as invalid data
                                         // instead of being converted to a date.
-                                        throw new PulsarOrderException(PulsarOrderException.Cause.invalidData, 0);
+                                        throw new PulsarOrderException(PulsarOrderException.Cause.invalidData, this.ModbusLength);
                                     }
                                 }
 
@@ -93,7 +93,7 @@ namespace DeviceConfigurator.Impl.Data
                                 // with an exception.
                                 if (numberValue == byte.MaxValue)
                                 {
-                                    throw new PulsarOrderException(PulsarOrderException.Cause.invalidData, 0);
+                                    throw new PulsarOrderException(PulsarOrderException.Cause.invalidData, this.ModbusLength);
                                 }
                                 break;
                             // Uac
