@@ -56,6 +56,8 @@ namespace WelriTro_3.Tests
             {
                 f.Device.Run();
                 DeviceFixture.WaitFor(() => f.Device.ConnectionState == DeviceConnectionState.Connecting);
+                // The first request is then waiting for the answer the old device never gives.
+                System.Threading.Thread.Sleep(500);
                 f.Device.BreakConnection();
 
                 DeviceFixture.WaitFor(() => f.Device.ConnectionState == DeviceConnectionState.notConnected);

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using Prism.Events;
 using WelriTro_3.Interfaces;
 using WelriTro_3.ViewModels.TreeViewModels;
+using DeviceConfigurator.Impl.Data.TypeData;
 using DeviceConfigurator.Interfaces;
 
 namespace WelriTro_3.Events

@@ -1,5 +1,4 @@
 using Prism.Events;
-using ModbusConnector.Internal;
 using ModbusConnector.Interfaces;
 using ModbusConnector;
 

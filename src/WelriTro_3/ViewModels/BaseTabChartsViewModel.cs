@@ -290,7 +290,7 @@ namespace WelriTro_3.ViewModels
 
             SaveFileDialog saveFileDialog = new SaveFileDialog()
             {
-                Filter = string.Join("", filters),
+                Filter = string.Join("|", filters),
                 FilterIndex = 1,
             };
 

@@ -1,4 +1,5 @@
 using DeviceConfigurator.Enums;
+using DeviceConfigurator.Impl.Data.TypeData;
 using DeviceConfigurator.Interfaces;
 using ModbusConnector.Interfaces;
 using WelriTro_3.DataModels;
@@ -183,9 +184,7 @@ namespace WelriTro_3.ViewModels
                 bool visSet = SetProperty(ref _isHistoryVisible, value);
                 if (visSet && value)
                 {
-                    // The index used here is 3, but showHistory and the Events download both
-                    // select 4 for history. Index 3 is also what showBatteryChart uses.
-                    this.SelectedIndex = 3;
+                    this.SelectedIndex = 4;
                 }
             }
         }
@@ -201,7 +200,7 @@ namespace WelriTro_3.ViewModels
                 bool visSet = SetProperty(ref _isScreenVisible, value);
                 if (visSet && value)
                 {
-                    this.SelectedIndex = 4;
+                    this.SelectedIndex = 5;
                 }
             }
         }
@@ -215,7 +214,7 @@ namespace WelriTro_3.ViewModels
         public bool this[int index]
         {
             get { return _tabs[index]; }
-            set { SetProperty(ref _tabs[index], value); }
+            set { SetProperty(ref _tabs[index], value, "Item[]"); }
         }
 
         public int SelectedIndex
@@ -417,9 +416,9 @@ namespace WelriTro_3.ViewModels
             // Every progress label starts at "0%" until an order reports its progress.
             ScreenLoadPercentage = BatteryChartLoadPercentage = HistoryLoadPercentage = ChartLoadPercentage = "0%";
 
-            // These setters run in order. Configuration then preview each move SelectedIndex, to 0
-            // and then 1, and history then moves it to 3. OnNavigatedTo later overrides this when
-            // a tab parameter is passed.
+            // These setters run in order. Configuration, history and then preview each move
+            // SelectedIndex, to 0, 4 and then 1. OnNavigatedTo later overrides this when a tab
+            // parameter is passed.
             IsConfigurationVisible = true;
             IsChartVisible = true;
             IsHistoryVisible = true;

@@ -1,3 +1,4 @@
+using DeviceConfigurator.Impl.Data.TypeData;
 using DeviceConfigurator.Interfaces;
 using WelriTro_3.ViewModels.Groupview;
 using Prism.Events;

@@ -3,8 +3,6 @@ using WelriTro_3.DataModels;
 using WelriTro_3.Events;
 using WelriTro_3.Interfaces;
 using WelriTro_3.Logging;
-using WelriTro_3.Resources;
-using WelriTro_3.Templates;
 using WelriTro_3.ViewModels.TreeViewModels;
 using Prism.Events;
 using Prism.Regions;

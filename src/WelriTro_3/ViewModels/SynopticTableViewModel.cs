@@ -127,7 +127,7 @@ namespace WelriTro_3.ViewModels
                 var itemsToDelete = new List<IShareableDataModel>();
                 foreach(var member in itemToRemove.Members)
                 {
-                    var itemr = _members.Where(m => m.InternalId == groupElem.InternalId).FirstOrDefault() as SynopticTableGroupViewModel;
+                    var itemr = _members.Where(m => m.InternalId == member.InternalId).FirstOrDefault();
                     itemsToDelete.Add(itemr);
                 }
 

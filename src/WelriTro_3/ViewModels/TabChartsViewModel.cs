@@ -1,5 +1,4 @@
 using ModbusConnector.Interfaces;
-using ModbusConnector.RecordsManaging;
 using OxyPlot;
 using Prism.Events;
 using Prism.Ioc;

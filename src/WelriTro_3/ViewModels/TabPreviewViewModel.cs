@@ -7,11 +7,12 @@ namespace WelriTro_3.ViewModels
     using System.Reflection;
     using System.Windows;
 
+    using DeviceConfigurator.Impl.Data.TypeData;
     using Interfaces;
 
 
-    using Prism.Events;
-    using Prism.Regions;
+    using global::Prism.Events;
+    using global::Prism.Regions;
 
     /// <summary>
     /// Preview tab: shows the device picture with one view model per graphic area, rebuilt whenever

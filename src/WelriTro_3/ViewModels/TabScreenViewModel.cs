@@ -6,8 +6,8 @@ namespace WelriTro_3.ViewModels
     using Events;
     using ModbusConnector.Interfaces;
 
-    using Prism.Events;
-    using Prism.Regions;
+    using global::Prism.Events;
+    using global::Prism.Regions;
     using System.Collections;
 
     /// <summary>

@@ -1,3 +1,4 @@
+using WelriTro_3.Infrastructure;
 using WelriTro_3.Interfaces;
 using Prism.Regions;
 
@@ -35,7 +36,7 @@ namespace WelriTro_3.Views
         /// Always-active tabs stay in the region after leaving, so only the others are removed.
         /// </summary>
         public void OnNavigatedFrom(NavigationContext navigationContext) {
-            var tabRegion = navigationContext.NavigationService.Region;
+            var tabRegion = RegionManager.Regions[RegionNames.RibbonRegionName];
             foreach (var tab in RibbonTabs) {
                 if (!tab.IsAlwaysActive)
                     tabRegion.Remove(tab);
@@ -43,7 +44,7 @@ namespace WelriTro_3.Views
         }
 
         public void OnNavigatedTo(NavigationContext navigationContext) {
-            var tabRegion = navigationContext.NavigationService.Region;
+            var tabRegion = RegionManager.Regions[RegionNames.RibbonRegionName];
             foreach (var tab in RibbonTabs) {
                 // Always-active tabs are added only if missing, since they were never removed; the
                 // others are re-added on every visit.

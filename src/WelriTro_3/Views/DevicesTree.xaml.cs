@@ -2,14 +2,19 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Data;
+using WelriTro_3.ViewModels;
 
 namespace WelriTro_3.Views
 {
     public partial class DevicesTree : TreeView
     {
 
-        public DevicesTree() {
+        /// <summary>
+        /// Built by the container for navigation; the view model is the shared devices tree.
+        /// </summary>
+        public DevicesTree(DevicesTreeViewModel viewModel) {
             InitializeComponent();
+            DataContext = viewModel;
         }
 
         private void etb_LostFocus(object sender, RoutedEventArgs e) {

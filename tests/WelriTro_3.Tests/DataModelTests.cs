@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using DeviceConfigurator.Enums;
+using ModbusConnector.Interfaces;
+using Prism.Events;
+using WelriTro_3.DataModels;
+using WelriTro_3.Enums;
+using WelriTro_3.Events;
+using WelriTro_3.Properties;
+using WelriTro_3.ViewModels;
+using Xunit;
+
+namespace WelriTro_3.Tests
+{
+    public class DataModelTests
+    {
+        private static PulsarDeviceDataModel Model(int port)
+        {
+            var model = new PulsarDeviceDataModel(Connector.FactoryInstance().CreateDevice(CreateDeviceType.EN54C)) { Name = "Zasilacz" };
+            var connection = model.DataHolder(DeviceDataHolderType.ConnectionData);
+            connection.DeviceDataWithType(DeviceDataType.PortTCP).Value = port;
+            connection.DeviceDataWithType(DeviceDataType.DisplayRefreshTime).Value = 100;
+            return model;
+        }
+
+        [Fact]
+        public void DeviceModelConnectsAndShowsStateFiltersAlarmAndInfo()
+        {
+            using (var simulator = new DeviceSimulator.Simulator())
+            {
+                simulator.Start(0);
+                var model = Model(simulator.Port);
+                Assert.True(model.IsConnectionPossible);
+
+                model.ConnectAndRun();
+                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+
+                Assert.Equal(Resources.Operational, model.State);
+                Assert.Equal("EN54C", model.DeviceTypeName);
+                Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, model.Filters.Select(f => f.AllValues ? 0 : f.ValueToCompare).ToArray());
+                var info = model.GetDeviceInfo();
+                Assert.Equal("Zasilacz", info.Name);
+                Assert.Contains($"127.0.0.1:{simulator.Port}", info.CurrentAddres);
+
+                simulator.SetInput(2, 0x07);
+                DeviceFixture.WaitFor(() => model.IsAlarm);
+                Assert.Equal(DeviceModelConnectionState.Alarm, model.DeviceDataConnectionState);
+
+                model.Disconnect();
+                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.NotConnected);
+                Assert.False(model.IsAlarm);
+            }
+        }
+
+        [Fact]
+        public void DeviceModelIsSavedAndLoadedWithItsConnection()
+        {
+            var saved = Model(1600);
+            var builder = new StringBuilder();
+            using (var writer = XmlWriter.Create(builder))
+            {
+                writer.WriteStartElement("Member");
+                writer.WriteElementString("Type", typeof(PulsarDeviceDataModel).Name);
+                writer.WriteElementString("ID", saved.InternalId.ToString());
+                writer.WriteElementString("Name", saved.Name);
+                saved.SaveData(writer);
+                writer.WriteEndElement();
+            }
+            var loaded = Model(1502);
+            Assert.False(loaded.HasSameConnectionParameters(saved));
+
+            loaded.LoadData(XElement.Parse(builder.ToString()));
+
+            Assert.Equal("Zasilacz", loaded.Name);
+            Assert.Equal(saved.InternalId, loaded.InternalId);
+            Assert.Equal(1600.0, Convert.ToDouble(loaded.DataByType(DeviceDataType.PortTCP).Value));
+            Assert.True(loaded.HasSameConnectionParameters(saved));
+        }
+
+        [Fact]
+        public void RootGroupHasTheEmptyIdOthersTheirOwn()
+        {
+            var root = new PulsarDevicesGroupDataModel(false);
+            var group = new PulsarDevicesGroupDataModel(true);
+            var loaded = new PulsarDevicesGroupDataModel(group.InternalId.ToString(), true);
+
+            Assert.Equal(Guid.Empty, root.InternalId);
+            Assert.False(root.CanRemove);
+            Assert.NotEqual(Guid.Empty, group.InternalId);
+            Assert.Equal(group.InternalId, loaded.InternalId);
+            Assert.Empty(root.Members);
+        }
+
+        [Fact]
+        public void SettingsCommandsPublishTheirEvents()
+        {
+            var aggregator = new EventAggregator();
+            var settings = new SettingsViewModel(null, aggregator);
+            var stored = 0;
+            Action store = () => stored++;
+            aggregator.GetEvent<StoreConfiguration>().Subscribe(store);
+
+            settings.StoreConfiguration.Execute();
+            aggregator.GetEvent<StoreConfiguration>().Unsubscribe(store);
+            settings.StoreConfiguration.Execute();
+
+            Assert.Equal(1, stored);
+            Assert.True(settings.LoadConfiguration.CanExecute());
+        }
+    }
+}
