@@ -9,6 +9,7 @@ using Prism.Events;
 using WelriTro_3.DataModels;
 using WelriTro_3.Enums;
 using WelriTro_3.Events;
+using WelriTro_3.Interfaces;
 using WelriTro_3.Properties;
 using WelriTro_3.ViewModels;
 using Xunit;
@@ -44,6 +45,10 @@ namespace WelriTro_3.Tests
                 var info = model.GetDeviceInfo();
                 Assert.Equal("Zasilacz", info.Name);
                 Assert.Contains($"127.0.0.1:{simulator.Port}", info.CurrentAddres);
+                var binder = DeviceDataInterface.CreateDataBinder();
+                binder.DeviceModel = model;
+                Assert.True(System.IO.File.Exists(binder.DeviceImage));
+                Assert.Single(binder.GraphicHolder.Data);
 
                 simulator.SetInput(2, 0x07);
                 DeviceFixture.WaitFor(() => model.IsAlarm);
