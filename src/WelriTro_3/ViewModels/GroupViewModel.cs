@@ -100,6 +100,7 @@ namespace WelriTro_3.ViewModels
             RemoveGroup.RaiseCanExecuteChanged();
             RemoveGroupDevices.RaiseCanExecuteChanged();
 
+            EventAggregator.GetEvent<UpdateGroupEvent>().Publish(_group);
             EventAggregator.GetEvent<GroupNavigated>().Publish(_group);
             EventAggregator.GetEvent<DataContextViewModel>().Publish(this);
         }

@@ -293,12 +293,14 @@ namespace WelriTro_3.ViewModels.TreeViewModels
         }
 
         /// <summary>
-        /// Before the item leaves the tree, the device is disconnected and announced as dropped.
+        /// Before the item leaves the tree, the device is disconnected and announced as dropped,
+        /// and the screen shown from its orders is let go.
         /// </summary>
         protected override void OnBeforeRemove()
         {
             _device.Disconnect();
             EventAggregator.GetEvent<DropDeviceEvent>().Publish(_device);
+            EventAggregator.GetEvent<DropOrdersEvent>().Publish(_device);
         }
 
         protected virtual void Device_AlarmRaisedEvent(bool on)

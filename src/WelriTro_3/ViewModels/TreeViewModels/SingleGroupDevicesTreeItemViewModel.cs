@@ -344,6 +344,9 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				// Names that don't match count as 0.
 				int devFreeNumbver = FindDevFreeNumber(root.MembersCollectionImpl);
 				dm.Name = string.Format("{0} {1}", Properties.Resources.TreeDefaultDevName, ++devFreeNumbver);
+				// A new device starts with the default connection parameters, which another device
+				// may already use.
+				EventAggregator.GetEvent<VerifyDeviceSameConnectionParams>().Publish(dm);
 			}
 			IEnumerable<DevicesTreeItemViewModel> devs = _members.TakeWhile(m => m is SingleDeviceTreeItemViewModel);
 			SingleDeviceTreeItemViewModel dev = new SingleDeviceTreeItemViewModel(_members.Count + 1, dm, this, RegionManager, EventAggregator);
