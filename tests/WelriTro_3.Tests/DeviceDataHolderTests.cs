@@ -60,7 +60,7 @@ namespace WelriTro_3.Tests
                 Assert.Equal("27,60 V", voltage.StringValue());
 
                 voltage.Value = -100;
-                Assert.Equal(voltage.Formatter.EmptyValueStr, voltage.StringValue().Trim());
+                Assert.Equal("--", voltage.StringValue().Trim());
             }
             finally
             {

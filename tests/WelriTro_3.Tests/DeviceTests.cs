@@ -91,7 +91,7 @@ namespace WelriTro_3.Tests
             {
                 f.RunUntilConnected();
 
-                Assert.True(f.Device.ReadOnlyLowRegisters);
+                Assert.True(((ModbusConnector.Impl.Device.PulsarDevice)f.Device).ReadOnlyLowRegisters);
                 Assert.False(f.Device.LCDPresent);
                 Assert.Equal(2760.0, Convert.ToDouble(f.Device.DeviceDataHolders.First(h => h.Name == "Stan").Data[0].Value));
             }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Xml.Linq;
 using DeviceConfigurator.Enums;
 using DeviceConfigurator.Interfaces.DeviceDef;
 
@@ -11,11 +10,6 @@ namespace DeviceConfigurator.Interfaces
     public interface IConfLoader
     {
         string SettingsCulture { get; }
-        string EulaFilePath { get; }
-        string ConfDirectoryPath { get; set; }
-        string ConfFile { get; set; }
-        XElement LoadConfiguration();
-        string FindConfigurationFile();
         IList<IDeviceDataHolder> LoadStartupConfiguration(CreateDeviceType deviceType);
         IList<IDeviceDataHolder> LoadAdditionalConfiguration(IDeviceDataHolder infoHolder);
         IDevicesDef LoadDeviceDefs();

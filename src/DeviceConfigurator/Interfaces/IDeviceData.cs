@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using DeviceConfigurator.Enums;
-using DeviceConfigurator.Impl.Data.Containers;
 
 namespace DeviceConfigurator.Interfaces
 {
@@ -18,25 +17,15 @@ namespace DeviceConfigurator.Interfaces
         bool IsVisible { get; }
         string StringValueProp { get; }
         object Value { get; set; }
-        object DefaultValue { get; }
         DeviceDataType DataType { get; }
         DeviceDataInputType InputType { get; }
         EndIndex DataEndIndex { get; }
         ushort ModbusLength { get; }
-        bool IsInput { get; }
-        bool IsChanged { get; }
         int ErrorCode { get; }
-        int IndexInGroupview { get; }
-        int IndexInSynopticTableView { get; }
         bool IsVisibleDependent { get; }
-        bool HasDependants { get; }
         Guid DependencyOf { get; }
-        IDeviceDataRange Range { get; }
-        IDeviceDataEnum EnumValues { get; }
-        IDeviceDataFormatter Formatter { get; }
 
         event DeviceDataValueEvent ValueChanged;
-        event DeviceDataVisibilityEvent VisibilityChanged;
 
         string StringValue();
         string ValueToString();
@@ -45,10 +34,6 @@ namespace DeviceConfigurator.Interfaces
         int ParseData(ushort[] inputData, int offset);
         BitArray GetBitArray();
         void ResetValue();
-        void ResetChangedState();
-        bool IsVisibleForData(IDeviceData dependant);
-        bool HasSameValue(IDeviceData idataSrc, bool checkType = true);
-        void FillWithData(IDeviceData dst);
     }
 
     /// <summary>
@@ -64,9 +49,7 @@ namespace DeviceConfigurator.Interfaces
     {
         int Max { get; set; }
         int Min { get; set; }
-        int Step { get; set; }
         IDeviceDataRange Clone();
-        bool IsValid(decimal value);
     }
 
     public interface IDeviceDataFormatter

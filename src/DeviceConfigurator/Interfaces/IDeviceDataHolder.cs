@@ -54,8 +54,6 @@ namespace DeviceConfigurator.Interfaces
         bool LastRecordInd { get; }
         IOrderDeviceData AdditionalInfoRecord { get; set; }
         Dictionary<int, string> ValuesDictionary { get; }
-        string Label { get; }
-        event OrderLabelChanged LabelChangedEvent;
     }
 
     public interface IIconData

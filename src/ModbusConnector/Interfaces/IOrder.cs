@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using DeviceConfigurator.Enums;
 using DeviceConfigurator.Interfaces;
@@ -20,7 +19,6 @@ namespace ModbusConnector.Interfaces
         OrderSubType SubType { get; set; }
         int Progress { get; }
         bool Continue { get; }
-        bool Finished { get; }
         ObservableCollection<IOrderRecord> Records { get; }
         ReadOnlyCollection<IDeviceData> DataSource { get; }
 
@@ -47,11 +45,6 @@ namespace ModbusConnector.Interfaces
 
     public interface IOrderRecordElement
     {
-        string Name { get; }
-        RecordElementType ElementType { get; }
-        string StringValue { get; }
-        double Value { get; set; }
         byte[] RawValue { get; }
-        event EventHandler ValueChanged;
     }
 }

@@ -19,14 +19,11 @@ namespace ModbusConnector.Interfaces
         IList<IDeviceDataHolder> DeviceDataHolders { get; }
         PulsarDeviceType DeviceType { get; }
         DeviceConnectionState ConnectionState { get; }
-        CreateDeviceType CreateDeviceType { get; set; }
         bool IsOldDeviceType { get; }
         bool IsConnectionRefused { get; }
         bool IsConnected { get; }
-        bool IsRunning { get; }
         bool ConnectionProblem { get; }
         bool LCDPresent { get; }
-        bool ReadOnlyLowRegisters { get; }
 
         event DeviceStatusEvent StatusChanged;
         event EventHandler Response;
@@ -40,7 +37,6 @@ namespace ModbusConnector.Interfaces
         void Run();
         void BreakConnection();
         void Disconnect();
-        void Reconnect();
         void AddOrderToExecute(IOrder order);
         ReadOnlyObservableCollection<IOrder> GetOrders();
     }
@@ -48,7 +44,6 @@ namespace ModbusConnector.Interfaces
     public interface IPulsarDeviceFactory
     {
         IPulsarDevice CreateDevice(CreateDeviceType type);
-        IDeviceData CreateDeviceData(DeviceDataType dataType);
         IOrder CreateOrder(IDeviceDataHolder orderHolder);
     }
 }

@@ -10,17 +10,10 @@ namespace DeviceConfigurator.Impl.Data.Containers
     public interface IDeviceDataEnum
     {
         IList<KeyValuePair<string, object>> Items { get; }
-        IList<string> AvailableKeys { get; }
-        IList<string> Labels { get; }
-        string KeyValue { get; set; }
-        void SetKeyValue(string keyName);
         IDeviceDataEnum Clone();
     }
 
     public interface IDeviceDataDictionary
     {
-        event DeviceDataDictEvent DictChanged;
-        void ClearValues();
-        void RemoveValue(string key);
     }
 }
