@@ -13,7 +13,12 @@ namespace DeviceConfigurator.Impl.Data
     public class DeviceDataHolder : IDeviceDataHolder
     {
         private readonly List<IDeviceData> _data = new List<IDeviceData>();
-        private bool _parsing;
+        /// <summary>
+        /// Set while the current thread parses what it read from the device; a value set on
+        /// another thread meanwhile is still a change to write.
+        /// </summary>
+        [ThreadStatic]
+        private static bool _parsing;
 
         public event DeviceDataHolderEvent DataChanged;
         public event DeviceDataHolderUpdated DataUpdated;
