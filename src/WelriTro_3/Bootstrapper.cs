@@ -36,6 +36,7 @@ namespace WelriTro_3
             Container.RegisterSingleton<DeviceDetailsViewModel>();
             Container.RegisterSingleton<GroupViewModel>();
             Container.RegisterSingleton<PulsarDiagnosticsViewModel>();
+            Container.RegisterSingleton<TabConfigurationViewModel>();
             Container.RegisterSingleton<TabPreviewViewModel>();
             Container.RegisterSingleton<TabChartsViewModel>();
             Container.RegisterSingleton<TabBatteryChartViewModel>();

@@ -86,6 +86,68 @@ namespace WelriTro_3.Tests
         }
 
         [Fact]
+        public void ValuesChangedOnTheConfigurationTabAreWrittenUnlessTheDataRefusesThem()
+        {
+            using (var simulator = new DeviceSimulator.Simulator())
+            {
+                simulator.Start(0);
+                var model = Model(simulator.Port);
+                model.ConnectAndRun();
+                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+                var rows = model.DeviceData(DeviceDataHolderType.User);
+                var setpoint = rows.Single(d => d.Name == "Wartość zadana");
+                var mode = rows.Single(d => d.Name == "Tryb pracy");
+                Assert.False(rows.First(d => d.HolderName == "Stan").IsEditable);
+                Assert.True(setpoint.IsEditable);
+                Assert.Equal(new[] { "Normalny", "Oszczędny" }, mode.Items);
+
+                setpoint.Value = "40000";
+                setpoint.Value = "abc";
+                Assert.Equal("5", setpoint.Value);
+                Assert.Equal(5, simulator.GetHolding(0));
+
+                // Each write is read back before the next, so no earlier read is parsed over it.
+                var readBack = 0;
+                model.DeviceDataHolders().Single(h => h.Name == "Ustawienia").DataUpdated += h => readBack++;
+                setpoint.Value = "20";
+                DeviceFixture.WaitFor(() => readBack == 1);
+                Assert.Equal(20, simulator.GetHolding(0));
+                mode.Value = "Normalny";
+                DeviceFixture.WaitFor(() => readBack == 2);
+                Assert.Equal(256, simulator.GetHolding(1));
+                rows.Single(d => d.Name == "Sygnalizacja dźwiękowa").Value = false;
+                Assert.Equal(0, simulator.GetHolding(1));
+                simulator.SetHolding(0, 11);
+                DeviceFixture.WaitFor(() => (string)setpoint.Value == "11");
+                model.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void ConnectionPortChangedOnTheConfigurationTabIsCheckedAndUsedByTheNextConnect()
+        {
+            using (var simulator = new DeviceSimulator.Simulator())
+            {
+                simulator.Start(0);
+                var model = Model(1);
+                var aggregator = new EventAggregator();
+                var tab = new TabConfigurationViewModel(null, aggregator);
+                IPulsarDeviceDataModel verified = null;
+                aggregator.GetEvent<VerifyDeviceSameConnectionParams>().Subscribe(m => verified = m);
+                aggregator.GetEvent<UpdateDeviceEvent>().Publish(model);
+
+                tab.Holders.Single(h => h.Key == "Połączenie").Single(d => d.Name == "Port TCP").Value = simulator.Port.ToString();
+
+                Assert.Same(model, verified);
+                // The tab follows another device, as its status handler needs WPF.
+                aggregator.GetEvent<UpdateDeviceEvent>().Publish(Model(1));
+                model.ConnectAndRun();
+                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+                model.Disconnect();
+            }
+        }
+
+        [Fact]
         public void RootGroupHasTheEmptyIdOthersTheirOwn()
         {
             var root = new PulsarDevicesGroupDataModel(false);

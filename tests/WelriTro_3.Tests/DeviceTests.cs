@@ -103,7 +103,7 @@ namespace WelriTro_3.Tests
             using (var f = new DeviceFixture())
             {
                 f.RunUntilConnected();
-                var settings = f.Device.DeviceDataHolders.First(h => h.IsInput);
+                var settings = f.Device.DeviceDataHolders.First(h => h.IsInput && h.HolderDataType == DeviceDataHolderType.User);
                 Assert.Equal(5.0, Convert.ToDouble(settings.Data[0].Value));
 
                 settings.Data[0].Value = 9;

@@ -322,11 +322,13 @@ namespace WelriTro_3.DataModels
         }
 
         /// <summary>
-        /// No view model of a device value exists yet, so there is nothing to return.
+        /// One view model per value of the device's holders of the given type, holder by holder.
         /// </summary>
         public ObservableCollection<IDeviceDataViewModel> DeviceData(DeviceDataHolderType dataType)
         {
-            throw new NotSupportedException("No view models of device values exist.");
+            return new ObservableCollection<IDeviceDataViewModel>(_device.DeviceDataHolders
+                .Where(h => h.HolderDataType == dataType)
+                .SelectMany(h => h.Data.Select(d => new ViewModels.DeviceData.DeviceDataViewModel(h, d))));
         }
 
         /// <summary>

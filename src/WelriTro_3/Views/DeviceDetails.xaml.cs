@@ -20,6 +20,7 @@ namespace WelriTro_3.Views
         public DeviceDetails(IRegionManager regionManager, DeviceDetailsViewModel viewModel, IUnityContainer container) : base(regionManager) {
             InitializeComponent();
             DataContext = viewModel;
+            configuration.DataContext = container.Resolve<TabConfigurationViewModel>();
             preview.DataContext = container.Resolve<TabPreviewViewModel>();
             charts.DataContext = container.Resolve<TabChartsViewModel>();
             batteryChart.DataContext = container.Resolve<TabBatteryChartViewModel>();
