@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using DeviceConfigurator.Enums;
 using ModbusConnector.Interfaces;
 using Prism.Events;
+using Prism.Regions;
 using WelriTro_3.DataModels;
 using WelriTro_3.Enums;
 using WelriTro_3.Events;
@@ -97,6 +98,28 @@ namespace WelriTro_3.Tests
             Assert.NotEqual(Guid.Empty, group.InternalId);
             Assert.Equal(group.InternalId, loaded.InternalId);
             Assert.Empty(root.Members);
+        }
+
+        [Fact]
+        public void GroupCommandsConnectAndDisconnectTheDevicesOfTheGroupAndItsSubgroup()
+        {
+            using (var simulator = new DeviceSimulator.Simulator())
+            {
+                simulator.Start(0);
+                var devices = new[] { Model(simulator.Port), Model(simulator.Port) };
+                var group = new PulsarDevicesGroupDataModel(true);
+                var subgroup = new PulsarDevicesGroupDataModel(true);
+                group.Members.Add(devices[0]);
+                group.Members.Add(subgroup);
+                subgroup.Members.Add(devices[1]);
+                var view = new GroupViewModel(null, new EventAggregator());
+                view.OnNavigatedTo(new NavigationContext(null, new NavigationParameters { { DataModelHelper.DataModelNavigationKey, group } }));
+
+                view.ConnectGroup.Execute();
+                DeviceFixture.WaitFor(() => devices.All(d => d.DeviceDataConnectionState == DeviceModelConnectionState.Connected));
+                view.DisconnectGroup.Execute();
+                DeviceFixture.WaitFor(() => devices.All(d => d.DeviceDataConnectionState == DeviceModelConnectionState.NotConnected));
+            }
         }
 
         [Fact]

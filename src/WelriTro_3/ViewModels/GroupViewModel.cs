@@ -11,8 +11,8 @@ namespace WelriTro_3.ViewModels
 {
     /// <summary>
     /// View model of the Group view and of its ribbon tab. It shows the group navigated to as a
-    /// list (tab 0) or as a synoptic table (tab 1), and asks the devices tree to add to, rename,
-    /// empty or remove that group.
+    /// list (tab 0) or as a synoptic table (tab 1), connects or disconnects its devices, and asks
+    /// the devices tree to add to, rename, empty or remove that group.
     /// </summary>
     public class GroupViewModel : DetailsViewModelBase, INavigationAware
     {
@@ -31,6 +31,8 @@ namespace WelriTro_3.ViewModels
             Rename = new DelegateCommand(rename, hasGroup);
             RemoveGroup = new DelegateCommand(removeGroup, canRemoveGroup);
             RemoveGroupDevices = new DelegateCommand(removeGroupDevices, hasGroup);
+            ConnectGroup = new DelegateCommand(() => _group.ConnectAllDevices(), hasGroup);
+            DisconnectGroup = new DelegateCommand(() => _group.DisconnectAllDevices(), hasGroup);
             ShowList = new DelegateCommand(showList);
             ShowSynopticTable = new DelegateCommand(showSynopticTable);
         }
@@ -63,6 +65,13 @@ namespace WelriTro_3.ViewModels
         /// Removes the devices directly in the group, after the user confirms; its subgroups stay.
         /// </summary>
         public DelegateCommand RemoveGroupDevices { get; private set; }
+
+        /// <summary>
+        /// Connects the devices of the group and of its subgroups; DisconnectGroup disconnects them.
+        /// </summary>
+        public DelegateCommand ConnectGroup { get; private set; }
+
+        public DelegateCommand DisconnectGroup { get; private set; }
 
         protected override IShareableDataModel DataModel
         {
@@ -99,6 +108,8 @@ namespace WelriTro_3.ViewModels
             Rename.RaiseCanExecuteChanged();
             RemoveGroup.RaiseCanExecuteChanged();
             RemoveGroupDevices.RaiseCanExecuteChanged();
+            ConnectGroup.RaiseCanExecuteChanged();
+            DisconnectGroup.RaiseCanExecuteChanged();
 
             EventAggregator.GetEvent<UpdateGroupEvent>().Publish(_group);
             EventAggregator.GetEvent<GroupNavigated>().Publish(_group);
