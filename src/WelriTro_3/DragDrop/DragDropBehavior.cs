@@ -13,7 +13,8 @@ namespace WelriTro_3.DragDrop
     /// hand drops to an IDropTarget:
     /// IsDragSource starts a drag of the item under the mouse once the mouse moved far enough with
     /// the left button down (not from a text box being edited, so its text can still be selected);
-    /// IsDropTarget asks the handler on every move over the element and calls its Drop;
+    /// IsDropTarget asks the handler on every move over the element and calls its Drop; an element
+    /// with no handler (a device item) leaves the drag to the nearest enclosing one that has one;
     /// DropHandler is the handler, by default the element's DataContext.
     /// Only items dragged from an IsDragSource element are accepted.
     /// </summary>
@@ -133,6 +134,11 @@ namespace WelriTro_3.DragDrop
 
         private static void DropTarget_DragOver(object sender, DragEventArgs e)
         {
+            if (Handler(sender) == null)
+            {
+                return;
+            }
+
             DropInfo dropInfo = Ask(sender, e);
             ShowAdorner(dropInfo);
             e.Effects = dropInfo == null ? DragDropEffects.None : dropInfo.Effects;
@@ -149,6 +155,11 @@ namespace WelriTro_3.DragDrop
         /// </summary>
         private static void DropTarget_Drop(object sender, DragEventArgs e)
         {
+            if (Handler(sender) == null)
+            {
+                return;
+            }
+
             ShowAdorner(null);
             DropInfo dropInfo = Ask(sender, e);
             if (dropInfo != null && dropInfo.Effects != DragDropEffects.None)
