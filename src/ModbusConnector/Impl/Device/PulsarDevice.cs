@@ -548,14 +548,17 @@ namespace ModbusConnector.Impl.Device
 
         private void CloseMaster()
         {
-            if (_modbusMaster != null)
+            // Taken once: a break closes the master while the connection thread, woken by that,
+            // may close it too.
+            var master = _modbusMaster;
+            if (master != null)
             {
-                if (_modbusMaster.Transport != null)
+                if (master.Transport != null)
                 {
-                    _modbusMaster.Transport.Close();
-                    _modbusMaster.Transport.Dispose();
+                    master.Transport.Close();
+                    master.Transport.Dispose();
                 }
-                _modbusMaster.Dispose();
+                master.Dispose();
                 _modbusMaster = null;
             }
 
