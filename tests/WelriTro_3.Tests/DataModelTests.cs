@@ -13,6 +13,7 @@ using WelriTro_3.Events;
 using WelriTro_3.Interfaces;
 using WelriTro_3.Properties;
 using WelriTro_3.ViewModels;
+using WelriTro_3.ViewModels.DeviceData;
 using Xunit;
 
 namespace WelriTro_3.Tests
@@ -49,7 +50,7 @@ namespace WelriTro_3.Tests
                 var binder = DeviceDataInterface.CreateDataBinder();
                 binder.DeviceModel = model;
                 Assert.True(System.IO.File.Exists(binder.DeviceImage));
-                Assert.Single(binder.GraphicHolder.Data);
+                Assert.Equal(3, binder.GraphicHolder.Data.Count);
 
                 simulator.SetInput(2, 0x07);
                 DeviceFixture.WaitFor(() => model.IsAlarm);
@@ -144,6 +145,36 @@ namespace WelriTro_3.Tests
                 aggregator.GetEvent<UpdateDeviceEvent>().Publish(Model(1));
                 model.ConnectAndRun();
                 DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+                model.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void PreviewAreasToggleTheSoundSignalAndStartTheBatteryTest()
+        {
+            using (var simulator = new DeviceSimulator.Simulator())
+            {
+                simulator.Start(0);
+                var model = Model(simulator.Port);
+                model.ConnectAndRun();
+                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+                var aggregator = new EventAggregator();
+                var preview = new TabPreviewViewModel(null, aggregator);
+                aggregator.GetEvent<UpdateDeviceEvent>().Publish(model);
+                bool? tested = null;
+                model.AkkuTestRaisedEvent += (success, errors) => tested = success;
+
+                var buttons = preview.RectItems.OfType<GraphicDataButtonViewModel>().ToList();
+                Assert.Equal(new[] { "Sygnalizacja dźwiękowa", "Test akumulatora" }, buttons.Select(b => b.ConnectedData.Name));
+                buttons[0].PressCommand.Execute();
+                Assert.Equal(1, simulator.GetHolding(1));
+                buttons[1].PressCommand.Execute();
+                DeviceFixture.WaitFor(() => tested.HasValue);
+
+                Assert.Equal(1, simulator.AkkuTestCount);
+                Assert.True(tested);
+                // The preview follows another device, as its status handler needs WPF.
+                aggregator.GetEvent<UpdateDeviceEvent>().Publish(Model(1));
                 model.Disconnect();
             }
         }
