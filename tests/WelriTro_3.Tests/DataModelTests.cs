@@ -29,6 +29,15 @@ namespace WelriTro_3.Tests
             return model;
         }
 
+        private static PulsarDeviceDataModel Connected(DeviceSimulator.Simulator simulator)
+        {
+            simulator.Start(0);
+            var model = Model(simulator.Port);
+            model.ConnectAndRun();
+            DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+            return model;
+        }
+
         [Fact]
         public void DeviceModelConnectsAndShowsStateFiltersAlarmAndInfo()
         {
@@ -92,10 +101,7 @@ namespace WelriTro_3.Tests
         {
             using (var simulator = new DeviceSimulator.Simulator())
             {
-                simulator.Start(0);
-                var model = Model(simulator.Port);
-                model.ConnectAndRun();
-                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+                var model = Connected(simulator);
                 var rows = model.DeviceData(DeviceDataHolderType.User);
                 var setpoint = rows.Single(d => d.Name == "Wartość zadana");
                 var mode = rows.Single(d => d.Name == "Tryb pracy");
@@ -154,10 +160,7 @@ namespace WelriTro_3.Tests
         {
             using (var simulator = new DeviceSimulator.Simulator())
             {
-                simulator.Start(0);
-                var model = Model(simulator.Port);
-                model.ConnectAndRun();
-                DeviceFixture.WaitFor(() => model.DeviceDataConnectionState == DeviceModelConnectionState.Connected);
+                var model = Connected(simulator);
                 var aggregator = new EventAggregator();
                 var preview = new TabPreviewViewModel(null, aggregator);
                 aggregator.GetEvent<UpdateDeviceEvent>().Publish(model);
