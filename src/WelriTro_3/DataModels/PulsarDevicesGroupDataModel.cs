@@ -67,17 +67,7 @@ namespace WelriTro_3.DataModels
         /// </summary>
         public void DisconnectAllDevices()
         {
-            foreach (IShareableDataModel member in Members.ToList())
-            {
-                if (member is IPulsarDeviceDataModel device)
-                {
-                    device.Disconnect();
-                }
-                else if (member is IPulsarDevicesGroupDataModel group)
-                {
-                    group.DisconnectAllDevices();
-                }
-            }
+            ForEachDevice(Members, device => device.Disconnect());
         }
 
         /// <summary>
@@ -86,15 +76,23 @@ namespace WelriTro_3.DataModels
         /// </summary>
         public void ConnectAllDevices()
         {
-            foreach (IShareableDataModel member in Members.ToList())
+            ForEachDevice(Members, device => device.ConnectAndRun());
+        }
+
+        /// <summary>
+        /// Calls the action on each device among the members and, in their order, in their subgroups.
+        /// </summary>
+        private static void ForEachDevice(ObservableCollection<IShareableDataModel> members, Action<IPulsarDeviceDataModel> action)
+        {
+            foreach (IShareableDataModel member in members.ToList())
             {
                 if (member is IPulsarDeviceDataModel device)
                 {
-                    device.ConnectAndRun();
+                    action(device);
                 }
                 else if (member is IPulsarDevicesGroupDataModel group)
                 {
-                    group.ConnectAllDevices();
+                    ForEachDevice(group.Members, action);
                 }
             }
         }
