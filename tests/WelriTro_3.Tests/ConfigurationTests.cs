@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using DeviceConfigurator.Enums;
 using DeviceConfigurator.Impl;
 using DeviceConfigurator.Interfaces;
@@ -24,6 +25,36 @@ namespace WelriTro_3.Tests
             foreach (var device in devices)
                 Assert.Equal(new[] { 1, 2, 3, 4, 5 }, device.Events.Select(e => e.EventValue));
             Assert.Equal("Awaria AC", devices[0].Events[0].EventShortDesc);
+        }
+
+        private static XElement Param(XElement device, string name) =>
+            device.Element("Parameters").Elements().Single(p => p.Element("Name").Value == name).Element("Value");
+
+        [Fact]
+        public void DeviceDefsTakeTheOpenRowOfTheSameVariant()
+        {
+            var doc = XDocument.Load(Path.Combine("Env", "configuration.xml"));
+            var closed = doc.Descendants("Device").Single(d => Param(d, "Nazwa").Value == "EN54");
+            Param(closed, "Mutacja").Value = "1";
+            Param(closed, "Wersja max").Value = "4";
+            closed.Parent.AddAfterSelf(new XElement(closed.Parent));
+            var open = doc.Descendants("Device").Last();
+            Param(open, "Wersja max").Value = "";
+            open.Descendants("DictValue").Elements("Value").First(v => v.Value == "Awaria AC").Value = "Awaria sieci";
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "Env"));
+            doc.Save(Path.Combine(dir, "Env", "configuration.xml"));
+            var current = Directory.GetCurrentDirectory();
+            try
+            {
+                Directory.SetCurrentDirectory(dir);
+                Assert.Equal("Awaria sieci", new ConfLoader().LoadDeviceDefs().Devices[1].Events[0].EventShortDesc);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

@@ -859,7 +859,8 @@ namespace DeviceConfigurator.Impl
 							Element = item,
 							SoftVersionMax = num2,
 							SoftVersionMin = num,
-							DevType = devType
+							DevType = devType,
+							Mutation = num3
 						};
 					}
 				}
