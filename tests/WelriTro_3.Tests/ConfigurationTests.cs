@@ -145,6 +145,19 @@ namespace WelriTro_3.Tests
                     Console.SetOut(console);
                 }
                 Assert.Contains("Nie znaleziono pliku konfiguracyjnego", output.ToString());
+
+                Directory.CreateDirectory(Path.Combine(dir, "Pulsar", "Env"));
+                File.Copy(Path.Combine(current, "Env", "configuration.xml"), Path.Combine(dir, "Pulsar", "Env", "configuration.xml"));
+                var path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", ";" + Path.Combine(dir, "bin"));
+                try
+                {
+                    Assert.True(File.Exists(new ConfLoader().ConfFile));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
             }
             finally
             {

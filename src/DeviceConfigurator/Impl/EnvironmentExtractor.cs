@@ -20,7 +20,7 @@ namespace DeviceConfigurator.Impl
                 foreach (var item in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
                 {
                     var value = item.Trim();
-
+                    if (value == string.Empty) continue;
 
                     // GetDirectoryName takes the parent of the PATH entry, so the configuration
                     // directory is looked for beside that entry, not inside it.
@@ -33,9 +33,7 @@ namespace DeviceConfigurator.Impl
                     {
                         if (GlobalSettings.Instance.VerboseConfFile)
                             MessageBox.Show(fullPath, "Znaleziono");
-                        // The returned path is built from the PATH entry itself, not from the
-                        // parent directory where the file was found.
-                        workdDir = value;
+                        workdDir = potentialConfPath;
                         found = true;
                         break;
                     }
