@@ -1,7 +1,9 @@
+using System.Collections;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
 using DeviceConfigurator.Enums;
+using DeviceConfigurator.Impl;
 using DeviceConfigurator.Impl.Data;
 using DeviceConfigurator.Interfaces;
 using Xunit;
@@ -45,6 +47,12 @@ namespace WelriTro_3.Tests
             settings.Data[0].Value = 9;
             Assert.Equal(1, changes);
             Assert.Equal(new ushort[] { 9, 0x0101 }, settings.GetRegisterValues());
+
+            var bits = new BitArray(4);
+            Tools.SetIntToBitArray(13, bits);
+            double read = 0;
+            Tools.GetIntFromBitArray(ref read, bits);
+            Assert.Equal(13, read);
         }
 
         [Fact]

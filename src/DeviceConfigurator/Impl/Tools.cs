@@ -54,23 +54,22 @@ namespace DeviceConfigurator.Impl
             {
                 throw new ArgumentOutOfRangeException("bitArray [" + bitArray.Count + "]  is too small for " + endIndex);
             }
-            // The binary string runs from most to least significant digit, so bit 0 gets the
-            // highest-order bit, the reverse of GetIntFromBitArray. For example, 13 with four bits
-            // gives 1101.
+            // The binary string runs from most to least significant digit, so its last digit
+            // goes to startIndex, as GetIntFromBitArray reads it. For example, 13 with four bits
+            // gives 1,0,1,1.
             var bitString = Convert.ToString((long)readValue, 2).PadLeft((int)endIndex, '0');
             var bitInts = bitString.Select(c => int.Parse(c.ToString())).ToArray();
 
 
-            // The value is written from index 0 and startIndex is ignored, so the whole array must
-            // be exactly as long as the padded digit string.
-            if (bitInts.Count() != bitArray.Count)
+            // The value must fit in endIndex bits.
+            if (bitInts.Count() > (int)endIndex)
             {
                 throw new ArgumentOutOfRangeException(string.Format("SetIntToBitArray Converted value {0} is too big for buffer {1}", readValue, bitArray.Count));
             }
 
-            for (int i = 0; i < bitArray.Count; ++i)
+            for (int i = 0; i < (int)endIndex; ++i)
             {
-                bitArray[i] = bitInts[i] == 1 ? true : false;
+                bitArray[startIndex + i] = bitInts[bitInts.Length - 1 - i] == 1 ? true : false;
             }
 
             return startIndex + (int)endIndex;

@@ -118,8 +118,8 @@ namespace DeviceConfigurator.Impl.Data
                 var inverted = (data as BaseData.DeviceData)?.InvertDataInLongRegisters ?? false;
                 for (var k = 0; k < width; k++)
                 {
-                    // GetBitArray puts the highest bit first.
-                    if (!bits[width - 1 - k])
+                    // GetBitArray puts the lowest bit first.
+                    if (!bits[k])
                         continue;
                     var bit = width < 16 ? position + k
                         : position + (inverted ? k / 16 : count - 1 - k / 16) * 16 + k % 16;
