@@ -5,6 +5,8 @@ using System.Threading;
 using DeviceConfigurator.Enums;
 using DeviceConfigurator.Impl;
 using DeviceConfigurator.Impl.Data;
+using DeviceConfigurator.Impl.Data.BaseData;
+using DeviceConfigurator.Impl.Data.Containers;
 using DeviceConfigurator.Interfaces;
 using Xunit;
 
@@ -53,6 +55,21 @@ namespace WelriTro_3.Tests
             double read = 0;
             Tools.GetIntFromBitArray(ref read, bits);
             Assert.Equal(13, read);
+        }
+
+        [Fact]
+        public void DataAnswersAtItsTopAndWithNoKeySelected()
+        {
+            var holders = Holders();
+            var voltage = (DeviceData)holders.Single(h => h.HolderDataType == DeviceDataHolderType.User && !h.IsInput && h.StartRegister == 0).Data[0];
+            voltage.Value = 32767;
+            Assert.True(voltage.IsMaxNumber());
+            voltage.Value = 40000;
+            Assert.True(voltage.IsMaxNumber());
+
+            var mode = (DeviceData)holders.SelectMany(h => h.Data).First(d => d is IDeviceDataDictionary);
+            mode.Value = null;
+            Assert.False(mode.IsVisibleForValue("1"));
         }
 
         [Fact]

@@ -41,9 +41,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
                     case Enums.EndIndex.Dec:
                         return Convert.ToUInt16(val) == 1023;
                     case Enums.EndIndex.Hexa:
-                        // A value converted to Int16 can never exceed 32767, so this case always
-                        // returns false.
-                        return Convert.ToInt16(val) > (32767);
+                        return Convert.ToDouble(val) >= (32767);
                     case Enums.EndIndex.DblHexa:
                         return Convert.ToUInt16(val) == 65535;
                     default:

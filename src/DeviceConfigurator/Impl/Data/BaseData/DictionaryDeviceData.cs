@@ -159,6 +159,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
             {
                 _arrayData.Clear();
             }
+            DictChanged?.Invoke(this);
         }
         /// <summary>
         /// If the removed key was selected, Value is reset to default(T) rather than to a key.
@@ -194,7 +195,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
 
         public override bool IsVisibleForValue(string dependantValue)
         {
-            if (Value.ToString().Equals(dependantValue, StringComparison.OrdinalIgnoreCase))
+            if (Value != null && Value.ToString().Equals(dependantValue, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
