@@ -6,6 +6,7 @@ using DeviceConfigurator.Enums;
 using DeviceConfigurator.Impl;
 using DeviceConfigurator.Impl.Data;
 using DeviceConfigurator.Impl.Data.BaseData;
+using DeviceConfigurator.Impl.Data.BaseData.Graphic;
 using DeviceConfigurator.Impl.Data.Containers;
 using DeviceConfigurator.Interfaces;
 using Xunit;
@@ -70,6 +71,17 @@ namespace WelriTro_3.Tests
             var mode = (DeviceData)holders.SelectMany(h => h.Data).First(d => d is IDeviceDataDictionary);
             mode.Value = null;
             Assert.False(mode.IsVisibleForValue("1"));
+        }
+
+        [Fact]
+        public void PreviewAreaInUseShowsItsIcon()
+        {
+            var area = (GraphicDeviceData)Holders().Single(h => h.HolderDataType == DeviceDataHolderType.GraphicData).Data[0];
+            var icon = new IconData();
+            area.ImageDataImpl.IsUsed = true;
+            area.ImageDataImpl.Icons.Add(icon);
+
+            Assert.Same(icon, area.CurrentIcon());
         }
 
         [Fact]

@@ -54,10 +54,9 @@ namespace DeviceConfigurator.Impl.Data.BaseData
         public IIconData CurrentIcon()
         {
             IIconData ret = null;
-            // Reads index 1, so a list with only one icon throws.
             if (ImageData.IsUsed && ImageDataImpl.Icons.Count > 0)
             {
-                ret = ImageDataImpl.Icons[1];
+                ret = ImageDataImpl.Icons[0];
             }
 
             return ret;
