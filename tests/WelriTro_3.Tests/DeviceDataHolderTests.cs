@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DeviceConfigurator.Enums;
 using DeviceConfigurator.Impl;
@@ -82,6 +83,22 @@ namespace WelriTro_3.Tests
             area.ImageDataImpl.Icons.Add(icon);
 
             Assert.Same(icon, area.CurrentIcon());
+        }
+
+        [Fact]
+        public void RecordElementShowsItsFlagsAndKeepsItsKindInACopy()
+        {
+            var flags = new OrderNumericDeviceData(new OrderNumericDeviceData.OrderElementCreateData { EndIndex = EndIndex.Hexa, OrderElementType = RecordElementType.ShortFlag });
+            flags.Value = 5;
+            Assert.Equal("00000000 00000101", flags.StringValue());
+
+            var type = Holders().SelectMany(h => h.Data).OfType<OrderNumericDeviceData>().First(d => d.ElementType == RecordElementType.Type);
+            var hidden = BindingFlags.Instance | BindingFlags.NonPublic;
+            var data = typeof(DeviceData).GetMethod("GetCreateData", hidden).Invoke(type, null);
+            var copy = (OrderNumericDeviceData)typeof(DeviceData).GetMethod("CreateCopy", hidden).Invoke(type, new[] { data });
+            copy.Value = 1;
+            Assert.Equal(type.Name, copy.Name);
+            Assert.Equal("Awaria AC", copy.StringValue());
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace DeviceConfigurator.Impl.Data
             {
             }
 
-            public OrderElementCreateData(CreateData data) : base()
+            public OrderElementCreateData(CreateData data) : base(data)
             {
             }
 
@@ -478,9 +478,8 @@ namespace DeviceConfigurator.Impl.Data
                     retVal = retVal.TrimEnd();
                     break;
                 case RecordElementType.ShortFlag:
-                    // Unlike ErrorAlarm, padding goes on the right to 16 digits, so the
-                    // significant bits come first. Example: 5 gives "10100000 00000000".
-                    retVal = Convert.ToString(Math.Abs(Convert.ToInt64(Value)), 2).PadRight(16, '0');
+                    // Like ErrorAlarm, but 16 digits. Example: 5 gives "00000000 00000101".
+                    retVal = Convert.ToString(Math.Abs(Convert.ToInt64(Value)), 2).PadLeft(16, '0');
                     retVal = Regex.Replace(retVal, ".{8}", "$0 ");
                     retVal = retVal.TrimEnd();
                     break;
@@ -643,7 +642,7 @@ namespace DeviceConfigurator.Impl.Data
             {
                 throw new PulsarOrderException(PulsarOrderException.Cause.invalidData, this.ModbusLength);
             }
-            sbyte b = (sbyte)numberValue;
+            sbyte b = (sbyte)(int)numberValue;
             if (b <= -20 || b >= 80)
             {
                 return double.NaN;
@@ -685,9 +684,11 @@ namespace DeviceConfigurator.Impl.Data
 
         protected override DeviceData CreateCopy(CreateData data)
         {
-            // The data passed in is not used by this constructor; the copy gets an empty
-            // OrderElementCreateData.
-            OrderNumericDeviceData res = new OrderNumericDeviceData(new OrderElementCreateData(data));
+            OrderNumericDeviceData res = new OrderNumericDeviceData(new OrderElementCreateData(data)
+            {
+                OrderElementType = ElementType,
+                ValuesDictionary = _valuesDictionary
+            });
             res._templateValue = false;
             return res;
         }
