@@ -38,12 +38,11 @@ namespace DeviceConfigurator.Impl.Data.BaseData
             }
             set
             {
-                // Besides bool, only numeric 0 or 1 is accepted. The (int) cast unboxes, so
-                // numeric types other than int throw InvalidCastException.
+                // Besides bool, only numeric 0 or 1, of any numeric type, is accepted.
                 if (value is bool)
                     SetValue(value);
-                else if (this.IsNumber(value) && ((int)value == 1 || (int)value == 0))
-                    SetValue((int)value == 1);
+                else if (this.IsNumber(value) && (System.Convert.ToDouble(value) == 1 || System.Convert.ToDouble(value) == 0))
+                    SetValue(System.Convert.ToDouble(value) == 1);
                 else
                 {
                     string stringVal = value != null ? value.ToString() : "null";
