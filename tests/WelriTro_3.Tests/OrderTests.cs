@@ -95,6 +95,19 @@ namespace WelriTro_3.Tests
             Assert.Equal(new DateTime(2000, 1, 1).AddSeconds(200), records[1].GetDateTime());
         }
 
+        [Fact]
+        public void CancelAfterAnEmptyFirstBatchIsReported()
+        {
+            var order = new PulsarOrder(OrderType.MemoryRead, new IDeviceData[0]);
+            var cancelled = false;
+            order.CancelledExecution += (sender, success) => cancelled = true;
+            order.AddRecordsReversed(new IOrderRecord[0]);
+
+            order.SetCancelled(true);
+
+            Assert.True(cancelled);
+        }
+
         private static IDeviceDataHolder Info()
         {
             var info = GlobalConfLoader.Instance.LoadStartupConfiguration(CreateDeviceType.EN54C).First(h => h.HolderDataType == DeviceDataHolderType.InfosData);

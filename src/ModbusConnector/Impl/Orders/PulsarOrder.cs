@@ -128,8 +128,8 @@ namespace ModbusConnector.Impl.Orders
                 // On cancel, a record from the held batch is dropped when it lies closer in time
                 // to the batch's last record than to its first. Example: first at 10:00, last at
                 // 12:00; a record at 10:30 is kept and one at 11:30 is dropped. An empty batch
-                // makes First() throw.
-                if (cancelled)
+                // has nothing to drop.
+                if (cancelled && _firstFrame.Any())
                 {
                     var first = _firstFrame.First();
                     var last = _firstFrame.Last();
