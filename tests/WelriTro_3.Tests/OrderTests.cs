@@ -96,6 +96,26 @@ namespace WelriTro_3.Tests
         }
 
         [Fact]
+        public void OldRecordHeaderIsReadFromItsOwnWords()
+        {
+            var bytes = new byte[64];
+            bytes[32] = 232; bytes[33] = 3; // Sec 1000
+            bytes[36] = 3; bytes[37] = 1; // Type, InOut
+            bytes[51] = 15; bytes[57] = 95; // IauxSr, TakuSr
+            var words = Enumerable.Range(0, 16).Select(i => BitConverter.ToUInt32(bytes, 4 * i)).ToArray();
+            var record = new PulsarOrderRecord();
+
+            Assert.Equal(16, record.Parse(words, 8));
+
+            var elements = record.Elements.Cast<PulsarOrderRecordElement>().ToDictionary(e => e.ElementType);
+            Assert.Equal(1000, elements[RecordElementType.Sec].Value);
+            Assert.Equal(new[] { 3.0, 1 }, new[] { elements[RecordElementType.Type].Value, elements[RecordElementType.InOut].Value });
+            Assert.Equal(1.5, elements[RecordElementType.IauxSr].Value, 3);
+            Assert.Equal(-5, elements[RecordElementType.TakuSr].Value);
+            Assert.Equal(new byte[] { 251 }, elements[RecordElementType.TakuSr].RawValue);
+        }
+
+        [Fact]
         public void CancelAfterAnEmptyFirstBatchIsReported()
         {
             var order = new PulsarOrder(OrderType.MemoryRead, new IDeviceData[0]);

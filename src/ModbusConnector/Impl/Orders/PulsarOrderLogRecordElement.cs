@@ -27,8 +27,6 @@ namespace ModbusConnector.Impl.Orders
                     offset += _dataLength;
                     break;
 
-                    case RecordElementType.Type:
-                case RecordElementType.InOut:
                 case RecordElementType.uacSr:
                 case RecordElementType.UacMin:
                 case RecordElementType.UacMax:
@@ -77,6 +75,8 @@ namespace ModbusConnector.Impl.Orders
                     offset += _dataLength;
                     break;
 
+                case RecordElementType.Type:
+                case RecordElementType.InOut:
                 case RecordElementType.Ucnv:
                 case RecordElementType.Crc:
                     Value = data[offset];
@@ -111,7 +111,7 @@ namespace ModbusConnector.Impl.Orders
 
         private double IVal(byte value)
         {
-            return (uint)(value * 0.1);
+            return value * 0.1;
         }
 
         private double Temp(byte value)

@@ -247,16 +247,18 @@ namespace ModbusConnector.Impl.Orders
 
 
             // One element per enum value, made by casting 0 up to the count, so the enum order
-            // sets the field order.
+            // sets the field order. The elements read the copied bytes from their start.
+            var position = 0;
             for (var i = 0; i < Enum.GetValues(typeof(RecordElementType)).Length; i++)
             {
                 var element = new PulsarOrderLogRecordElement((RecordElementType)i);
 
-                offset = element.Parse(data.ToArray(), offset);
+                position = element.Parse(data.ToArray(), position);
                 Elements.Add(element);
             }
 
-            return offset;
+            // The word after the 8 read.
+            return offset + 8;
         }
 
         public void TimeCorrection(long time)

@@ -41,13 +41,12 @@ namespace ModbusConnector.Impl.Orders
         {
             get
             {
-                // One-byte elements use Convert.ToByte, which throws OverflowException outside
-                // 0..255, for example at a temperature of -5. Wider elements use Convert.ToUInt32,
-                // which rejects negative values as well.
+                // The rounded value is cut to one byte, or to four for wider elements, so a
+                // negative value such as a temperature of -5 gives its two's complement, 251.
                 if(_dataLength == 1)
-                    return new byte[] { Convert.ToByte(Value) };
+                    return new byte[] { unchecked((byte)Convert.ToInt64(Value)) };
 
-                return BitConverter.GetBytes(Convert.ToUInt32(Value));
+                return BitConverter.GetBytes(unchecked((uint)Convert.ToInt64(Value)));
 
             }
         }
