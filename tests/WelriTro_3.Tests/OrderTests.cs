@@ -93,6 +93,24 @@ namespace WelriTro_3.Tests
             Assert.True(records[1].IsValid());
             Assert.Equal(2, Element(records[1], RecordElementType.Type));
             Assert.Equal(new DateTime(2000, 1, 1).AddSeconds(200), records[1].GetDateTime());
+
+            var info = Info();
+            info.DeviceDataWithType(DeviceDataType.DevType).Value = (int)PulsarDeviceType.EN54;
+            info.DeviceDataWithType(DeviceDataType.AppVersion).Value = 5;
+            order = (PulsarOrder)Connector.FactoryInstance().CreateOrder(GlobalConfLoader.Instance.LoadAdditionalConfiguration(info).First(h => (h as IDeviceDataOrderHolder)?.OrderNumber == 66));
+            order.SubType = OrderSubType.Events;
+            records = order.CreateNewRecord(2);
+            var words = new uint[16];
+            words[0] = uint.MaxValue;
+            words[8] = 200;
+            words[9] = 2;
+
+            Assert.Equal(8, records[0].ParseDataElements(words, 0));
+            records[1].ParseDataElements(words, 8);
+
+            Assert.False(records[0].IsValid());
+            Assert.True(records[1].IsValid());
+            Assert.Equal(2, Element(records[1], RecordElementType.Type));
         }
 
         [Fact]

@@ -160,6 +160,11 @@ namespace ModbusConnector.Impl.Orders
                     {
                         _validState = validState.lastRecord;
                     }
+                    else if (e.Ocause == PulsarOrderException.Cause.invalidData)
+                    {
+                        dataOffset += e.DataLength;
+                        _validState = validState.invalid;
+                    }
                 }
                 catch (Exception e)
                 {
