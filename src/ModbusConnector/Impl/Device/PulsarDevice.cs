@@ -1168,9 +1168,10 @@ namespace ModbusConnector.Impl.Device
                                     // Holding the order gate keeps the polling loop from reading
                                     // registers while the battery test starts; it is released
                                     // after the refresh.
-                                    _OrderExecuteSem.Reset();
+                                    _OrderExecuteSem.WaitOne();
 
                                     registers = _modbusMaster.StartAkkuTest(devAddress, ref message, true);
+                                    records = pulsarOrder.CreateNewRecord(0);
                                     pulsarOrder.SetFinished(true);
                                     Thread.Sleep(500);
                                     PrepareAndReadRegisters();
@@ -1290,7 +1291,7 @@ namespace ModbusConnector.Impl.Device
                         case OrderSubType.AkkuTest:
                             try
                             {
-                                _OrderExecuteSem.Reset();
+                                _OrderExecuteSem.WaitOne();
 
                                 _modbusMaster.StartAkkuTest(devAddress, ref message, false);
                                 recordArray = pulsarOrder.CreateNewRecord(0);
