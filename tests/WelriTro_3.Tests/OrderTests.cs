@@ -18,6 +18,8 @@ namespace WelriTro_3.Tests
         {
             using (var f = new DeviceFixture())
             {
+                // Polls only after connecting, so that the device's failure below meets the chart read.
+                f.Data(DeviceDataType.DisplayRefreshTime).Value = 60000;
                 f.RunUntilConnected();
                 var events = f.RunOrder(f.OrderHolder(66), OrderSubType.Events);
                 Assert.Equal(8, events.Records.Count);
@@ -26,6 +28,9 @@ namespace WelriTro_3.Tests
                 Assert.Equal(new DateTime(2026, 12, 7, 8, 0, 0), events.Records.Min(r => r.GetDateTime()));
                 Assert.Equal(new DateTime(2026, 12, 13, 11, 30, 0), events.Records.Max(r => r.GetDateTime()));
 
+                int requests;
+                do { requests = f.Simulator.RequestCount; System.Threading.Thread.Sleep(500); } while (requests != f.Simulator.RequestCount);
+                f.Simulator.FailNext(DeviceSimulator.FaultKind.Exception);
                 var chart = f.RunOrder(f.OrderHolder(77), OrderSubType.Chart);
                 Assert.Equal(4, chart.Records.Count);
                 var first = chart.Records.OrderBy(r => r.GetDateTime()).First();
@@ -36,6 +41,7 @@ namespace WelriTro_3.Tests
                 Assert.Equal(20, battery.Records.Count);
                 Assert.Equal(22, Element(battery.Records.OrderBy(r => r.GetDateTime()).First(), RecordElementType.Tbat));
 
+                f.Data(DeviceDataType.DisplayRefreshTime).Value = 100;
                 f.Simulator.SetInput(11, 0);
                 DeviceFixture.WaitFor(() => Convert.ToInt32(f.Device.DataHolder(DeviceDataHolderType.LastFailureIndexData).Data[0].Value) == 0);
                 Assert.Empty(f.RunOrder(f.OrderHolder(66), OrderSubType.Events).Records);

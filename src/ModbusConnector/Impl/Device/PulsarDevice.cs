@@ -1284,91 +1284,103 @@ namespace ModbusConnector.Impl.Device
                 {
                     pulsarOrder.PauseIfSet();
 
-                    List<PulsarOrderRecord> recordArray = null;
-
-                    switch (order.SubType)
+                    try
                     {
-                        case OrderSubType.AkkuTest:
-                            try
-                            {
-                                _OrderExecuteSem.WaitOne();
+                        List<PulsarOrderRecord> recordArray = null;
 
-                                _modbusMaster.StartAkkuTest(devAddress, ref message, false);
+                        switch (order.SubType)
+                        {
+                            case OrderSubType.AkkuTest:
+                                try
+                                {
+                                    _OrderExecuteSem.WaitOne();
+
+                                    _modbusMaster.StartAkkuTest(devAddress, ref message, false);
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                    pulsarOrder.SetFinished(true);
+                                    Thread.Sleep(500);
+                                    PrepareAndReadRegisters();
+                                }
+                                finally
+                                {
+                                    _OrderExecuteSem.Set();
+                                }
+                                break;
+
+                            case OrderSubType.Chart:
+                                var chartIdx = Convert.ToUInt16(
+                                    DataHolder(DeviceDataHolderType.LastChartIndexData).
+                                        Data.FirstOrDefault().Value);
+                                if (chartIdx > 0)
+                                {
+                                    registers = _modbusMaster.ReadChartItemNew(devAddress, chartIdx, ref executeProgress, ref message);
+                                    recordArray = pulsarOrder.CreateNewRecord(3);
+                                }
+                                else
+                                {
+                                    // A zero last index means the device holds no records, so the
+                                    // order completes in one pass with an empty batch.
+                                    executeProgress = 100; //nie ma rekordów
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                }
+                                break;
+
+                            case OrderSubType.Events:
+                                var eventsIdx = Convert.ToUInt16(
+                                            DataHolder(DeviceDataHolderType.LastFailureIndexData).
+                                                Data.FirstOrDefault().Value);
+                                if (eventsIdx > 0)
+                                {
+                                    registers = _modbusMaster.ReadFailureItemNew(devAddress, eventsIdx, ref executeProgress, ref message);
+                                    recordArray = pulsarOrder.CreateNewRecord(6);
+                                }
+                                else
+                                {
+                                    executeProgress = 100; //nie ma rekordów
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                }
+                                break;
+
+                            case OrderSubType.BatteryChart:
+                                var battchartIdx = Convert.ToUInt16(
+                                    DataHolder(DeviceDataHolderType.LastTemperatureChartIndexData).
+                                        Data.FirstOrDefault().Value);
+                                if (battchartIdx > 0)
+                                {
+                                    registers = _modbusMaster.ReadBatteryChartItemNew(devAddress, battchartIdx, ref executeProgress, ref message);
+                                    recordArray = pulsarOrder.CreateNewRecord(17);
+                                }
+                                else
+                                {
+                                    executeProgress = 100; //nie ma rekordów
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                }
+                                break;
+
+                            default:
+                                // No other subtype is read here, so such an order ends cancelled.
+                                pulsarOrder.CancelExecution();
                                 recordArray = pulsarOrder.CreateNewRecord(0);
-                                pulsarOrder.SetFinished(true);
-                                Thread.Sleep(500);
-                                PrepareAndReadRegisters();
-                            }
-                            finally
-                            {
-                                _OrderExecuteSem.Set();
-                            }
-                            break;
+                                break;
+                        }
 
-                        case OrderSubType.Chart:
-                            var chartIdx = Convert.ToUInt16(
-                                DataHolder(DeviceDataHolderType.LastChartIndexData).
-                                    Data.FirstOrDefault().Value);
-                            if (chartIdx > 0)
-                            {
-                                registers = _modbusMaster.ReadChartItemNew(devAddress, chartIdx, ref executeProgress, ref message);
-                                recordArray = pulsarOrder.CreateNewRecord(3);
-                            }
-                            else
-                            {
-                                // A zero last index means the device holds no records, so the
-                                // order completes in one pass with an empty batch.
-                                executeProgress = 100; //nie ma rekordów
-                                recordArray = pulsarOrder.CreateNewRecord(0);
-                            }
-                            break;
-
-                        case OrderSubType.Events:
-                            var eventsIdx = Convert.ToUInt16(
-                                        DataHolder(DeviceDataHolderType.LastFailureIndexData).
-                                            Data.FirstOrDefault().Value);
-                            if (eventsIdx > 0)
-                            {
-                                registers = _modbusMaster.ReadFailureItemNew(devAddress, eventsIdx, ref executeProgress, ref message);
-                                recordArray = pulsarOrder.CreateNewRecord(6);
-                            }
-                            else
-                            {
-                                executeProgress = 100; //nie ma rekordów
-                                recordArray = pulsarOrder.CreateNewRecord(0);
-                            }
-                            break;
-
-                        case OrderSubType.BatteryChart:
-                            var battchartIdx = Convert.ToUInt16(
-                                DataHolder(DeviceDataHolderType.LastTemperatureChartIndexData).
-                                    Data.FirstOrDefault().Value);
-                            if (battchartIdx > 0)
-                            {
-                                registers = _modbusMaster.ReadBatteryChartItemNew(devAddress, battchartIdx, ref executeProgress, ref message);
-                                recordArray = pulsarOrder.CreateNewRecord(17);
-                            }
-                            else
-                            {
-                                executeProgress = 100; //nie ma rekordów
-                                recordArray = pulsarOrder.CreateNewRecord(0);
-                            }
-                            break;
-
-                        default:
-                            break;
+                        int dataElementIndex = 0;
+                        // Records parse in sequence from one shared data index, so their order decides
+                        // which bytes each one gets.
+                        foreach (var record in recordArray)
+                        {
+                            dataElementIndex = record.ParseDataElements(registers, dataElementIndex);
+                        }
+                        recordArray.RemoveAll(r => !r.IsValid());
+                        pulsarOrder.PauseIfSet();
+                        pulsarOrder.AddRecords(recordArray);
                     }
-
-                    int dataElementIndex = 0;
-                    // Records parse in sequence from one shared data index, so their order decides
-                    // which bytes each one gets.
-                    foreach (var record in recordArray)
+                    catch (Exception e)
                     {
-                        dataElementIndex = record.ParseDataElements(registers, dataElementIndex);
+                        // As on an old device, a failed pass is read again; a lost connection
+                        // pauses the order until the device is connected again.
+                        Console.WriteLine(e.Message);
                     }
-                    recordArray.RemoveAll(r => !r.IsValid());
-                    pulsarOrder.PauseIfSet();
-                    pulsarOrder.AddRecords(recordArray);
 
                     pulsarOrder.Progress = executeProgress;
                 }
