@@ -994,6 +994,12 @@ namespace ModbusConnector.Impl.Device
                 port.Close();
                 return null;
             }
+            catch (Exception)
+            {
+                // Closed so that the retry with the old info layout can open the port again.
+                port.Close();
+                throw;
+            }
         }
 
         private void InitializeDevice(IDeviceDataHolder connectionHolder)
