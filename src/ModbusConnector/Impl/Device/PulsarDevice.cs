@@ -694,7 +694,10 @@ namespace ModbusConnector.Impl.Device
                         
                             SetConnectionState(DeviceConnectionState.Connecting);
                             var infoHolder = DataHolder(DeviceDataHolderType.InfosData);
-                            _deviceDataHolders.Remove(infoHolder.InternalId);
+                            lock (_dataHolderLock)
+                            {
+                                _deviceDataHolders.Remove(infoHolder.InternalId);
+                            }
                             PulsarDeviceFactory.Instance().FillDataHolderType(this, DeviceDataHolderType.InfosData,
                                 CreateDeviceType.OldType);
                             ConnectWithRTU();
@@ -760,7 +763,10 @@ namespace ModbusConnector.Impl.Device
         private void RefillWithDataHolder(CreateDeviceType type)
         {
             var infoHolder = DataHolder(DeviceDataHolderType.InfosData);
-            _deviceDataHolders.Remove(infoHolder.InternalId);
+            lock (_dataHolderLock)
+            {
+                _deviceDataHolders.Remove(infoHolder.InternalId);
+            }
             PulsarDeviceFactory.Instance().FillDataHolderType(this, DeviceDataHolderType.InfosData, type);
         }
 
