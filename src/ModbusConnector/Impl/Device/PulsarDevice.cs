@@ -142,8 +142,8 @@ namespace ModbusConnector.Impl.Device
                     var destHldr = DataByType(sd.DataType);
                     if (destHldr != null)
                     {
-                        // Each call adds another handler to the same item, so repeated calls raise
-                        // the refresh event several times.
+                        // Removed first, so repeated calls keep one handler per item.
+                        destHldr.ValueChanged -= RefreshTimeData_ValueChanged;
                         destHldr.ValueChanged += RefreshTimeData_ValueChanged;
                         destHldr.Value = sd.Value;
                     }
@@ -482,10 +482,10 @@ namespace ModbusConnector.Impl.Device
 
                 var running = true;
                 IsRunning = true;
+                var _isFirstTime = true;
                 do
                 {
                     _ordersToExecute.ToList().ForEach(o => o.SetResumed());
-                    var _isFirstTime = true;
                     // The order gate keeps a register poll from running while an order holds
                     // exclusive use of the master.
                     _OrderExecuteSem.WaitOne();
