@@ -142,8 +142,8 @@ namespace ModbusConnector.Impl.Device
                     var destHldr = DataByType(sd.DataType);
                     if (destHldr != null)
                     {
-                        // Each call adds another handler to the same item, so repeated calls raise
-                        // the refresh event several times.
+                        // Removed first, so repeated calls keep one handler per item.
+                        destHldr.ValueChanged -= RefreshTimeData_ValueChanged;
                         destHldr.ValueChanged += RefreshTimeData_ValueChanged;
                         destHldr.Value = sd.Value;
                     }
@@ -482,10 +482,10 @@ namespace ModbusConnector.Impl.Device
 
                 var running = true;
                 IsRunning = true;
+                var _isFirstTime = true;
                 do
                 {
                     _ordersToExecute.ToList().ForEach(o => o.SetResumed());
-                    var _isFirstTime = true;
                     // The order gate keeps a register poll from running while an order holds
                     // exclusive use of the master.
                     _OrderExecuteSem.WaitOne();
@@ -694,7 +694,10 @@ namespace ModbusConnector.Impl.Device
                         
                             SetConnectionState(DeviceConnectionState.Connecting);
                             var infoHolder = DataHolder(DeviceDataHolderType.InfosData);
-                            _deviceDataHolders.Remove(infoHolder.InternalId);
+                            lock (_dataHolderLock)
+                            {
+                                _deviceDataHolders.Remove(infoHolder.InternalId);
+                            }
                             PulsarDeviceFactory.Instance().FillDataHolderType(this, DeviceDataHolderType.InfosData,
                                 CreateDeviceType.OldType);
                             ConnectWithRTU();
@@ -760,7 +763,10 @@ namespace ModbusConnector.Impl.Device
         private void RefillWithDataHolder(CreateDeviceType type)
         {
             var infoHolder = DataHolder(DeviceDataHolderType.InfosData);
-            _deviceDataHolders.Remove(infoHolder.InternalId);
+            lock (_dataHolderLock)
+            {
+                _deviceDataHolders.Remove(infoHolder.InternalId);
+            }
             PulsarDeviceFactory.Instance().FillDataHolderType(this, DeviceDataHolderType.InfosData, type);
         }
 
@@ -994,6 +1000,12 @@ namespace ModbusConnector.Impl.Device
                 port.Close();
                 return null;
             }
+            catch (Exception)
+            {
+                // Closed so that the retry with the old info layout can open the port again.
+                port.Close();
+                throw;
+            }
         }
 
         private void InitializeDevice(IDeviceDataHolder connectionHolder)
@@ -1168,9 +1180,10 @@ namespace ModbusConnector.Impl.Device
                                     // Holding the order gate keeps the polling loop from reading
                                     // registers while the battery test starts; it is released
                                     // after the refresh.
-                                    _OrderExecuteSem.Reset();
+                                    _OrderExecuteSem.WaitOne();
 
                                     registers = _modbusMaster.StartAkkuTest(devAddress, ref message, true);
+                                    records = pulsarOrder.CreateNewRecord(0);
                                     pulsarOrder.SetFinished(true);
                                     Thread.Sleep(500);
                                     PrepareAndReadRegisters();
@@ -1283,91 +1296,103 @@ namespace ModbusConnector.Impl.Device
                 {
                     pulsarOrder.PauseIfSet();
 
-                    List<PulsarOrderRecord> recordArray = null;
-
-                    switch (order.SubType)
+                    try
                     {
-                        case OrderSubType.AkkuTest:
-                            try
-                            {
-                                _OrderExecuteSem.Reset();
+                        List<PulsarOrderRecord> recordArray = null;
 
-                                _modbusMaster.StartAkkuTest(devAddress, ref message, false);
+                        switch (order.SubType)
+                        {
+                            case OrderSubType.AkkuTest:
+                                try
+                                {
+                                    _OrderExecuteSem.WaitOne();
+
+                                    _modbusMaster.StartAkkuTest(devAddress, ref message, false);
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                    pulsarOrder.SetFinished(true);
+                                    Thread.Sleep(500);
+                                    PrepareAndReadRegisters();
+                                }
+                                finally
+                                {
+                                    _OrderExecuteSem.Set();
+                                }
+                                break;
+
+                            case OrderSubType.Chart:
+                                var chartIdx = Convert.ToUInt16(
+                                    DataHolder(DeviceDataHolderType.LastChartIndexData).
+                                        Data.FirstOrDefault().Value);
+                                if (chartIdx > 0)
+                                {
+                                    registers = _modbusMaster.ReadChartItemNew(devAddress, chartIdx, ref executeProgress, ref message);
+                                    recordArray = pulsarOrder.CreateNewRecord(3);
+                                }
+                                else
+                                {
+                                    // A zero last index means the device holds no records, so the
+                                    // order completes in one pass with an empty batch.
+                                    executeProgress = 100; //nie ma rekordów
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                }
+                                break;
+
+                            case OrderSubType.Events:
+                                var eventsIdx = Convert.ToUInt16(
+                                            DataHolder(DeviceDataHolderType.LastFailureIndexData).
+                                                Data.FirstOrDefault().Value);
+                                if (eventsIdx > 0)
+                                {
+                                    registers = _modbusMaster.ReadFailureItemNew(devAddress, eventsIdx, ref executeProgress, ref message);
+                                    recordArray = pulsarOrder.CreateNewRecord(6);
+                                }
+                                else
+                                {
+                                    executeProgress = 100; //nie ma rekordów
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                }
+                                break;
+
+                            case OrderSubType.BatteryChart:
+                                var battchartIdx = Convert.ToUInt16(
+                                    DataHolder(DeviceDataHolderType.LastTemperatureChartIndexData).
+                                        Data.FirstOrDefault().Value);
+                                if (battchartIdx > 0)
+                                {
+                                    registers = _modbusMaster.ReadBatteryChartItemNew(devAddress, battchartIdx, ref executeProgress, ref message);
+                                    recordArray = pulsarOrder.CreateNewRecord(17);
+                                }
+                                else
+                                {
+                                    executeProgress = 100; //nie ma rekordów
+                                    recordArray = pulsarOrder.CreateNewRecord(0);
+                                }
+                                break;
+
+                            default:
+                                // No other subtype is read here, so such an order ends cancelled.
+                                pulsarOrder.CancelExecution();
                                 recordArray = pulsarOrder.CreateNewRecord(0);
-                                pulsarOrder.SetFinished(true);
-                                Thread.Sleep(500);
-                                PrepareAndReadRegisters();
-                            }
-                            finally
-                            {
-                                _OrderExecuteSem.Set();
-                            }
-                            break;
+                                break;
+                        }
 
-                        case OrderSubType.Chart:
-                            var chartIdx = Convert.ToUInt16(
-                                DataHolder(DeviceDataHolderType.LastChartIndexData).
-                                    Data.FirstOrDefault().Value);
-                            if (chartIdx > 0)
-                            {
-                                registers = _modbusMaster.ReadChartItemNew(devAddress, chartIdx, ref executeProgress, ref message);
-                                recordArray = pulsarOrder.CreateNewRecord(3);
-                            }
-                            else
-                            {
-                                // A zero last index means the device holds no records, so the
-                                // order completes in one pass with an empty batch.
-                                executeProgress = 100; //nie ma rekordów
-                                recordArray = pulsarOrder.CreateNewRecord(0);
-                            }
-                            break;
-
-                        case OrderSubType.Events:
-                            var eventsIdx = Convert.ToUInt16(
-                                        DataHolder(DeviceDataHolderType.LastFailureIndexData).
-                                            Data.FirstOrDefault().Value);
-                            if (eventsIdx > 0)
-                            {
-                                registers = _modbusMaster.ReadFailureItemNew(devAddress, eventsIdx, ref executeProgress, ref message);
-                                recordArray = pulsarOrder.CreateNewRecord(6);
-                            }
-                            else
-                            {
-                                executeProgress = 100; //nie ma rekordów
-                                recordArray = pulsarOrder.CreateNewRecord(0);
-                            }
-                            break;
-
-                        case OrderSubType.BatteryChart:
-                            var battchartIdx = Convert.ToUInt16(
-                                DataHolder(DeviceDataHolderType.LastTemperatureChartIndexData).
-                                    Data.FirstOrDefault().Value);
-                            if (battchartIdx > 0)
-                            {
-                                registers = _modbusMaster.ReadBatteryChartItemNew(devAddress, battchartIdx, ref executeProgress, ref message);
-                                recordArray = pulsarOrder.CreateNewRecord(17);
-                            }
-                            else
-                            {
-                                executeProgress = 100; //nie ma rekordów
-                                recordArray = pulsarOrder.CreateNewRecord(0);
-                            }
-                            break;
-
-                        default:
-                            break;
+                        int dataElementIndex = 0;
+                        // Records parse in sequence from one shared data index, so their order decides
+                        // which bytes each one gets.
+                        foreach (var record in recordArray)
+                        {
+                            dataElementIndex = record.ParseDataElements(registers, dataElementIndex);
+                        }
+                        recordArray.RemoveAll(r => !r.IsValid());
+                        pulsarOrder.PauseIfSet();
+                        pulsarOrder.AddRecords(recordArray);
                     }
-
-                    int dataElementIndex = 0;
-                    // Records parse in sequence from one shared data index, so their order decides
-                    // which bytes each one gets.
-                    foreach (var record in recordArray)
+                    catch (Exception e)
                     {
-                        dataElementIndex = record.ParseDataElements(registers, dataElementIndex);
+                        // As on an old device, a failed pass is read again; a lost connection
+                        // pauses the order until the device is connected again.
+                        Console.WriteLine(e.Message);
                     }
-                    recordArray.RemoveAll(r => !r.IsValid());
-                    pulsarOrder.PauseIfSet();
-                    pulsarOrder.AddRecords(recordArray);
 
                     pulsarOrder.Progress = executeProgress;
                 }
