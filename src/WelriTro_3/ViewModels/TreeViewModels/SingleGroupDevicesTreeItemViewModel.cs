@@ -540,12 +540,15 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 
 							// delete backup
 							string backupFile = GetPath(true);
-							// The backup is deleted right after the XML parses and before the tree
-							// is built. So even a backup that loads is gone before
-							// LoadTreeFromBackup tries to replace the main file with it.
+							// Only a load of the main file deletes the backup, which failed to load.
+							// A backup that loads is kept for LoadTreeFromBackup to move over the
+							// main file.
 							try
 							{
-								File.Delete(backupFile);
+								if (!fromBackup)
+								{
+									File.Delete(backupFile);
+								}
 							}
 							catch (Exception ex)
 							{
@@ -596,7 +599,14 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				// upon sucess replace file with its backup
 				string source = GetPath(true);
 				string target = GetPath(false);
-				File.Replace(source, target, null);
+				if (File.Exists(target))
+				{
+					File.Replace(source, target, null);
+				}
+				else
+				{
+					File.Move(source, target);
+				}
 			}
 			catch (Exception)
 			{
