@@ -86,7 +86,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			if (group == null)
 			{
 				// The false argument gives the root group CanRemove false. saveTreeEvent and
-				// loadTreeEvent rely on that to act only at the root level.
+				// loadTreeEvent rely on that and on Parent to act only at the outer root.
 				group = new PulsarDevicesGroupDataModel(false)
 				{
 					Name = Properties.Resources.TreeRootGroup,
@@ -492,12 +492,12 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 		}
 
 		/// <summary>
-		/// Only the root group (CanRemove false) writes the file, so the whole tree is saved once
-		/// per event.
+		/// Only the outer root (no parent) writes the file, as it alone holds _doNotStoreFile, so
+		/// the whole tree is saved once per event.
 		/// </summary>
 		private void saveTreeEvent()
 		{
-			if (!CanRemove)
+			if (!CanRemove && Parent == null)
 			{
 				SaveTree();
 			}
