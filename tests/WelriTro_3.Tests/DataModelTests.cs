@@ -14,6 +14,7 @@ using WelriTro_3.Interfaces;
 using WelriTro_3.Properties;
 using WelriTro_3.ViewModels;
 using WelriTro_3.ViewModels.DeviceData;
+using WelriTro_3.ViewModels.SynopticTable;
 using Xunit;
 
 namespace WelriTro_3.Tests
@@ -216,6 +217,31 @@ namespace WelriTro_3.Tests
                 view.DisconnectGroup.Execute();
                 DeviceFixture.WaitFor(() => devices.All(d => d.DeviceDataConnectionState == DeviceModelConnectionState.NotConnected));
             }
+        }
+
+        [Fact]
+        public void SynopticTableFollowsTheMembersOfNestedGroups()
+        {
+            var aggregator = new EventAggregator();
+            var table = new SynopticTableViewModel(null, aggregator);
+            var root = new PulsarDevicesGroupDataModel(false) { Name = "Root" };
+            var group = new PulsarDevicesGroupDataModel(true) { Name = "Hall" };
+            var subgroup = new PulsarDevicesGroupDataModel(true) { Name = "Floor" };
+            var device = Model(1);
+            root.Members.Add(group);
+            aggregator.GetEvent<GroupNavigated>().Publish(root);
+
+            group.Members.Add(device);
+            group.Members.Add(subgroup);
+            subgroup.Members.Add(Model(1));
+            var tile = (SynopticTableGroupViewModel)table.Members.Single();
+            var subtile = (SynopticTableGroupViewModel)tile.Members[1];
+            Assert.Equal(new[] { device.InternalId, subgroup.InternalId }, tile.Members.Select(m => m.InternalId));
+            Assert.Equal("Root / Hall / Floor", subtile.Path);
+            Assert.Single(subtile.Members);
+
+            group.Members.Remove(device);
+            Assert.Equal(new[] { subgroup.InternalId }, tile.Members.Select(m => m.InternalId));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace WelriTro_3.ViewModels
                         var deviceElem1 = item as SynopticTableGroupViewModel;
                         if (deviceElem1 != null)
                         {
-                            deviceElem1.Members.CollectionChanged -= Members_CollectionChanged;
+                            ReleaseGroup(deviceElem1);
                         }
                     }
                     break;
@@ -84,18 +84,18 @@ namespace WelriTro_3.ViewModels
 
         private void Members_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            // The tile of the group whose member list changed.
+            var group = FindGroup(sender, _members);
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
                     var addedItems = e.NewItems.Cast<IShareableDataModel>();
-                    // Added items go to the top level via AddElements, not into the group they
-                    // joined.
-                    this.AddElements(addedItems.ToList());
+                    AddElementsToGroup(group.Path, addedItems.ToList(), group.Members);
                     break;
                 case NotifyCollectionChangedAction.Remove:
                     foreach (var item in e.OldItems)
                     {
-                        RemoveMembers((IShareableDataModel)item);
+                        RemoveMembers((IShareableDataModel)item, group.Members);
                     }
                     break;
                 default:
@@ -103,26 +103,27 @@ namespace WelriTro_3.ViewModels
             }
         }
 
-        private void RemoveMembers(IShareableDataModel item)
+        private void RemoveMembers(IShareableDataModel item, ObservableCollection<IShareableDataModel> members)
         {
             var deviceElem = item as IPulsarDeviceDataModel;
             if(deviceElem != null)
             {
-                // If no top-level member matches, null is passed to Remove, which removes nothing.
-                var itemToRemove = _members.Where(m => m.InternalId == deviceElem.InternalId).FirstOrDefault();
-                _members.Remove(itemToRemove);
+                // If no member matches, null is passed to Remove, which removes nothing.
+                var itemToRemove = members.Where(m => m.InternalId == deviceElem.InternalId).FirstOrDefault();
+                members.Remove(itemToRemove);
             }
             else
             {
                 var groupElem = item as IPulsarDevicesGroupDataModel;
-                var itemToRemove = _members.Where(m => m.InternalId == groupElem.InternalId).FirstOrDefault() as SynopticTableGroupViewModel;
-                // A group not found at the top level is skipped.
+                var itemToRemove = members.Where(m => m.InternalId == groupElem.InternalId).FirstOrDefault() as SynopticTableGroupViewModel;
+                // A group not found among the members is skipped.
                 if (itemToRemove == null)
                 {
                     return;
                 }
 
-                _members.Remove(itemToRemove);
+                members.Remove(itemToRemove);
+                ReleaseGroup(itemToRemove);
 
                 var itemsToDelete = new List<IShareableDataModel>();
                 foreach(var member in itemToRemove.Members)
@@ -135,6 +136,35 @@ namespace WelriTro_3.ViewModels
                 {
                     _members.Remove(item2);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The tile, among members and the tiles inside them, of the group that holds the given
+        /// member list; null when there is none.
+        /// </summary>
+        private SynopticTableGroupViewModel FindGroup(object groupMembers, IEnumerable<IShareableDataModel> members)
+        {
+            foreach (var group in members.OfType<SynopticTableGroupViewModel>())
+            {
+                var found = group.DataModel.Members == groupMembers ? group : FindGroup(groupMembers, group.Members);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Detaches from the member lists of a group tile and of the group tiles inside it.
+        /// </summary>
+        private void ReleaseGroup(SynopticTableGroupViewModel group)
+        {
+            group.DataModel.Members.CollectionChanged -= Members_CollectionChanged;
+            foreach (var member in group.Members.OfType<SynopticTableGroupViewModel>())
+            {
+                ReleaseGroup(member);
             }
         }
 
