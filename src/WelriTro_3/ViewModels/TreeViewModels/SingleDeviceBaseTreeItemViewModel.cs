@@ -258,11 +258,11 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                 case DeviceModelConnectionState.Problem:
                     break;
                 case DeviceModelConnectionState.Connected:
-                    // Every update that arrives while Connected adds another tamper handler. The
+                    // The tamper handler is added once per connection, while the list is empty. The
                     // tamper value is inverted: a value that converts to false reports the contact
                     // as opened.
                     var tp = _device.DataByType(DeviceDataType.Tamper);
-                    if (tp != null)
+                    if (tp != null && _valuesConnectedEventsList.Count == 0)
                     {
                         AddEvent(tp, (d, s) =>
                             {
@@ -270,13 +270,14 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                             });
                     }
                     break;
-                // Any state other than Connected, Alarm or Problem detaches the handlers; the list
-                // itself is never cleared.
+                // Any state other than Connected, Alarm or Problem detaches the handlers and
+                // empties the list, so the next connection adds them again.
                 default:
                     _valuesConnectedEventsList.ForEach(x =>
                     {
                         x.Key.ValueChanged -= x.Value;
                     });
+                    _valuesConnectedEventsList.Clear();
 
                     break;
             }
