@@ -1036,10 +1036,9 @@ namespace WelriTro_3.ViewModels
             IsConnectionPossible = _device.IsConnectionPossible;
             IsConnected = _device.IsConnected;
 
-            // This check uses the old-type flag as it stood before this refresh, because
-            // IsOldDeviceType is updated further below. Index 3 is the battery chart tab, so this
-            // leaves it in favour of the chart or the preview.
-            if (!IsOldDeviceType)
+            // Index 3 is the battery chart tab, which an old-type device lacks, so the device's
+            // own flag is read here and an old device leaves it for the chart or the preview.
+            if (_device.IsOldDeviceType)
             {
                 if (SelectedIndex == 3)
                 {
