@@ -294,8 +294,12 @@ namespace WelriTro_3.ViewModels
                 FilterIndex = 1,
             };
 
-            // SelectedIndex must point into _charts; with no charts built, this indexer throws.
-            TabChartViewModel chartVm = _charts[SelectedIndex];
+            // With no charts built (a short failure report or no order) there is nothing to export.
+            TabChartViewModel chartVm = _charts.ElementAtOrDefault(SelectedIndex);
+            if (chartVm == null)
+            {
+                return;
+            }
             saveFileDialog.FileName = string.Format("{0} - {1}", _device.Name, chartVm.Header);
 
             if (saveFileDialog.ShowDialog() == true)
