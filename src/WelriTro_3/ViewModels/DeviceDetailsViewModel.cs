@@ -851,8 +851,8 @@ namespace WelriTro_3.ViewModels
                         break;
                 }
 
-                // The running flag is set before it is known whether a holder exists. When no
-                // holder is found, the flag stays set until some later reset clears it.
+                // The running flag is set before it is known whether a holder exists, and cleared
+                // again below when no holder is found.
                 UpdateStopIcon(subType, true);
 
                 if (dataHolder != null)
@@ -866,6 +866,7 @@ namespace WelriTro_3.ViewModels
                 }
                 else
                 {
+                    UpdateStopIcon(subType, false);
                     InfoDetails info = new InfoDetails { Message = "W konfiguracji brak obsługi rozkazów", Image = MessageBoxImage.Error };
                     EventAggregator.GetEvent<Info>().Publish(info);
                 }
