@@ -209,9 +209,6 @@ namespace WelriTro_3.ViewModels
         {
             var entry = new Logging.Impl.LogEntry();
             entry.DateTime = DateTime.Now;
-            // Index is 1-based from the count before adding, so after Clear numbering starts again
-            // at 1.
-            entry.Index = LogEntries.Count + 1;
             entry.Message = logLine;
             entry.EventType = type;
 
@@ -223,6 +220,9 @@ namespace WelriTro_3.ViewModels
                 {
                     lock (_lockLog)
                     {
+                        // Index is 1-based from the count before adding, read under the lock, so
+                        // after Clear numbering starts again at 1.
+                        entry.Index = LogEntries.Count + 1;
                         LogEntries.Add(entry);
                     }
                 });
