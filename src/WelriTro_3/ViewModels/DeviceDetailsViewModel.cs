@@ -851,8 +851,8 @@ namespace WelriTro_3.ViewModels
                         break;
                 }
 
-                // The running flag is set before it is known whether a holder exists. When no
-                // holder is found, the flag stays set until some later reset clears it.
+                // The running flag is set before it is known whether a holder exists, and cleared
+                // again below when no holder is found.
                 UpdateStopIcon(subType, true);
 
                 if (dataHolder != null)
@@ -866,6 +866,7 @@ namespace WelriTro_3.ViewModels
                 }
                 else
                 {
+                    UpdateStopIcon(subType, false);
                     InfoDetails info = new InfoDetails { Message = "W konfiguracji brak obsługi rozkazów", Image = MessageBoxImage.Error };
                     EventAggregator.GetEvent<Info>().Publish(info);
                 }
@@ -1036,10 +1037,9 @@ namespace WelriTro_3.ViewModels
             IsConnectionPossible = _device.IsConnectionPossible;
             IsConnected = _device.IsConnected;
 
-            // This check uses the old-type flag as it stood before this refresh, because
-            // IsOldDeviceType is updated further below. Index 3 is the battery chart tab, so this
-            // leaves it in favour of the chart or the preview.
-            if (!IsOldDeviceType)
+            // Index 3 is the battery chart tab, which an old-type device lacks, so the device's
+            // own flag is read here and an old device leaves it for the chart or the preview.
+            if (_device.IsOldDeviceType)
             {
                 if (SelectedIndex == 3)
                 {

@@ -86,7 +86,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			if (group == null)
 			{
 				// The false argument gives the root group CanRemove false. saveTreeEvent and
-				// loadTreeEvent rely on that to act only at the root level.
+				// loadTreeEvent rely on that and on Parent to act only at the outer root.
 				group = new PulsarDevicesGroupDataModel(false)
 				{
 					Name = Properties.Resources.TreeRootGroup,
@@ -492,12 +492,12 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 		}
 
 		/// <summary>
-		/// Only the root group (CanRemove false) writes the file, so the whole tree is saved once
-		/// per event.
+		/// Only the outer root (no parent) writes the file, as it alone holds _doNotStoreFile, so
+		/// the whole tree is saved once per event.
 		/// </summary>
 		private void saveTreeEvent()
 		{
-			if (!CanRemove)
+			if (!CanRemove && Parent == null)
 			{
 				SaveTree();
 			}
@@ -540,12 +540,15 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 
 							// delete backup
 							string backupFile = GetPath(true);
-							// The backup is deleted right after the XML parses and before the tree
-							// is built. So even a backup that loads is gone before
-							// LoadTreeFromBackup tries to replace the main file with it.
+							// Only a load of the main file deletes the backup, which failed to load.
+							// A backup that loads is kept for LoadTreeFromBackup to move over the
+							// main file.
 							try
 							{
-								File.Delete(backupFile);
+								if (!fromBackup)
+								{
+									File.Delete(backupFile);
+								}
 							}
 							catch (Exception ex)
 							{
@@ -596,7 +599,14 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				// upon sucess replace file with its backup
 				string source = GetPath(true);
 				string target = GetPath(false);
-				File.Replace(source, target, null);
+				if (File.Exists(target))
+				{
+					File.Replace(source, target, null);
+				}
+				else
+				{
+					File.Move(source, target);
+				}
 			}
 			catch (Exception)
 			{
