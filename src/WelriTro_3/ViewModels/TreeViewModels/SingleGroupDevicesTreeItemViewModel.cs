@@ -599,14 +599,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				// upon sucess replace file with its backup
 				string source = GetPath(true);
 				string target = GetPath(false);
-				if (File.Exists(target))
-				{
-					File.Replace(source, target, null);
-				}
-				else
-				{
-					File.Move(source, target);
-				}
+				MoveBackupOver(source, target);
 			}
 			catch (Exception)
 			{
@@ -667,14 +660,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 					string target = GetPath(false);
 					try
 					{
-						if (File.Exists(target))
-						{
-							File.Replace(path, target, null);
-						}
-						else
-						{
-							File.Move(path, target);
-						}
+						MoveBackupOver(path, target);
 					}
 					catch (Exception ex)
 					{
@@ -684,6 +670,21 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			}
 
 			EventAggregator.GetEvent<StoreConfigurationConfirmed>().Publish();
+		}
+
+		/// <summary>
+		/// The backup takes the main file's place; with no main file yet it is moved there.
+		/// </summary>
+		private static void MoveBackupOver(string backup, string target)
+		{
+			if (File.Exists(target))
+			{
+				File.Replace(backup, target, null);
+			}
+			else
+			{
+				File.Move(backup, target);
+			}
 		}
 
 		/// <summary>
