@@ -124,18 +124,6 @@ namespace WelriTro_3.ViewModels
 
                 members.Remove(itemToRemove);
                 ReleaseGroup(itemToRemove);
-
-                var itemsToDelete = new List<IShareableDataModel>();
-                foreach(var member in itemToRemove.Members)
-                {
-                    var itemr = _members.Where(m => m.InternalId == member.InternalId).FirstOrDefault();
-                    itemsToDelete.Add(itemr);
-                }
-
-                foreach(var item2 in itemsToDelete)
-                {
-                    _members.Remove(item2);
-                }
             }
         }
 
