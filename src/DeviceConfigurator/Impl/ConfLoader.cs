@@ -150,23 +150,20 @@ namespace DeviceConfigurator.Impl
 
 		private XElement FindDevConfiguration(CreateDeviceType deviceType, IEnumerable<XElement> devDef)
 		{
-			XElement result = null;
 			IEnumerator<XElement> enumerator = devDef.Elements().GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				IEnumerator<XElement> enumerator2 = enumerator.Current.Element(Keys.Parameters).Elements(Keys.Parameter).GetEnumerator();
 				while (enumerator2.MoveNext())
 				{
-					XElement current;
-					XElement xElement;
-					xElement = (current = enumerator2.Current.Element(Keys.ParamName));
-					if (!(current.Value == "Rodzaj urządzenia"))
+					XElement paramName = enumerator2.Current.Element(Keys.ParamName);
+					if (!(paramName.Value == "Rodzaj urządzenia"))
 					{
 						continue;
 					}
 					// This matches on the parameter name, then parses the next ParamValue sibling
 					// as the type. It throws if that sibling is missing or holds an unknown name.
-					PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), xElement.ElementsAfterSelf(Keys.ParamValue).FirstOrDefault().Value);
+					PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), paramName.ElementsAfterSelf(Keys.ParamValue).FirstOrDefault().Value);
 					CreateDeviceType createDeviceType = CreateDeviceType.OldType;
 					switch (pulsarDeviceType)
 					{
@@ -185,12 +182,12 @@ namespace DeviceConfigurator.Impl
 					// returned for OldType.
 					if (deviceType == createDeviceType)
 					{
-						return result = enumerator.Current;
+						return enumerator.Current;
 					}
 				}
 			}
 			// Returns null when nothing matches, and LoadHolders would then throw on it.
-			return result;
+			return null;
 		}
 
 		private IList<IDeviceDataHolder> LoadHolders(XElement deviceElement, List<DeviceDataHolderType> acceptHolderTypes = null, List<DeviceDataHolderType> exceptHolderTypes = null)
@@ -300,23 +297,22 @@ namespace DeviceConfigurator.Impl
 				orderElementCreateData.IsVisible = isVisible;
 				orderElementCreateData.InvertDataInLongRegisters = invertDataInLongRegisters;
 				orderElementCreateData.SwapBytes = swapBytes;
-				OrderNumericDeviceData.OrderElementCreateData orderElementCreateData2 = orderElementCreateData;
 				Dictionary<string, string> dictionary = CreateDictionary(xml2);
 				if (dictionary != null)
 				{
-					orderElementCreateData2.ValuesDictionary = new Dictionary<int, string>();
+					orderElementCreateData.ValuesDictionary = new Dictionary<int, string>();
 					Dictionary<string, string>.Enumerator enumerator3 = dictionary.GetEnumerator();
 					while (enumerator3.MoveNext())
 					{
 						// Dictionary keys must be integer text; a non-numeric key makes int.Parse
 						// throw and aborts loading.
-						orderElementCreateData2.ValuesDictionary.Add(int.Parse(enumerator3.Current.Key), enumerator3.Current.Value);
+						orderElementCreateData.ValuesDictionary.Add(int.Parse(enumerator3.Current.Key), enumerator3.Current.Value);
 					}
 				}
-				Data.BaseData.DeviceData deviceData = new OrderNumericDeviceData(orderElementCreateData2);
+				Data.BaseData.DeviceData deviceData = new OrderNumericDeviceData(orderElementCreateData);
 				// Order data gets no formatter, unlike ordinary data, which reads one from the
 				// file.
-				IDeviceDataFormatter formatter = (deviceData.Formatter = null);
+				deviceData.Formatter = null;
 				try
 				{
 					holder.AddDeviceData(deviceData, false);
@@ -661,8 +657,7 @@ namespace DeviceConfigurator.Impl
 				graphicDataCreator.FontSize = double.Parse(value6, CultureInfo.InvariantCulture);
 				graphicDataCreator.ImageData = LoadImageData(dataMember.Element(Keys.ImageData));
 				graphicDataCreator.Name = value2;
-				Data.BaseData.DeviceData deviceData = null;
-				deviceData = new Data.BaseData.GraphicDeviceData(graphicDataCreator);
+				Data.BaseData.DeviceData deviceData = new Data.BaseData.GraphicDeviceData(graphicDataCreator);
 				try
 				{
 					// Graphic data is always added with change events on, unlike other data, which
