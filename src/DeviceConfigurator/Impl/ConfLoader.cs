@@ -279,7 +279,7 @@ namespace DeviceConfigurator.Impl
 				int num = int.Parse(enumerator2.Current.Value);
 				// A stored -1 becomes the EndIndex value 1025; any other number is cast directly,
 				// so values not defined in EndIndex pass through unchecked.
-				EndIndex endIndex = (EndIndex)((num == -1) ? 1025 : num);
+				EndIndex endIndex = (EndIndex)((num == -1) ? (int)EndIndex.Infinity : num);
 				enumerator2.MoveNext();
 				RecordElementType orderElementType = (RecordElementType)Enum.Parse(typeof(RecordElementType), enumerator2.Current.Value);
 				enumerator2.MoveNext();
