@@ -192,76 +192,76 @@ namespace DeviceConfigurator.Impl
 
 		private IList<IDeviceDataHolder> LoadHolders(XElement deviceElement, List<DeviceDataHolderType> acceptHolderTypes = null, List<DeviceDataHolderType> exceptHolderTypes = null)
 		{
-			List<IDeviceDataHolder> list = new List<IDeviceDataHolder>();
+			List<IDeviceDataHolder> holders = new List<IDeviceDataHolder>();
 			IEnumerator<XElement> enumerator = deviceElement.Elements(Keys.Members).Elements(Keys.Member).Elements().GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				string value = enumerator.Current.Attribute(Keys.ID).Value;
-				IEnumerator<XElement> enumerator2 = enumerator.Current.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				string internalId = enumerator.Current.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> paramValues = enumerator.Current.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
 				// Parameters are read by position, not by name: name, then holder type, then
 				// type-specific fields. Reordering them in the XML breaks parsing.
-				enumerator2.MoveNext();
-				string value2 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				DeviceDataHolderType deviceDataHolderType = (DeviceDataHolderType)Enum.Parse(typeof(DeviceDataHolderType), enumerator2.Current.Value);
+				paramValues.MoveNext();
+				string name = paramValues.Current.Value;
+				paramValues.MoveNext();
+				DeviceDataHolderType deviceDataHolderType = (DeviceDataHolderType)Enum.Parse(typeof(DeviceDataHolderType), paramValues.Current.Value);
 				// Filtering happens after the type is read but before the type-specific fields, so
 				// skipped holders never parse their remaining values.
 				if ((exceptHolderTypes != null && exceptHolderTypes.Contains(deviceDataHolderType)) || (acceptHolderTypes != null && !acceptHolderTypes.Contains(deviceDataHolderType)))
 				{
 					continue;
 				}
-				enumerator2.MoveNext();
+				paramValues.MoveNext();
 				Data.DeviceDataHolder deviceDataHolder = null;
 				if (deviceDataHolderType == DeviceDataHolderType.GraphicData)
 				{
-					string value3 = enumerator2.Current.Value;
+					string imageFile = paramValues.Current.Value;
 					Data.GraphicDeviceDataHolder.GraphicCreator graphicCreator = new Data.GraphicDeviceDataHolder.GraphicCreator();
 					graphicCreator.Type = deviceDataHolderType;
-					graphicCreator.Name = value2;
-					graphicCreator.InternalId = Guid.Parse(value);
+					graphicCreator.Name = name;
+					graphicCreator.InternalId = Guid.Parse(internalId);
 					// Relative image names are joined to the configuration directory, so the XML
 					// must hold paths relative to that directory.
-					graphicCreator.ImagePath = $"{_confDirectoryPath}{Path.DirectorySeparatorChar}{value3}";
+					graphicCreator.ImagePath = $"{_confDirectoryPath}{Path.DirectorySeparatorChar}{imageFile}";
 					Data.GraphicDeviceDataHolder graphicDeviceDataHolder = new Data.GraphicDeviceDataHolder(graphicCreator);
 					LoadGraphicDeviceData(graphicDeviceDataHolder, enumerator.Current);
 					deviceDataHolder = graphicDeviceDataHolder;
 				}
 				else if (deviceDataHolderType == DeviceDataHolderType.Order)
 				{
-					string value4 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					OrderType typeOrder = (OrderType)Enum.Parse(typeof(OrderType), enumerator2.Current.Value);
+					string orderNumber = paramValues.Current.Value;
+					paramValues.MoveNext();
+					OrderType typeOrder = (OrderType)Enum.Parse(typeof(OrderType), paramValues.Current.Value);
 					DeviceDataOrder.OrderCreator orderCreator = new DeviceDataOrder.OrderCreator();
 					orderCreator.Type = deviceDataHolderType;
-					orderCreator.Name = value2;
-					orderCreator.OrderNumber = int.Parse(value4);
+					orderCreator.Name = name;
+					orderCreator.OrderNumber = int.Parse(orderNumber);
 					orderCreator.TypeOrder = typeOrder;
-					orderCreator.InternalId = Guid.Parse(value);
+					orderCreator.InternalId = Guid.Parse(internalId);
 					DeviceDataOrder deviceDataOrder = new DeviceDataOrder(orderCreator);
 					LoadOrderDeviceData(deviceDataOrder, enumerator.Current);
 					deviceDataHolder = deviceDataOrder;
 				}
 				else
 				{
-					string value5 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					bool isInput = enumerator2.Current.Value == "1";
-					enumerator2.MoveNext();
-					bool isHigh = enumerator2.Current.Value == "1";
+					string startRegister = paramValues.Current.Value;
+					paramValues.MoveNext();
+					bool isInput = paramValues.Current.Value == "1";
+					paramValues.MoveNext();
+					bool isHigh = paramValues.Current.Value == "1";
 					Data.DeviceDataHolder.Creator creator = new Data.DeviceDataHolder.Creator();
 					creator.Type = deviceDataHolderType;
-					creator.Name = value2;
-					creator.StartRegister = int.Parse(value5);
+					creator.Name = name;
+					creator.StartRegister = int.Parse(startRegister);
 					creator.IsInput = isInput;
-					creator.InternalId = Guid.Parse(value);
+					creator.InternalId = Guid.Parse(internalId);
 					creator.IsHigh = isHigh;
 					deviceDataHolder = new Data.DeviceDataHolder(creator);
 					LoadDeviceData(deviceDataHolder, enumerator.Current);
 				}
-				list.Add(deviceDataHolder);
+				holders.Add(deviceDataHolder);
 			}
-			return list;
+			return holders;
 		}
 
 		private void LoadOrderDeviceData(IDeviceDataHolder holder, XElement xml)
