@@ -269,44 +269,44 @@ namespace DeviceConfigurator.Impl
 			IEnumerator<XElement> enumerator = xml.Elements(Keys.Members).Elements(Keys.Member).GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				XElement xml2 = enumerator.Current.Element(Keys.DataDescendant);
-				string value = xml2.Attribute(Keys.ID).Value;
-				IEnumerator<XElement> enumerator2 = xml2.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
+				string internalId = dataMember.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> paramValues = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				string value2 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				int num = int.Parse(enumerator2.Current.Value);
+				paramValues.MoveNext();
+				string name = paramValues.Current.Value;
+				paramValues.MoveNext();
+				int endIndexNumber = int.Parse(paramValues.Current.Value);
 				// A stored -1 becomes the EndIndex value 1025; any other number is cast directly,
 				// so values not defined in EndIndex pass through unchecked.
-				EndIndex endIndex = (EndIndex)((num == -1) ? (int)EndIndex.Infinity : num);
-				enumerator2.MoveNext();
-				RecordElementType orderElementType = (RecordElementType)Enum.Parse(typeof(RecordElementType), enumerator2.Current.Value);
-				enumerator2.MoveNext();
-				bool isVisible = enumerator2.Current.Value == "1";
-				enumerator2.MoveNext();
-				bool invertDataInLongRegisters = enumerator2.Current.Value == "1";
-				enumerator2.MoveNext();
-				bool swapBytes = enumerator2.Current.Value == "1";
+				EndIndex endIndex = (EndIndex)((endIndexNumber == -1) ? (int)EndIndex.Infinity : endIndexNumber);
+				paramValues.MoveNext();
+				RecordElementType orderElementType = (RecordElementType)Enum.Parse(typeof(RecordElementType), paramValues.Current.Value);
+				paramValues.MoveNext();
+				bool isVisible = paramValues.Current.Value == "1";
+				paramValues.MoveNext();
+				bool invertDataInLongRegisters = paramValues.Current.Value == "1";
+				paramValues.MoveNext();
+				bool swapBytes = paramValues.Current.Value == "1";
 				OrderNumericDeviceData.OrderElementCreateData orderElementCreateData = new OrderNumericDeviceData.OrderElementCreateData();
 				orderElementCreateData.DeviceDataType = DeviceDataType.User;
 				orderElementCreateData.EndIndex = endIndex;
-				orderElementCreateData.Name = value2;
+				orderElementCreateData.Name = name;
 				orderElementCreateData.OrderElementType = orderElementType;
-				orderElementCreateData.InternalId = Guid.Parse(value);
+				orderElementCreateData.InternalId = Guid.Parse(internalId);
 				orderElementCreateData.IsVisible = isVisible;
 				orderElementCreateData.InvertDataInLongRegisters = invertDataInLongRegisters;
 				orderElementCreateData.SwapBytes = swapBytes;
-				Dictionary<string, string> dictionary = CreateDictionary(xml2);
+				Dictionary<string, string> dictionary = CreateDictionary(dataMember);
 				if (dictionary != null)
 				{
 					orderElementCreateData.ValuesDictionary = new Dictionary<int, string>();
-					Dictionary<string, string>.Enumerator enumerator3 = dictionary.GetEnumerator();
-					while (enumerator3.MoveNext())
+					Dictionary<string, string>.Enumerator entries = dictionary.GetEnumerator();
+					while (entries.MoveNext())
 					{
 						// Dictionary keys must be integer text; a non-numeric key makes int.Parse
 						// throw and aborts loading.
-						orderElementCreateData.ValuesDictionary.Add(int.Parse(enumerator3.Current.Key), enumerator3.Current.Value);
+						orderElementCreateData.ValuesDictionary.Add(int.Parse(entries.Current.Key), entries.Current.Value);
 					}
 				}
 				Data.BaseData.DeviceData deviceData = new OrderNumericDeviceData(orderElementCreateData);
@@ -336,13 +336,13 @@ namespace DeviceConfigurator.Impl
 			if (enumerator.Current.Value == "1")
 			{
 				dictionary = new Dictionary<string, string>();
-				IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Dict).Elements(Keys.DictValues).Elements(Keys.DictValue)
+				IEnumerator<XElement> dictValues = dataMember.Elements(Keys.Dict).Elements(Keys.DictValues).Elements(Keys.DictValue)
 					.GetEnumerator();
-				while (enumerator2.MoveNext())
+				while (dictValues.MoveNext())
 				{
-					string value = enumerator2.Current.Element(Keys.DictKey).Value;
-					string value2 = enumerator2.Current.Element(Keys.DictVal).Value;
-					dictionary.Add(value, value2);
+					string key = dictValues.Current.Element(Keys.DictKey).Value;
+					string value = dictValues.Current.Element(Keys.DictVal).Value;
+					dictionary.Add(key, value);
 				}
 			}
 			return dictionary;
