@@ -404,27 +404,27 @@ namespace DeviceConfigurator.Impl
 				while (enumerator.MoveNext())
 				{
 					XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
-					string value = dataMember.Attribute(Keys.ID).Value;
-					IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					string internalId = dataMember.Attribute(Keys.ID).Value;
+					IEnumerator<XElement> paramValues = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 						.GetEnumerator();
-					enumerator2.MoveNext();
-					string value2 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					DeviceDataInputType deviceDataInputType = (DeviceDataInputType)Enum.Parse(typeof(DeviceDataInputType), enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					EndIndex endIndex = (EndIndex)Enum.Parse(typeof(EndIndex), enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					bool isAutoUpdate = enumerator2.Current.Value == "1";
-					enumerator2.MoveNext();
-					bool fireEventWhenChanged = enumerator2.Current.Value == "1";
-					enumerator2.MoveNext();
-					DeviceDataType deviceDataType = (DeviceDataType)Enum.Parse(typeof(DeviceDataType), enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					int indexInGroupview = int.Parse(enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					int indexInSynopticTableView = int.Parse(enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					int errorCode = int.Parse(enumerator2.Current.Value);
+					paramValues.MoveNext();
+					string name = paramValues.Current.Value;
+					paramValues.MoveNext();
+					DeviceDataInputType deviceDataInputType = (DeviceDataInputType)Enum.Parse(typeof(DeviceDataInputType), paramValues.Current.Value);
+					paramValues.MoveNext();
+					EndIndex endIndex = (EndIndex)Enum.Parse(typeof(EndIndex), paramValues.Current.Value);
+					paramValues.MoveNext();
+					bool isAutoUpdate = paramValues.Current.Value == "1";
+					paramValues.MoveNext();
+					bool fireEventWhenChanged = paramValues.Current.Value == "1";
+					paramValues.MoveNext();
+					DeviceDataType deviceDataType = (DeviceDataType)Enum.Parse(typeof(DeviceDataType), paramValues.Current.Value);
+					paramValues.MoveNext();
+					int indexInGroupview = int.Parse(paramValues.Current.Value);
+					paramValues.MoveNext();
+					int indexInSynopticTableView = int.Parse(paramValues.Current.Value);
+					paramValues.MoveNext();
+					int errorCode = int.Parse(paramValues.Current.Value);
 					CreateData createData = new CreateData();
 					createData.DeviceDataType = deviceDataType;
 					createData.EndIndex = endIndex;
@@ -432,37 +432,37 @@ namespace DeviceConfigurator.Impl
 					createData.IndexInGroupview = indexInGroupview;
 					createData.IndexInSynopticTableView = indexInSynopticTableView;
 					createData.ErrorCode = errorCode;
-					createData.Name = value2;
-					createData.InternalId = Guid.Parse(value);
+					createData.Name = name;
+					createData.InternalId = Guid.Parse(internalId);
 					Data.BaseData.DeviceData deviceData = null;
 					IDeviceDataFormatter formatter = ReadFormatter(dataMember);
-					IEnumerator<XElement> enumerator3 = dataMember.Elements(Keys.Depend).Elements(Keys.Parameters).Elements(Keys.Parameter)
+					IEnumerator<XElement> sectionValues = dataMember.Elements(Keys.Depend).Elements(Keys.Parameters).Elements(Keys.Parameter)
 						.Elements(Keys.ParamValue)
 						.GetEnumerator();
-					enumerator3.MoveNext();
-					bool hasDependants = enumerator3.Current.Value == "1";
-					enumerator3.MoveNext();
-					bool isVisibleDependent = enumerator3.Current.Value == "1";
-					enumerator3.MoveNext();
-					string text = enumerator3.Current.Value;
-					enumerator3.MoveNext();
-					string visibleDataValue = enumerator3.Current.Value;
-					enumerator3 = dataMember.Elements(Keys.Val).Elements(Keys.Parameters).Elements(Keys.Parameter)
+					sectionValues.MoveNext();
+					bool hasDependants = sectionValues.Current.Value == "1";
+					sectionValues.MoveNext();
+					bool isVisibleDependent = sectionValues.Current.Value == "1";
+					sectionValues.MoveNext();
+					string dependencyOf = sectionValues.Current.Value;
+					sectionValues.MoveNext();
+					string visibleDataValue = sectionValues.Current.Value;
+					sectionValues = dataMember.Elements(Keys.Val).Elements(Keys.Parameters).Elements(Keys.Parameter)
 						.Elements(Keys.ParamValue)
 						.GetEnumerator();
-					enumerator3.MoveNext();
-					// The order in the file is max, min, default index, as DeviceDataRange takes them.
-					int maxii = int.Parse(enumerator3.Current.Value);
-					enumerator3.MoveNext();
-					int minii = int.Parse(enumerator3.Current.Value);
-					enumerator3.MoveNext();
-					int defau = int.Parse(enumerator3.Current.Value);
-					enumerator3.MoveNext();
+					sectionValues.MoveNext();
+					// The order in the file is max, min, step, as DeviceDataRange takes them.
+					int max = int.Parse(sectionValues.Current.Value);
+					sectionValues.MoveNext();
+					int min = int.Parse(sectionValues.Current.Value);
+					sectionValues.MoveNext();
+					int step = int.Parse(sectionValues.Current.Value);
+					sectionValues.MoveNext();
 					// Numeric defaults are parsed with the invariant culture, so the file must use
 					// '.' as the decimal separator whatever the UI culture.
-					double defaultValue = double.Parse(enumerator3.Current.Value, CultureInfo.InvariantCulture);
-					enumerator3.MoveNext();
-					string defaultStrValue = enumerator3.Current.Value;
+					double defaultValue = double.Parse(sectionValues.Current.Value, CultureInfo.InvariantCulture);
+					sectionValues.MoveNext();
+					string defaultStrValue = sectionValues.Current.Value;
 					switch (deviceDataInputType)
 					{
 					case DeviceDataInputType.numeric:
@@ -470,22 +470,22 @@ namespace DeviceConfigurator.Impl
 						createData.DefaultValue = defaultValue;
 						deviceData = new NumericDeviceData(createData);
 						deviceData.Value = defaultValue;
-						deviceData.Range = new DeviceDataRange(maxii, minii, defau);
+						deviceData.Range = new DeviceDataRange(max, min, step);
 						break;
 					case DeviceDataInputType.enumT:
 					{
-						IEnumerator<XElement> enumerator4 = dataMember.Elements(Keys.Enum).Elements(Keys.Parameters).Elements(Keys.Parameter)
+						IEnumerator<XElement> enumValues = dataMember.Elements(Keys.Enum).Elements(Keys.Parameters).Elements(Keys.Parameter)
 							.Elements(Keys.ParamValue)
 							.GetEnumerator();
-						enumerator4.MoveNext();
+						enumValues.MoveNext();
 						// The first enum parameter is read only to advance the iterator; the
 						// second holds the enum type name.
-						_ = enumerator4.Current.Value;
-						enumerator4.MoveNext();
-						string value3 = enumerator4.Current.Value;
+						_ = enumValues.Current.Value;
+						enumValues.MoveNext();
+						string enumTypeName = enumValues.Current.Value;
 						try
 						{
-							Type enumType = Tools.GetEnumType(value3);
+							Type enumType = Tools.GetEnumType(enumTypeName);
 							Type type = typeof(EnumDeviceData<>).MakeGenericType(enumType);
 							// Index 1 skips the value__ field that GetFields returns first for an
 							// enum, so the default is the first declared member. An enum with no
@@ -494,9 +494,9 @@ namespace DeviceConfigurator.Impl
 							deviceData = (Data.BaseData.DeviceData)Activator.CreateInstance(type, createData);
 							deviceData.Value = enumType.GetFields()[1].Name;
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							Console.WriteLine($"Could not create enum field \"{value2}\" cause to {ex2.Message}");
+							Console.WriteLine($"Could not create enum field \"{name}\" cause to {ex.Message}");
 							throw;
 						}
 						break;
@@ -510,22 +510,22 @@ namespace DeviceConfigurator.Impl
 						{
 							dictionaryT.Add("AUTO", "AUTO");
 							string[] portNames = SerialPort.GetPortNames();
-							foreach (string text2 in portNames)
+							foreach (string portName in portNames)
 							{
 								// Port names come from the machine at load time, so the list
 								// reflects the ports present when the file was read.
-								dictionaryT.Add(text2, text2);
+								dictionaryT.Add(portName, portName);
 							}
 							break;
 						}
 						case DeviceDataType.SpeedRTU:
 						{
 							dictionaryT.Add("AUTO", "AUTO");
-							foreach (object value4 in Enum.GetValues(typeof(BaudRates)))
+							foreach (object baudRate in Enum.GetValues(typeof(BaudRates)))
 							{
 								// Keys are the numeric baud values of the enum members, so member
 								// values must be distinct or Add throws.
-								dictionaryT.Add(((int)value4).ToString(), ((int)value4).ToString());
+								dictionaryT.Add(((int)baudRate).ToString(), ((int)baudRate).ToString());
 							}
 							break;
 						}
@@ -562,16 +562,16 @@ namespace DeviceConfigurator.Impl
 					default:
 						throw new NotImplementedException($"Unknown input type {deviceDataInputType}");
 					}
-					deviceData.InternalId = Guid.Parse(value);
+					deviceData.InternalId = Guid.Parse(internalId);
 					deviceData.Formatter = formatter;
 					deviceData.HasDependants = hasDependants;
 					deviceData.VisibleDataValue = visibleDataValue;
 					deviceData.IsVisibleDependent = isVisibleDependent;
 					// An empty dependency text leaves DependencyOf unset; otherwise it must be a
 					// valid Guid or Parse throws.
-					if (!string.IsNullOrEmpty(text))
+					if (!string.IsNullOrEmpty(dependencyOf))
 					{
-						deviceData.DependencyOf = Guid.Parse(text);
+						deviceData.DependencyOf = Guid.Parse(dependencyOf);
 					}
 					deviceData.InputType = deviceDataInputType;
 					// Assigning Value above marks the data as changed; this reset makes the loaded
@@ -587,16 +587,16 @@ namespace DeviceConfigurator.Impl
 						// holder decides whether changes to this data raise events.
 						holder.AddDeviceData(deviceData, fireEventWhenChanged);
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						Console.WriteLine(ex3.StackTrace);
+						Console.WriteLine(ex.StackTrace);
 						throw;
 					}
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				Console.WriteLine(ex4.Message);
+				Console.WriteLine(ex.Message);
 				throw;
 			}
 		}
