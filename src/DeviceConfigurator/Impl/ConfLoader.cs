@@ -607,36 +607,36 @@ namespace DeviceConfigurator.Impl
 			while (enumerator.MoveNext())
 			{
 				XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
-				string value = dataMember.Attribute(Keys.ID).Value;
-				IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				string internalId = dataMember.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> paramValues = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				string value2 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string x = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string y = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string value3 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string value4 = enumerator2.Current.Value;
+				paramValues.MoveNext();
+				string name = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string x = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string y = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string holderId = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string dataId = paramValues.Current.Value;
 				// Two values are skipped here; their positions must still exist in the file for
 				// later fields to line up.
-				enumerator2.MoveNext();
-				enumerator2.MoveNext();
-				enumerator2.MoveNext();
-				string value5 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string value6 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				bool alwaysOnTopInGroup = IteratorToBool(enumerator2);
-				enumerator2.MoveNext();
-				string groupName = enumerator2.Current.Value;
+				paramValues.MoveNext();
+				paramValues.MoveNext();
+				paramValues.MoveNext();
+				string fontFamily = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string fontSize = paramValues.Current.Value;
+				paramValues.MoveNext();
+				bool alwaysOnTopInGroup = IteratorToBool(paramValues);
+				paramValues.MoveNext();
+				string groupName = paramValues.Current.Value;
 				Data.BaseData.GraphicDeviceData.GraphicDataCreator graphicDataCreator = new Data.BaseData.GraphicDeviceData.GraphicDataCreator();
 				graphicDataCreator.DeviceDataType = DeviceDataType.User;
 				graphicDataCreator.EndIndex = EndIndex.Infinity;
 				graphicDataCreator.IsAutoUpdate = true;
-				graphicDataCreator.InternalId = Guid.Parse(value);
+				graphicDataCreator.InternalId = Guid.Parse(internalId);
 				graphicDataCreator.AlwaysOnTopInGroup = alwaysOnTopInGroup;
 				graphicDataCreator.GroupName = groupName;
 				// Whitespace is removed before parsing so coordinates written with spaces still
@@ -645,18 +645,18 @@ namespace DeviceConfigurator.Impl
 				graphicDataCreator.Y = double.Parse(RemoveWhiteSpaces(y), CultureInfo.InvariantCulture);
 				// Empty holder or data ids leave the link unset; a non-empty one must be a valid
 				// Guid.
-				if (!string.IsNullOrEmpty(value3))
+				if (!string.IsNullOrEmpty(holderId))
 				{
-					graphicDataCreator.HolderId = Guid.Parse(value3);
+					graphicDataCreator.HolderId = Guid.Parse(holderId);
 				}
-				if (!string.IsNullOrEmpty(value4))
+				if (!string.IsNullOrEmpty(dataId))
 				{
-					graphicDataCreator.DataId = Guid.Parse(value4);
+					graphicDataCreator.DataId = Guid.Parse(dataId);
 				}
-				graphicDataCreator.FontFamily = value5;
-				graphicDataCreator.FontSize = double.Parse(value6, CultureInfo.InvariantCulture);
+				graphicDataCreator.FontFamily = fontFamily;
+				graphicDataCreator.FontSize = double.Parse(fontSize, CultureInfo.InvariantCulture);
 				graphicDataCreator.ImageData = LoadImageData(dataMember.Element(Keys.ImageData));
-				graphicDataCreator.Name = value2;
+				graphicDataCreator.Name = name;
 				Data.BaseData.DeviceData deviceData = new Data.BaseData.GraphicDeviceData(graphicDataCreator);
 				try
 				{
