@@ -742,20 +742,20 @@ namespace DeviceConfigurator.Impl
 			{
 				throw new MissingMemberException("Configuration not loaded properly");
 			}
-			IEnumerable<XElement> enumerable = LoadDevices();
+			IEnumerable<XElement> devices = LoadDevices();
 			IList<IDeviceDataHolder> result = null;
-			foreach (XElement item in enumerable.Elements())
+			foreach (XElement item in devices.Elements())
 			{
-				IEnumerator<XElement> enumerator2 = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				IEnumerator<XElement> paramValues = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				string value = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), enumerator2.Current.Value);
+				paramValues.MoveNext();
+				string typeName = paramValues.Current.Value;
+				paramValues.MoveNext();
+				PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), paramValues.Current.Value);
 				// The device type read from the device arrives as a number and is cast straight to
 				// the enum, so its numeric values must match the ones the file names.
-				PulsarDeviceType pulsarDeviceType2 = (PulsarDeviceType)Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.DevType).Value);
-				if (pulsarDeviceType != pulsarDeviceType2)
+				PulsarDeviceType deviceType = (PulsarDeviceType)Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.DevType).Value);
+				if (pulsarDeviceType != deviceType)
 				{
 					continue;
 				}
@@ -763,37 +763,37 @@ namespace DeviceConfigurator.Impl
 				// type the first row with a matching type is taken.
 				if (pulsarDeviceType == PulsarDeviceType.PSBEN || pulsarDeviceType == PulsarDeviceType.EN54)
 				{
-					enumerator2.MoveNext();
-					_ = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value2 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value3 = enumerator2.Current.Value;
-					int result2 = int.Parse(infoHolder.DeviceDataWithType(DeviceDataType.AppVersion).Value.ToString());
-					int num = int.Parse(value2);
+					paramValues.MoveNext();
+					_ = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string minVersionText = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string maxVersionText = paramValues.Current.Value;
+					int appVersion = int.Parse(infoHolder.DeviceDataWithType(DeviceDataType.AppVersion).Value.ToString());
+					int minVersion = int.Parse(minVersionText);
 					// An empty upper-bound text means no upper limit and becomes -1. For example,
 					// min "5" and max "" accept any AppVersion of 5 or more; min "5" and max "9"
 					// accept 5 to 9 inclusive.
-					int num2 = (value3 == string.Empty) ? (-1) : int.Parse(value3);
+					int maxVersion = (maxVersionText == string.Empty) ? (-1) : int.Parse(maxVersionText);
 					// This skips the row when the device's firmware is below the minimum or, with
 					// a bound set, above the maximum.
-					if ((num2 != -1) ? (num > result2 || result2 > num2) : (num > result2))
+					if ((maxVersion != -1) ? (minVersion > appVersion || appVersion > maxVersion) : (minVersion > appVersion))
 					{
 						continue;
 					}
-					enumerator2.MoveNext();
-					int num4 = int.Parse(enumerator2.Current.Value);
+					paramValues.MoveNext();
+					int mutation = int.Parse(paramValues.Current.Value);
 					// The hardware variant must match exactly; a row with the right type and
 					// firmware but another variant is skipped.
-					short num3 = Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.Mutation).Value);
-					if (num4 != num3)
+					short deviceMutation = Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.Mutation).Value);
+					if (mutation != deviceMutation)
 					{
 						continue;
 					}
 				}
 				// The matched row's name is written into the info holder before loading, so that
 				// name is set even when LoadHolders later throws.
-				infoHolder.DeviceDataWithType(DeviceDataType.DevTypeName).Value = value;
+				infoHolder.DeviceDataWithType(DeviceDataType.DevTypeName).Value = typeName;
 				result = LoadHolders(item);
 				// The first matching row wins, so rows for the same type must be ordered from most
 				// to least specific.
