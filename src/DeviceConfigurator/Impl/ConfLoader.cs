@@ -806,62 +806,62 @@ namespace DeviceConfigurator.Impl
 		public IDevicesDef LoadDeviceDefs()
 		{
 			DevicesDef devicesDef = new DevicesDef();
-			IEnumerable<XElement> xml = LoadDevices();
+			IEnumerable<XElement> devices = LoadDevices();
 			// One entry per device type; for PSBEN and EN54 the rule below picks which row
 			// survives, for other types the last row in file order wins.
 			Dictionary<PulsarDeviceType, TempDevDef> dictionary = new Dictionary<PulsarDeviceType, TempDevDef>();
-			foreach (XElement item in xml.Elements())
+			foreach (XElement item in devices.Elements())
 			{
-				TempDevDef value = null;
-				IEnumerator<XElement> enumerator2 = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				TempDevDef devDef = null;
+				IEnumerator<XElement> paramValues = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				_ = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				PulsarDeviceType devType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), enumerator2.Current.Value);
-				dictionary.TryGetValue(devType, out value);
+				paramValues.MoveNext();
+				_ = paramValues.Current.Value;
+				paramValues.MoveNext();
+				PulsarDeviceType devType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), paramValues.Current.Value);
+				dictionary.TryGetValue(devType, out devDef);
 				if (devType == PulsarDeviceType.PSBEN || devType == PulsarDeviceType.EN54)
 				{
-					enumerator2.MoveNext();
-					_ = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value2 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value3 = enumerator2.Current.Value;
-					int num = int.Parse(value2);
-					int num2 = (value3 == string.Empty) ? (-1) : int.Parse(value3);
-					enumerator2.MoveNext();
-					int num3 = int.Parse(enumerator2.Current.Value);
-					if (value != null)
+					paramValues.MoveNext();
+					_ = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string minVersionText = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string maxVersionText = paramValues.Current.Value;
+					int minVersion = int.Parse(minVersionText);
+					int maxVersion = (maxVersionText == string.Empty) ? (-1) : int.Parse(maxVersionText);
+					paramValues.MoveNext();
+					int mutation = int.Parse(paramValues.Current.Value);
+					if (devDef != null)
 					{
 						// An existing entry is replaced only when the stored Mutation equals this
 						// row's and this row's upper bound is higher or open (-1); otherwise the
 						// first-seen row stays.
-						if (value.Mutation == num3 && (value.SoftVersionMax < num2 || num2 == -1))
+						if (devDef.Mutation == mutation && (devDef.SoftVersionMax < maxVersion || maxVersion == -1))
 						{
-							value.Element = item;
-							value.SoftVersionMax = num2;
+							devDef.Element = item;
+							devDef.SoftVersionMax = maxVersion;
 							// Min, max and element are replaced together so the entry always
 							// describes one row.
-							value.SoftVersionMin = num;
-							value.DevType = devType;
+							devDef.SoftVersionMin = minVersion;
+							devDef.DevType = devType;
 						}
 					}
 					else
 					{
-						value = new TempDevDef
+						devDef = new TempDevDef
 						{
 							Element = item,
-							SoftVersionMax = num2,
-							SoftVersionMin = num,
+							SoftVersionMax = maxVersion,
+							SoftVersionMin = minVersion,
 							DevType = devType,
-							Mutation = num3
+							Mutation = mutation
 						};
 					}
 				}
 				else
 				{
-					value = new TempDevDef
+					devDef = new TempDevDef
 					{
 						Element = item,
 						SoftVersionMax = -1,
@@ -869,40 +869,40 @@ namespace DeviceConfigurator.Impl
 						DevType = devType
 					};
 				}
-				dictionary[devType] = value;
+				dictionary[devType] = devDef;
 			}
-			foreach (TempDevDef value4 in dictionary.Values)
+			foreach (TempDevDef devDef in dictionary.Values)
 			{
-				XElement element = value4.Element;
+				XElement element = devDef.Element;
 				SingleDeviceDef singleDeviceDef = new SingleDeviceDef();
 				devicesDef.Devices.Add(singleDeviceDef);
 				// The display name repeats the type with the localized series label between.
-				singleDeviceDef.Name = $"{value4.DevType.ToString()} - {Resources.Serie} {value4.DevType.ToString()}";
-				List<DeviceDataHolderType> list = new List<DeviceDataHolderType>();
-				list.Add(DeviceDataHolderType.Order);
-				list.Add(DeviceDataHolderType.InfosData);
-				foreach (IDeviceDataHolder item2 in LoadHolders(element, list))
+				singleDeviceDef.Name = $"{devDef.DevType.ToString()} - {Resources.Serie} {devDef.DevType.ToString()}";
+				List<DeviceDataHolderType> holderTypes = new List<DeviceDataHolderType>();
+				holderTypes.Add(DeviceDataHolderType.Order);
+				holderTypes.Add(DeviceDataHolderType.InfosData);
+				foreach (IDeviceDataHolder holder in LoadHolders(element, holderTypes))
 				{
-					IDeviceDataOrderHolder deviceDataOrderHolder = item2 as IDeviceDataOrderHolder;
+					IDeviceDataOrderHolder deviceDataOrderHolder = holder as IDeviceDataOrderHolder;
 					// Events come only from memory-read orders, and within them only from Type
 					// elements with a value dictionary.
 					if (deviceDataOrderHolder == null || deviceDataOrderHolder.TypeOrder != OrderType.MemoryRead)
 					{
 						continue;
 					}
-					foreach (IDeviceData datum in item2.Data)
+					foreach (IDeviceData data in holder.Data)
 					{
-						OrderNumericDeviceData orderNumericDeviceData = datum as OrderNumericDeviceData;
+						OrderNumericDeviceData orderNumericDeviceData = data as OrderNumericDeviceData;
 						// ValuesDictionary is null when the element's dictionary flag was off;
 						// this path expects it set for Type elements.
 						if (orderNumericDeviceData != null && orderNumericDeviceData.ElementType == RecordElementType.Type)
 						{
-							foreach (KeyValuePair<int, string> item3 in orderNumericDeviceData.ValuesDictionary)
+							foreach (KeyValuePair<int, string> eventEntry in orderNumericDeviceData.ValuesDictionary)
 							{
 								SingleEventDef singleEventDef = new SingleEventDef
 								{
-									EventShortDesc = item3.Value,
-									EventValue = item3.Key
+									EventShortDesc = eventEntry.Value,
+									EventValue = eventEntry.Key
 								};
 								singleDeviceDef.Events.Add(singleEventDef);
 							}
