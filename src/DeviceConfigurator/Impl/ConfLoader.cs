@@ -153,10 +153,10 @@ namespace DeviceConfigurator.Impl
 			IEnumerator<XElement> enumerator = devDef.Elements().GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				IEnumerator<XElement> enumerator2 = enumerator.Current.Element(Keys.Parameters).Elements(Keys.Parameter).GetEnumerator();
-				while (enumerator2.MoveNext())
+				IEnumerator<XElement> parameters = enumerator.Current.Element(Keys.Parameters).Elements(Keys.Parameter).GetEnumerator();
+				while (parameters.MoveNext())
 				{
-					XElement paramName = enumerator2.Current.Element(Keys.ParamName);
+					XElement paramName = parameters.Current.Element(Keys.ParamName);
 					if (!(paramName.Value == "Rodzaj urządzenia"))
 					{
 						continue;
