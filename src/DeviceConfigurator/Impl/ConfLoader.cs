@@ -389,7 +389,7 @@ namespace DeviceConfigurator.Impl
 				}
 				catch (Exception ex)
 				{
-					Console.WriteLine($"{"ReadFormatter"} {ex.StackTrace}");
+					Console.WriteLine($"{nameof(ReadFormatter)} {ex.StackTrace}");
 					throw;
 				}
 			}
