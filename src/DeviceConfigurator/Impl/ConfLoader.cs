@@ -701,8 +701,8 @@ namespace DeviceConfigurator.Impl
 		private void LoadIconsToImage(Data.BaseData.Graphic.ImageData imageData, XElement xml)
 		{
 			// Element, not Elements: an image description without a Members child throws here.
-			IEnumerable<XElement> enumerable = xml.Element(Keys.Members).Elements(Keys.Member);
-			IEnumerator<XElement> enumerator = enumerable.GetEnumerator();
+			IEnumerable<XElement> members = xml.Element(Keys.Members).Elements(Keys.Member);
+			IEnumerator<XElement> enumerator = members.GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				imageData.Icons.Add(LoadIcon(enumerator.Current));
