@@ -3,7 +3,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
     using System;
     public static class DeviceDataExt
     {
-        public static bool IsNumber(this DeviceData obj, object value)
+        public static bool IsNumber(this DeviceData data, object value)
         {
             return value is sbyte
                    || value is byte
@@ -22,12 +22,12 @@ namespace DeviceConfigurator.Impl.Data.BaseData
         /// Reports whether a numeric value sits at the top code for its width; narrower widths
         /// never report a maximum.
         /// </summary>
-        public static bool IsMaxNumber(this DeviceData obj)
+        public static bool IsMaxNumber(this DeviceData data)
         {
-            var val = obj.Value;
-            if (obj.IsNumber(val))
+            var val = data.Value;
+            if (data.IsNumber(val))
             {
-                switch (obj.DataEndIndex)
+                switch (data.DataEndIndex)
                 {
                     case Enums.EndIndex.Single:
                        return false;
