@@ -647,7 +647,7 @@ namespace DeviceConfigurator.Impl.Data
             {
                 return double.NaN;
             }
-            return (double)b;
+            return b;
         }
 
         private double CheckMax(double value)

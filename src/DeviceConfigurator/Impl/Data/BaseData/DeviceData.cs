@@ -479,7 +479,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
         /// </summary>
         protected virtual BitArray FillWithValues()
         {
-            var array = new BitArray((int)ModbusLength);
+            var array = new BitArray(ModbusLength);
 
             switch (DataEndIndex)
             {
