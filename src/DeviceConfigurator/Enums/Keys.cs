@@ -39,7 +39,7 @@ namespace DeviceConfigurator.Enums {
 
         public static string GraphicHolderDescendant = "GraphicHolder";
 
-        public static string OrdersHolderDescendatnt = "Order";
+        public static string OrdersHolderDescendant = "Order";
 
         public static string ParamName = "Name";
         public static string ParamValue = "Value";

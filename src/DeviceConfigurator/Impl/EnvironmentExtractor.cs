@@ -9,10 +9,10 @@ namespace DeviceConfigurator.Impl
     {
         public string FindConfigurationFile()
         {
-            string workdDir = Directory.GetCurrentDirectory();
+            string workDir = Directory.GetCurrentDirectory();
             string relativeConfPath = string.Format("{0}{1}{2}{3}", Path.DirectorySeparatorChar, Enums.Keys.ConfFiledir, Path.DirectorySeparatorChar, Enums.Keys.ConfFileName);
             string message = "Nie znaleziono pliku konfiguracyjnego";
-            if (!File.Exists(workdDir + relativeConfPath))
+            if (!File.Exists(workDir + relativeConfPath))
             {
                 bool found = false;
                 // Searches each PATH entry for a sibling configuration directory when the file is
@@ -33,7 +33,7 @@ namespace DeviceConfigurator.Impl
                     {
                         if (GlobalSettings.Instance.VerboseConfFile)
                             MessageBox.Show(fullPath, "Znaleziono");
-                        workdDir = potentialConfPath;
+                        workDir = potentialConfPath;
                         found = true;
                         break;
                     }
@@ -42,7 +42,7 @@ namespace DeviceConfigurator.Impl
                 // path is still returned.
                 if (!found) MessageBox.Show(message, "Konfiguracja");
             }
-            return workdDir + relativeConfPath;
+            return workDir + relativeConfPath;
         }
     }
 }
