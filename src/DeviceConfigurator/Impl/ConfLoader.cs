@@ -150,23 +150,20 @@ namespace DeviceConfigurator.Impl
 
 		private XElement FindDevConfiguration(CreateDeviceType deviceType, IEnumerable<XElement> devDef)
 		{
-			XElement result = null;
 			IEnumerator<XElement> enumerator = devDef.Elements().GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				IEnumerator<XElement> enumerator2 = enumerator.Current.Element(Keys.Parameters).Elements(Keys.Parameter).GetEnumerator();
-				while (enumerator2.MoveNext())
+				IEnumerator<XElement> parameters = enumerator.Current.Element(Keys.Parameters).Elements(Keys.Parameter).GetEnumerator();
+				while (parameters.MoveNext())
 				{
-					XElement current;
-					XElement xElement;
-					xElement = (current = enumerator2.Current.Element(Keys.ParamName));
-					if (!(current.Value == "Rodzaj urządzenia"))
+					XElement paramName = parameters.Current.Element(Keys.ParamName);
+					if (!(paramName.Value == "Rodzaj urządzenia"))
 					{
 						continue;
 					}
 					// This matches on the parameter name, then parses the next ParamValue sibling
 					// as the type. It throws if that sibling is missing or holds an unknown name.
-					PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), xElement.ElementsAfterSelf(Keys.ParamValue).FirstOrDefault().Value);
+					PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), paramName.ElementsAfterSelf(Keys.ParamValue).FirstOrDefault().Value);
 					CreateDeviceType createDeviceType = CreateDeviceType.OldType;
 					switch (pulsarDeviceType)
 					{
@@ -185,86 +182,86 @@ namespace DeviceConfigurator.Impl
 					// returned for OldType.
 					if (deviceType == createDeviceType)
 					{
-						return result = enumerator.Current;
+						return enumerator.Current;
 					}
 				}
 			}
 			// Returns null when nothing matches, and LoadHolders would then throw on it.
-			return result;
+			return null;
 		}
 
 		private IList<IDeviceDataHolder> LoadHolders(XElement deviceElement, List<DeviceDataHolderType> acceptHolderTypes = null, List<DeviceDataHolderType> exceptHolderTypes = null)
 		{
-			List<IDeviceDataHolder> list = new List<IDeviceDataHolder>();
+			List<IDeviceDataHolder> holders = new List<IDeviceDataHolder>();
 			IEnumerator<XElement> enumerator = deviceElement.Elements(Keys.Members).Elements(Keys.Member).Elements().GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				string value = enumerator.Current.Attribute(Keys.ID).Value;
-				IEnumerator<XElement> enumerator2 = enumerator.Current.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				string internalId = enumerator.Current.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> paramValues = enumerator.Current.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
 				// Parameters are read by position, not by name: name, then holder type, then
 				// type-specific fields. Reordering them in the XML breaks parsing.
-				enumerator2.MoveNext();
-				string value2 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				DeviceDataHolderType deviceDataHolderType = (DeviceDataHolderType)Enum.Parse(typeof(DeviceDataHolderType), enumerator2.Current.Value);
+				paramValues.MoveNext();
+				string name = paramValues.Current.Value;
+				paramValues.MoveNext();
+				DeviceDataHolderType deviceDataHolderType = (DeviceDataHolderType)Enum.Parse(typeof(DeviceDataHolderType), paramValues.Current.Value);
 				// Filtering happens after the type is read but before the type-specific fields, so
 				// skipped holders never parse their remaining values.
 				if ((exceptHolderTypes != null && exceptHolderTypes.Contains(deviceDataHolderType)) || (acceptHolderTypes != null && !acceptHolderTypes.Contains(deviceDataHolderType)))
 				{
 					continue;
 				}
-				enumerator2.MoveNext();
+				paramValues.MoveNext();
 				Data.DeviceDataHolder deviceDataHolder = null;
 				if (deviceDataHolderType == DeviceDataHolderType.GraphicData)
 				{
-					string value3 = enumerator2.Current.Value;
+					string imageFile = paramValues.Current.Value;
 					Data.GraphicDeviceDataHolder.GraphicCreator graphicCreator = new Data.GraphicDeviceDataHolder.GraphicCreator();
 					graphicCreator.Type = deviceDataHolderType;
-					graphicCreator.Name = value2;
-					graphicCreator.InternalId = Guid.Parse(value);
+					graphicCreator.Name = name;
+					graphicCreator.InternalId = Guid.Parse(internalId);
 					// Relative image names are joined to the configuration directory, so the XML
 					// must hold paths relative to that directory.
-					graphicCreator.ImagePath = $"{_confDirectoryPath}{Path.DirectorySeparatorChar}{value3}";
+					graphicCreator.ImagePath = $"{_confDirectoryPath}{Path.DirectorySeparatorChar}{imageFile}";
 					Data.GraphicDeviceDataHolder graphicDeviceDataHolder = new Data.GraphicDeviceDataHolder(graphicCreator);
 					LoadGraphicDeviceData(graphicDeviceDataHolder, enumerator.Current);
 					deviceDataHolder = graphicDeviceDataHolder;
 				}
 				else if (deviceDataHolderType == DeviceDataHolderType.Order)
 				{
-					string value4 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					OrderType typeOrder = (OrderType)Enum.Parse(typeof(OrderType), enumerator2.Current.Value);
+					string orderNumber = paramValues.Current.Value;
+					paramValues.MoveNext();
+					OrderType typeOrder = (OrderType)Enum.Parse(typeof(OrderType), paramValues.Current.Value);
 					DeviceDataOrder.OrderCreator orderCreator = new DeviceDataOrder.OrderCreator();
 					orderCreator.Type = deviceDataHolderType;
-					orderCreator.Name = value2;
-					orderCreator.OrderNumber = int.Parse(value4);
+					orderCreator.Name = name;
+					orderCreator.OrderNumber = int.Parse(orderNumber);
 					orderCreator.TypeOrder = typeOrder;
-					orderCreator.InternalId = Guid.Parse(value);
+					orderCreator.InternalId = Guid.Parse(internalId);
 					DeviceDataOrder deviceDataOrder = new DeviceDataOrder(orderCreator);
 					LoadOrderDeviceData(deviceDataOrder, enumerator.Current);
 					deviceDataHolder = deviceDataOrder;
 				}
 				else
 				{
-					string value5 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					bool isInput = enumerator2.Current.Value == "1";
-					enumerator2.MoveNext();
-					bool isHigh = enumerator2.Current.Value == "1";
+					string startRegister = paramValues.Current.Value;
+					paramValues.MoveNext();
+					bool isInput = paramValues.Current.Value == "1";
+					paramValues.MoveNext();
+					bool isHigh = paramValues.Current.Value == "1";
 					Data.DeviceDataHolder.Creator creator = new Data.DeviceDataHolder.Creator();
 					creator.Type = deviceDataHolderType;
-					creator.Name = value2;
-					creator.StartRegister = int.Parse(value5);
+					creator.Name = name;
+					creator.StartRegister = int.Parse(startRegister);
 					creator.IsInput = isInput;
-					creator.InternalId = Guid.Parse(value);
+					creator.InternalId = Guid.Parse(internalId);
 					creator.IsHigh = isHigh;
 					deviceDataHolder = new Data.DeviceDataHolder(creator);
 					LoadDeviceData(deviceDataHolder, enumerator.Current);
 				}
-				list.Add(deviceDataHolder);
+				holders.Add(deviceDataHolder);
 			}
-			return list;
+			return holders;
 		}
 
 		private void LoadOrderDeviceData(IDeviceDataHolder holder, XElement xml)
@@ -272,51 +269,50 @@ namespace DeviceConfigurator.Impl
 			IEnumerator<XElement> enumerator = xml.Elements(Keys.Members).Elements(Keys.Member).GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				XElement xml2 = enumerator.Current.Element(Keys.DataDescendant);
-				string value = xml2.Attribute(Keys.ID).Value;
-				IEnumerator<XElement> enumerator2 = xml2.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
+				string internalId = dataMember.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> paramValues = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				string value2 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				int num = int.Parse(enumerator2.Current.Value);
+				paramValues.MoveNext();
+				string name = paramValues.Current.Value;
+				paramValues.MoveNext();
+				int endIndexNumber = int.Parse(paramValues.Current.Value);
 				// A stored -1 becomes the EndIndex value 1025; any other number is cast directly,
 				// so values not defined in EndIndex pass through unchecked.
-				EndIndex endIndex = (EndIndex)((num == -1) ? 1025 : num);
-				enumerator2.MoveNext();
-				RecordElementType orderElementType = (RecordElementType)Enum.Parse(typeof(RecordElementType), enumerator2.Current.Value);
-				enumerator2.MoveNext();
-				bool isVisible = enumerator2.Current.Value == "1";
-				enumerator2.MoveNext();
-				bool invertDataInLongRegisters = enumerator2.Current.Value == "1";
-				enumerator2.MoveNext();
-				bool swapBytes = enumerator2.Current.Value == "1";
+				EndIndex endIndex = (EndIndex)((endIndexNumber == -1) ? (int)EndIndex.Infinity : endIndexNumber);
+				paramValues.MoveNext();
+				RecordElementType orderElementType = (RecordElementType)Enum.Parse(typeof(RecordElementType), paramValues.Current.Value);
+				paramValues.MoveNext();
+				bool isVisible = paramValues.Current.Value == "1";
+				paramValues.MoveNext();
+				bool invertDataInLongRegisters = paramValues.Current.Value == "1";
+				paramValues.MoveNext();
+				bool swapBytes = paramValues.Current.Value == "1";
 				OrderNumericDeviceData.OrderElementCreateData orderElementCreateData = new OrderNumericDeviceData.OrderElementCreateData();
 				orderElementCreateData.DeviceDataType = DeviceDataType.User;
 				orderElementCreateData.EndIndex = endIndex;
-				orderElementCreateData.Name = value2;
+				orderElementCreateData.Name = name;
 				orderElementCreateData.OrderElementType = orderElementType;
-				orderElementCreateData.InternalId = Guid.Parse(value);
+				orderElementCreateData.InternalId = Guid.Parse(internalId);
 				orderElementCreateData.IsVisible = isVisible;
 				orderElementCreateData.InvertDataInLongRegisters = invertDataInLongRegisters;
 				orderElementCreateData.SwapBytes = swapBytes;
-				OrderNumericDeviceData.OrderElementCreateData orderElementCreateData2 = orderElementCreateData;
-				Dictionary<string, string> dictionary = CreateDictionary(xml2);
+				Dictionary<string, string> dictionary = CreateDictionary(dataMember);
 				if (dictionary != null)
 				{
-					orderElementCreateData2.ValuesDictionary = new Dictionary<int, string>();
-					Dictionary<string, string>.Enumerator enumerator3 = dictionary.GetEnumerator();
-					while (enumerator3.MoveNext())
+					orderElementCreateData.ValuesDictionary = new Dictionary<int, string>();
+					Dictionary<string, string>.Enumerator entries = dictionary.GetEnumerator();
+					while (entries.MoveNext())
 					{
 						// Dictionary keys must be integer text; a non-numeric key makes int.Parse
 						// throw and aborts loading.
-						orderElementCreateData2.ValuesDictionary.Add(int.Parse(enumerator3.Current.Key), enumerator3.Current.Value);
+						orderElementCreateData.ValuesDictionary.Add(int.Parse(entries.Current.Key), entries.Current.Value);
 					}
 				}
-				Data.BaseData.DeviceData deviceData = new OrderNumericDeviceData(orderElementCreateData2);
+				Data.BaseData.DeviceData deviceData = new OrderNumericDeviceData(orderElementCreateData);
 				// Order data gets no formatter, unlike ordinary data, which reads one from the
 				// file.
-				IDeviceDataFormatter formatter = (deviceData.Formatter = null);
+				deviceData.Formatter = null;
 				try
 				{
 					holder.AddDeviceData(deviceData, false);
@@ -340,13 +336,13 @@ namespace DeviceConfigurator.Impl
 			if (enumerator.Current.Value == "1")
 			{
 				dictionary = new Dictionary<string, string>();
-				IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Dict).Elements(Keys.DictValues).Elements(Keys.DictValue)
+				IEnumerator<XElement> dictValues = dataMember.Elements(Keys.Dict).Elements(Keys.DictValues).Elements(Keys.DictValue)
 					.GetEnumerator();
-				while (enumerator2.MoveNext())
+				while (dictValues.MoveNext())
 				{
-					string value = enumerator2.Current.Element(Keys.DictKey).Value;
-					string value2 = enumerator2.Current.Element(Keys.DictVal).Value;
-					dictionary.Add(value, value2);
+					string key = dictValues.Current.Element(Keys.DictKey).Value;
+					string value = dictValues.Current.Element(Keys.DictVal).Value;
+					dictionary.Add(key, value);
 				}
 			}
 			return dictionary;
@@ -393,7 +389,7 @@ namespace DeviceConfigurator.Impl
 				}
 				catch (Exception ex)
 				{
-					Console.WriteLine($"{"ReadFormatter"} {ex.StackTrace}");
+					Console.WriteLine($"{nameof(ReadFormatter)} {ex.StackTrace}");
 					throw;
 				}
 			}
@@ -408,27 +404,27 @@ namespace DeviceConfigurator.Impl
 				while (enumerator.MoveNext())
 				{
 					XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
-					string value = dataMember.Attribute(Keys.ID).Value;
-					IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+					string internalId = dataMember.Attribute(Keys.ID).Value;
+					IEnumerator<XElement> paramValues = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 						.GetEnumerator();
-					enumerator2.MoveNext();
-					string value2 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					DeviceDataInputType deviceDataInputType = (DeviceDataInputType)Enum.Parse(typeof(DeviceDataInputType), enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					EndIndex endIndex = (EndIndex)Enum.Parse(typeof(EndIndex), enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					bool isAutoUpdate = enumerator2.Current.Value == "1";
-					enumerator2.MoveNext();
-					bool fireEventWhenChanged = enumerator2.Current.Value == "1";
-					enumerator2.MoveNext();
-					DeviceDataType deviceDataType = (DeviceDataType)Enum.Parse(typeof(DeviceDataType), enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					int indexInGroupview = int.Parse(enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					int indexInSynopticTableView = int.Parse(enumerator2.Current.Value);
-					enumerator2.MoveNext();
-					int errorCode = int.Parse(enumerator2.Current.Value);
+					paramValues.MoveNext();
+					string name = paramValues.Current.Value;
+					paramValues.MoveNext();
+					DeviceDataInputType deviceDataInputType = (DeviceDataInputType)Enum.Parse(typeof(DeviceDataInputType), paramValues.Current.Value);
+					paramValues.MoveNext();
+					EndIndex endIndex = (EndIndex)Enum.Parse(typeof(EndIndex), paramValues.Current.Value);
+					paramValues.MoveNext();
+					bool isAutoUpdate = paramValues.Current.Value == "1";
+					paramValues.MoveNext();
+					bool fireEventWhenChanged = paramValues.Current.Value == "1";
+					paramValues.MoveNext();
+					DeviceDataType deviceDataType = (DeviceDataType)Enum.Parse(typeof(DeviceDataType), paramValues.Current.Value);
+					paramValues.MoveNext();
+					int indexInGroupview = int.Parse(paramValues.Current.Value);
+					paramValues.MoveNext();
+					int indexInSynopticTableView = int.Parse(paramValues.Current.Value);
+					paramValues.MoveNext();
+					int errorCode = int.Parse(paramValues.Current.Value);
 					CreateData createData = new CreateData();
 					createData.DeviceDataType = deviceDataType;
 					createData.EndIndex = endIndex;
@@ -436,37 +432,37 @@ namespace DeviceConfigurator.Impl
 					createData.IndexInGroupview = indexInGroupview;
 					createData.IndexInSynopticTableView = indexInSynopticTableView;
 					createData.ErrorCode = errorCode;
-					createData.Name = value2;
-					createData.InternalId = Guid.Parse(value);
+					createData.Name = name;
+					createData.InternalId = Guid.Parse(internalId);
 					Data.BaseData.DeviceData deviceData = null;
 					IDeviceDataFormatter formatter = ReadFormatter(dataMember);
-					IEnumerator<XElement> enumerator3 = dataMember.Elements(Keys.Depend).Elements(Keys.Parameters).Elements(Keys.Parameter)
+					IEnumerator<XElement> sectionValues = dataMember.Elements(Keys.Depend).Elements(Keys.Parameters).Elements(Keys.Parameter)
 						.Elements(Keys.ParamValue)
 						.GetEnumerator();
-					enumerator3.MoveNext();
-					bool hasDependants = enumerator3.Current.Value == "1";
-					enumerator3.MoveNext();
-					bool isVisibleDependent = enumerator3.Current.Value == "1";
-					enumerator3.MoveNext();
-					string text = enumerator3.Current.Value;
-					enumerator3.MoveNext();
-					string visibleDataValue = enumerator3.Current.Value;
-					enumerator3 = dataMember.Elements(Keys.Val).Elements(Keys.Parameters).Elements(Keys.Parameter)
+					sectionValues.MoveNext();
+					bool hasDependants = sectionValues.Current.Value == "1";
+					sectionValues.MoveNext();
+					bool isVisibleDependent = sectionValues.Current.Value == "1";
+					sectionValues.MoveNext();
+					string dependencyOf = sectionValues.Current.Value;
+					sectionValues.MoveNext();
+					string visibleDataValue = sectionValues.Current.Value;
+					sectionValues = dataMember.Elements(Keys.Val).Elements(Keys.Parameters).Elements(Keys.Parameter)
 						.Elements(Keys.ParamValue)
 						.GetEnumerator();
-					enumerator3.MoveNext();
-					// The order in the file is max, min, default index, as DeviceDataRange takes them.
-					int maxii = int.Parse(enumerator3.Current.Value);
-					enumerator3.MoveNext();
-					int minii = int.Parse(enumerator3.Current.Value);
-					enumerator3.MoveNext();
-					int defau = int.Parse(enumerator3.Current.Value);
-					enumerator3.MoveNext();
+					sectionValues.MoveNext();
+					// The order in the file is max, min, step, as DeviceDataRange takes them.
+					int max = int.Parse(sectionValues.Current.Value);
+					sectionValues.MoveNext();
+					int min = int.Parse(sectionValues.Current.Value);
+					sectionValues.MoveNext();
+					int step = int.Parse(sectionValues.Current.Value);
+					sectionValues.MoveNext();
 					// Numeric defaults are parsed with the invariant culture, so the file must use
 					// '.' as the decimal separator whatever the UI culture.
-					double defaultValue = double.Parse(enumerator3.Current.Value, CultureInfo.InvariantCulture);
-					enumerator3.MoveNext();
-					string defaultStrValue = enumerator3.Current.Value;
+					double defaultValue = double.Parse(sectionValues.Current.Value, CultureInfo.InvariantCulture);
+					sectionValues.MoveNext();
+					string defaultStrValue = sectionValues.Current.Value;
 					switch (deviceDataInputType)
 					{
 					case DeviceDataInputType.numeric:
@@ -474,22 +470,22 @@ namespace DeviceConfigurator.Impl
 						createData.DefaultValue = defaultValue;
 						deviceData = new NumericDeviceData(createData);
 						deviceData.Value = defaultValue;
-						deviceData.Range = new DeviceDataRange(maxii, minii, defau);
+						deviceData.Range = new DeviceDataRange(max, min, step);
 						break;
 					case DeviceDataInputType.enumT:
 					{
-						IEnumerator<XElement> enumerator4 = dataMember.Elements(Keys.Enum).Elements(Keys.Parameters).Elements(Keys.Parameter)
+						IEnumerator<XElement> enumValues = dataMember.Elements(Keys.Enum).Elements(Keys.Parameters).Elements(Keys.Parameter)
 							.Elements(Keys.ParamValue)
 							.GetEnumerator();
-						enumerator4.MoveNext();
+						enumValues.MoveNext();
 						// The first enum parameter is read only to advance the iterator; the
 						// second holds the enum type name.
-						_ = enumerator4.Current.Value;
-						enumerator4.MoveNext();
-						string value3 = enumerator4.Current.Value;
+						_ = enumValues.Current.Value;
+						enumValues.MoveNext();
+						string enumTypeName = enumValues.Current.Value;
 						try
 						{
-							Type enumType = Tools.GetEnumType(value3);
+							Type enumType = Tools.GetEnumType(enumTypeName);
 							Type type = typeof(EnumDeviceData<>).MakeGenericType(enumType);
 							// Index 1 skips the value__ field that GetFields returns first for an
 							// enum, so the default is the first declared member. An enum with no
@@ -498,9 +494,9 @@ namespace DeviceConfigurator.Impl
 							deviceData = (Data.BaseData.DeviceData)Activator.CreateInstance(type, createData);
 							deviceData.Value = enumType.GetFields()[1].Name;
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							Console.WriteLine($"Could not create enum field \"{value2}\" cause to {ex2.Message}");
+							Console.WriteLine($"Could not create enum field \"{name}\" cause to {ex.Message}");
 							throw;
 						}
 						break;
@@ -514,22 +510,22 @@ namespace DeviceConfigurator.Impl
 						{
 							dictionaryT.Add("AUTO", "AUTO");
 							string[] portNames = SerialPort.GetPortNames();
-							foreach (string text2 in portNames)
+							foreach (string portName in portNames)
 							{
 								// Port names come from the machine at load time, so the list
 								// reflects the ports present when the file was read.
-								dictionaryT.Add(text2, text2);
+								dictionaryT.Add(portName, portName);
 							}
 							break;
 						}
 						case DeviceDataType.SpeedRTU:
 						{
 							dictionaryT.Add("AUTO", "AUTO");
-							foreach (object value4 in Enum.GetValues(typeof(BaudRates)))
+							foreach (object baudRate in Enum.GetValues(typeof(BaudRates)))
 							{
 								// Keys are the numeric baud values of the enum members, so member
 								// values must be distinct or Add throws.
-								dictionaryT.Add(((int)value4).ToString(), ((int)value4).ToString());
+								dictionaryT.Add(((int)baudRate).ToString(), ((int)baudRate).ToString());
 							}
 							break;
 						}
@@ -566,16 +562,16 @@ namespace DeviceConfigurator.Impl
 					default:
 						throw new NotImplementedException($"Unknown input type {deviceDataInputType}");
 					}
-					deviceData.InternalId = Guid.Parse(value);
+					deviceData.InternalId = Guid.Parse(internalId);
 					deviceData.Formatter = formatter;
 					deviceData.HasDependants = hasDependants;
 					deviceData.VisibleDataValue = visibleDataValue;
 					deviceData.IsVisibleDependent = isVisibleDependent;
 					// An empty dependency text leaves DependencyOf unset; otherwise it must be a
 					// valid Guid or Parse throws.
-					if (!string.IsNullOrEmpty(text))
+					if (!string.IsNullOrEmpty(dependencyOf))
 					{
-						deviceData.DependencyOf = Guid.Parse(text);
+						deviceData.DependencyOf = Guid.Parse(dependencyOf);
 					}
 					deviceData.InputType = deviceDataInputType;
 					// Assigning Value above marks the data as changed; this reset makes the loaded
@@ -591,16 +587,16 @@ namespace DeviceConfigurator.Impl
 						// holder decides whether changes to this data raise events.
 						holder.AddDeviceData(deviceData, fireEventWhenChanged);
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						Console.WriteLine(ex3.StackTrace);
+						Console.WriteLine(ex.StackTrace);
 						throw;
 					}
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				Console.WriteLine(ex4.Message);
+				Console.WriteLine(ex.Message);
 				throw;
 			}
 		}
@@ -611,36 +607,36 @@ namespace DeviceConfigurator.Impl
 			while (enumerator.MoveNext())
 			{
 				XElement dataMember = enumerator.Current.Element(Keys.DataDescendant);
-				string value = dataMember.Attribute(Keys.ID).Value;
-				IEnumerator<XElement> enumerator2 = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				string internalId = dataMember.Attribute(Keys.ID).Value;
+				IEnumerator<XElement> paramValues = dataMember.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				string value2 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string x = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string y = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string value3 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string value4 = enumerator2.Current.Value;
+				paramValues.MoveNext();
+				string name = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string x = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string y = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string holderId = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string dataId = paramValues.Current.Value;
 				// Two values are skipped here; their positions must still exist in the file for
 				// later fields to line up.
-				enumerator2.MoveNext();
-				enumerator2.MoveNext();
-				enumerator2.MoveNext();
-				string value5 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				string value6 = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				bool alwaysOnTopInGroup = IteratorToBool(enumerator2);
-				enumerator2.MoveNext();
-				string groupName = enumerator2.Current.Value;
+				paramValues.MoveNext();
+				paramValues.MoveNext();
+				paramValues.MoveNext();
+				string fontFamily = paramValues.Current.Value;
+				paramValues.MoveNext();
+				string fontSize = paramValues.Current.Value;
+				paramValues.MoveNext();
+				bool alwaysOnTopInGroup = IteratorToBool(paramValues);
+				paramValues.MoveNext();
+				string groupName = paramValues.Current.Value;
 				Data.BaseData.GraphicDeviceData.GraphicDataCreator graphicDataCreator = new Data.BaseData.GraphicDeviceData.GraphicDataCreator();
 				graphicDataCreator.DeviceDataType = DeviceDataType.User;
 				graphicDataCreator.EndIndex = EndIndex.Infinity;
 				graphicDataCreator.IsAutoUpdate = true;
-				graphicDataCreator.InternalId = Guid.Parse(value);
+				graphicDataCreator.InternalId = Guid.Parse(internalId);
 				graphicDataCreator.AlwaysOnTopInGroup = alwaysOnTopInGroup;
 				graphicDataCreator.GroupName = groupName;
 				// Whitespace is removed before parsing so coordinates written with spaces still
@@ -649,20 +645,19 @@ namespace DeviceConfigurator.Impl
 				graphicDataCreator.Y = double.Parse(RemoveWhiteSpaces(y), CultureInfo.InvariantCulture);
 				// Empty holder or data ids leave the link unset; a non-empty one must be a valid
 				// Guid.
-				if (!string.IsNullOrEmpty(value3))
+				if (!string.IsNullOrEmpty(holderId))
 				{
-					graphicDataCreator.HolderId = Guid.Parse(value3);
+					graphicDataCreator.HolderId = Guid.Parse(holderId);
 				}
-				if (!string.IsNullOrEmpty(value4))
+				if (!string.IsNullOrEmpty(dataId))
 				{
-					graphicDataCreator.DataId = Guid.Parse(value4);
+					graphicDataCreator.DataId = Guid.Parse(dataId);
 				}
-				graphicDataCreator.FontFamily = value5;
-				graphicDataCreator.FontSize = double.Parse(value6, CultureInfo.InvariantCulture);
+				graphicDataCreator.FontFamily = fontFamily;
+				graphicDataCreator.FontSize = double.Parse(fontSize, CultureInfo.InvariantCulture);
 				graphicDataCreator.ImageData = LoadImageData(dataMember.Element(Keys.ImageData));
-				graphicDataCreator.Name = value2;
-				Data.BaseData.DeviceData deviceData = null;
-				deviceData = new Data.BaseData.GraphicDeviceData(graphicDataCreator);
+				graphicDataCreator.Name = name;
+				Data.BaseData.DeviceData deviceData = new Data.BaseData.GraphicDeviceData(graphicDataCreator);
 				try
 				{
 					// Graphic data is always added with change events on, unlike other data, which
@@ -706,8 +701,8 @@ namespace DeviceConfigurator.Impl
 		private void LoadIconsToImage(Data.BaseData.Graphic.ImageData imageData, XElement xml)
 		{
 			// Element, not Elements: an image description without a Members child throws here.
-			IEnumerable<XElement> enumerable = xml.Element(Keys.Members).Elements(Keys.Member);
-			IEnumerator<XElement> enumerator = enumerable.GetEnumerator();
+			IEnumerable<XElement> members = xml.Element(Keys.Members).Elements(Keys.Member);
+			IEnumerator<XElement> enumerator = members.GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				imageData.Icons.Add(LoadIcon(enumerator.Current));
@@ -747,20 +742,20 @@ namespace DeviceConfigurator.Impl
 			{
 				throw new MissingMemberException("Configuration not loaded properly");
 			}
-			IEnumerable<XElement> enumerable = LoadDevices();
+			IEnumerable<XElement> devices = LoadDevices();
 			IList<IDeviceDataHolder> result = null;
-			foreach (XElement item in enumerable.Elements())
+			foreach (XElement item in devices.Elements())
 			{
-				IEnumerator<XElement> enumerator2 = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				IEnumerator<XElement> paramValues = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				string value = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), enumerator2.Current.Value);
+				paramValues.MoveNext();
+				string typeName = paramValues.Current.Value;
+				paramValues.MoveNext();
+				PulsarDeviceType pulsarDeviceType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), paramValues.Current.Value);
 				// The device type read from the device arrives as a number and is cast straight to
 				// the enum, so its numeric values must match the ones the file names.
-				PulsarDeviceType pulsarDeviceType2 = (PulsarDeviceType)Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.DevType).Value);
-				if (pulsarDeviceType != pulsarDeviceType2)
+				PulsarDeviceType deviceType = (PulsarDeviceType)Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.DevType).Value);
+				if (pulsarDeviceType != deviceType)
 				{
 					continue;
 				}
@@ -768,37 +763,37 @@ namespace DeviceConfigurator.Impl
 				// type the first row with a matching type is taken.
 				if (pulsarDeviceType == PulsarDeviceType.PSBEN || pulsarDeviceType == PulsarDeviceType.EN54)
 				{
-					enumerator2.MoveNext();
-					_ = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value2 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value3 = enumerator2.Current.Value;
-					int result2 = int.Parse(infoHolder.DeviceDataWithType(DeviceDataType.AppVersion).Value.ToString());
-					int num = int.Parse(value2);
+					paramValues.MoveNext();
+					_ = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string minVersionText = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string maxVersionText = paramValues.Current.Value;
+					int appVersion = int.Parse(infoHolder.DeviceDataWithType(DeviceDataType.AppVersion).Value.ToString());
+					int minVersion = int.Parse(minVersionText);
 					// An empty upper-bound text means no upper limit and becomes -1. For example,
 					// min "5" and max "" accept any AppVersion of 5 or more; min "5" and max "9"
 					// accept 5 to 9 inclusive.
-					int num2 = (value3 == string.Empty) ? (-1) : int.Parse(value3);
+					int maxVersion = (maxVersionText == string.Empty) ? (-1) : int.Parse(maxVersionText);
 					// This skips the row when the device's firmware is below the minimum or, with
 					// a bound set, above the maximum.
-					if ((num2 != -1) ? (num > result2 || result2 > num2) : (num > result2))
+					if ((maxVersion != -1) ? (minVersion > appVersion || appVersion > maxVersion) : (minVersion > appVersion))
 					{
 						continue;
 					}
-					enumerator2.MoveNext();
-					int num4 = int.Parse(enumerator2.Current.Value);
+					paramValues.MoveNext();
+					int mutation = int.Parse(paramValues.Current.Value);
 					// The hardware variant must match exactly; a row with the right type and
 					// firmware but another variant is skipped.
-					short num3 = Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.Mutation).Value);
-					if (num4 != num3)
+					short deviceMutation = Convert.ToInt16(infoHolder.DeviceDataWithType(DeviceDataType.Mutation).Value);
+					if (mutation != deviceMutation)
 					{
 						continue;
 					}
 				}
 				// The matched row's name is written into the info holder before loading, so that
 				// name is set even when LoadHolders later throws.
-				infoHolder.DeviceDataWithType(DeviceDataType.DevTypeName).Value = value;
+				infoHolder.DeviceDataWithType(DeviceDataType.DevTypeName).Value = typeName;
 				result = LoadHolders(item);
 				// The first matching row wins, so rows for the same type must be ordered from most
 				// to least specific.
@@ -811,62 +806,62 @@ namespace DeviceConfigurator.Impl
 		public IDevicesDef LoadDeviceDefs()
 		{
 			DevicesDef devicesDef = new DevicesDef();
-			IEnumerable<XElement> xml = LoadDevices();
+			IEnumerable<XElement> devices = LoadDevices();
 			// One entry per device type; for PSBEN and EN54 the rule below picks which row
 			// survives, for other types the last row in file order wins.
 			Dictionary<PulsarDeviceType, TempDevDef> dictionary = new Dictionary<PulsarDeviceType, TempDevDef>();
-			foreach (XElement item in xml.Elements())
+			foreach (XElement item in devices.Elements())
 			{
-				TempDevDef value = null;
-				IEnumerator<XElement> enumerator2 = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
+				TempDevDef devDef = null;
+				IEnumerator<XElement> paramValues = item.Elements(Keys.Parameters).Elements(Keys.Parameter).Elements(Keys.ParamValue)
 					.GetEnumerator();
-				enumerator2.MoveNext();
-				_ = enumerator2.Current.Value;
-				enumerator2.MoveNext();
-				PulsarDeviceType devType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), enumerator2.Current.Value);
-				dictionary.TryGetValue(devType, out value);
+				paramValues.MoveNext();
+				_ = paramValues.Current.Value;
+				paramValues.MoveNext();
+				PulsarDeviceType devType = (PulsarDeviceType)Enum.Parse(typeof(PulsarDeviceType), paramValues.Current.Value);
+				dictionary.TryGetValue(devType, out devDef);
 				if (devType == PulsarDeviceType.PSBEN || devType == PulsarDeviceType.EN54)
 				{
-					enumerator2.MoveNext();
-					_ = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value2 = enumerator2.Current.Value;
-					enumerator2.MoveNext();
-					string value3 = enumerator2.Current.Value;
-					int num = int.Parse(value2);
-					int num2 = (value3 == string.Empty) ? (-1) : int.Parse(value3);
-					enumerator2.MoveNext();
-					int num3 = int.Parse(enumerator2.Current.Value);
-					if (value != null)
+					paramValues.MoveNext();
+					_ = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string minVersionText = paramValues.Current.Value;
+					paramValues.MoveNext();
+					string maxVersionText = paramValues.Current.Value;
+					int minVersion = int.Parse(minVersionText);
+					int maxVersion = (maxVersionText == string.Empty) ? (-1) : int.Parse(maxVersionText);
+					paramValues.MoveNext();
+					int mutation = int.Parse(paramValues.Current.Value);
+					if (devDef != null)
 					{
 						// An existing entry is replaced only when the stored Mutation equals this
 						// row's and this row's upper bound is higher or open (-1); otherwise the
 						// first-seen row stays.
-						if (value.Mutation == num3 && (value.SoftVersionMax < num2 || num2 == -1))
+						if (devDef.Mutation == mutation && (devDef.SoftVersionMax < maxVersion || maxVersion == -1))
 						{
-							value.Element = item;
-							value.SoftVersionMax = num2;
+							devDef.Element = item;
+							devDef.SoftVersionMax = maxVersion;
 							// Min, max and element are replaced together so the entry always
 							// describes one row.
-							value.SoftVersionMin = num;
-							value.DevType = devType;
+							devDef.SoftVersionMin = minVersion;
+							devDef.DevType = devType;
 						}
 					}
 					else
 					{
-						value = new TempDevDef
+						devDef = new TempDevDef
 						{
 							Element = item,
-							SoftVersionMax = num2,
-							SoftVersionMin = num,
+							SoftVersionMax = maxVersion,
+							SoftVersionMin = minVersion,
 							DevType = devType,
-							Mutation = num3
+							Mutation = mutation
 						};
 					}
 				}
 				else
 				{
-					value = new TempDevDef
+					devDef = new TempDevDef
 					{
 						Element = item,
 						SoftVersionMax = -1,
@@ -874,40 +869,40 @@ namespace DeviceConfigurator.Impl
 						DevType = devType
 					};
 				}
-				dictionary[devType] = value;
+				dictionary[devType] = devDef;
 			}
-			foreach (TempDevDef value4 in dictionary.Values)
+			foreach (TempDevDef devDef in dictionary.Values)
 			{
-				XElement element = value4.Element;
+				XElement element = devDef.Element;
 				SingleDeviceDef singleDeviceDef = new SingleDeviceDef();
 				devicesDef.Devices.Add(singleDeviceDef);
 				// The display name repeats the type with the localized series label between.
-				singleDeviceDef.Name = $"{value4.DevType.ToString()} - {Resources.Serie} {value4.DevType.ToString()}";
-				List<DeviceDataHolderType> list = new List<DeviceDataHolderType>();
-				list.Add(DeviceDataHolderType.Order);
-				list.Add(DeviceDataHolderType.InfosData);
-				foreach (IDeviceDataHolder item2 in LoadHolders(element, list))
+				singleDeviceDef.Name = $"{devDef.DevType.ToString()} - {Resources.Serie} {devDef.DevType.ToString()}";
+				List<DeviceDataHolderType> holderTypes = new List<DeviceDataHolderType>();
+				holderTypes.Add(DeviceDataHolderType.Order);
+				holderTypes.Add(DeviceDataHolderType.InfosData);
+				foreach (IDeviceDataHolder holder in LoadHolders(element, holderTypes))
 				{
-					IDeviceDataOrderHolder deviceDataOrderHolder = item2 as IDeviceDataOrderHolder;
+					IDeviceDataOrderHolder deviceDataOrderHolder = holder as IDeviceDataOrderHolder;
 					// Events come only from memory-read orders, and within them only from Type
 					// elements with a value dictionary.
 					if (deviceDataOrderHolder == null || deviceDataOrderHolder.TypeOrder != OrderType.MemoryRead)
 					{
 						continue;
 					}
-					foreach (IDeviceData datum in item2.Data)
+					foreach (IDeviceData data in holder.Data)
 					{
-						OrderNumericDeviceData orderNumericDeviceData = datum as OrderNumericDeviceData;
+						OrderNumericDeviceData orderNumericDeviceData = data as OrderNumericDeviceData;
 						// ValuesDictionary is null when the element's dictionary flag was off;
 						// this path expects it set for Type elements.
 						if (orderNumericDeviceData != null && orderNumericDeviceData.ElementType == RecordElementType.Type)
 						{
-							foreach (KeyValuePair<int, string> item3 in orderNumericDeviceData.ValuesDictionary)
+							foreach (KeyValuePair<int, string> eventEntry in orderNumericDeviceData.ValuesDictionary)
 							{
 								SingleEventDef singleEventDef = new SingleEventDef
 								{
-									EventShortDesc = item3.Value,
-									EventValue = item3.Key
+									EventShortDesc = eventEntry.Value,
+									EventValue = eventEntry.Key
 								};
 								singleDeviceDef.Events.Add(singleEventDef);
 							}
