@@ -31,13 +31,13 @@ namespace ModbusConnector.Impl.Factory
         }
 		public IPulsarDevice CreateDevice(CreateDeviceType type)
 		{
-			PulsarDevice pd = new PulsarDevice(type);
+			PulsarDevice device = new PulsarDevice(type);
 
 			var holders = GlobalConfLoader.Instance.LoadStartupConfiguration(type);
 			foreach (IDeviceDataHolder holder in holders)
-				pd.AddDataHolder(holder);
+				device.AddDataHolder(holder);
 
-			return pd;
+			return device;
 		}
 
 		public IDeviceData CreateDeviceData(DeviceDataType dataType)
@@ -93,11 +93,11 @@ namespace ModbusConnector.Impl.Factory
 	    public IOrder CreateOrder(IDeviceDataHolder orderHolder)
 	    {
 	        var orderData = orderHolder as IDeviceDataOrderHolder;
-	        PulsarOrder pu = null;
+	        PulsarOrder order = null;
             if(orderData != null)
-	            pu = new PulsarOrder(orderData.TypeOrder, orderHolder.Data);
+	            order = new PulsarOrder(orderData.TypeOrder, orderHolder.Data);
 	       
-            return pu;
+            return order;
 	    }
 	}
 }
