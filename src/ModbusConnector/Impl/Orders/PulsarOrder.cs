@@ -43,11 +43,11 @@ namespace ModbusConnector.Impl.Orders
             }
         }
 
-        private ObservableCollection<IOrderRecord> _elements;
+        private ObservableCollection<IOrderRecord> _records;
 
         private IList<IDeviceData> _dataSource;
 
-        public ObservableCollection<IOrderRecord> Records { get { return _elements; } }
+        public ObservableCollection<IOrderRecord> Records { get { return _records; } }
 
         /// <summary>
         /// Returns a copy taken under the lock; Records hands out the live collection without
@@ -59,7 +59,7 @@ namespace ModbusConnector.Impl.Orders
 
             lock (_recordsLock)
             {
-                list.AddRange(_elements);
+                list.AddRange(_records);
             }
 
             return list;
@@ -72,13 +72,13 @@ namespace ModbusConnector.Impl.Orders
                 // The first batch is held back unreversed in _firstFrame, and every later batch is
                 // appended in reverse order. ResetFirstFrame adds the held batch when the order
                 // finishes or is cancelled.
-                if (_elements.Count == 0 && _firstFrame == null)
+                if (_records.Count == 0 && _firstFrame == null)
                 {
                     _firstFrame = items;
                 }
                 else
                 {
-                    _elements.AddRange(items.Reverse());
+                    _records.AddRange(items.Reverse());
                 }
             }
         }
@@ -87,7 +87,7 @@ namespace ModbusConnector.Impl.Orders
         {
             lock (_recordsLock)
             {
-                _elements.AddRange(items);
+                _records.AddRange(items);
             }
         }
 
@@ -95,7 +95,7 @@ namespace ModbusConnector.Impl.Orders
         {
             lock (_recordsLock)
             {
-                _elements.Add(item);
+                _records.Add(item);
             }
         }
 
@@ -236,7 +236,7 @@ namespace ModbusConnector.Impl.Orders
 
 
             OrderType = orderType;
-            _elements = new ObservableCollection<IOrderRecord>();
+            _records = new ObservableCollection<IOrderRecord>();
             _dataSource = dataSource;
         }
 
