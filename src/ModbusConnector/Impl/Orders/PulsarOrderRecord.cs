@@ -269,10 +269,10 @@ namespace ModbusConnector.Impl.Orders
         public void TimeCorrection(long time)
         {
             // Records without a Sec element ignore the correction.
-            var dEl = GetElementByType(RecordElementType.Sec);
-            if (dEl != null)
+            var secElement = GetElementByType(RecordElementType.Sec);
+            if (secElement != null)
             {
-                ((IOrderDeviceData) dEl).ValueCorrection = time;
+                ((IOrderDeviceData) secElement).ValueCorrection = time;
             }
         }
 
