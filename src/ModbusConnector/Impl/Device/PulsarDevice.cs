@@ -184,14 +184,14 @@ namespace ModbusConnector.Impl.Device
             }
             if (GlobalSettings.Instance.DataLogsOn && sender.HolderDataType == DeviceDataHolderType.TimeCorrectionData)
             {
-                var tmpValue = Convert.ToInt64(value.Value);
-                if (tmpValue > 0)
+                var correction = Convert.ToInt64(value.Value);
+                if (correction > 0)
                 {
-                    if (tmpValue == 4294967295)
+                    if (correction == 4294967295)
                     {
                         Console.WriteLine("X");
                     }
-                    Console.WriteLine($"DeviceDataHolder type: {sender.HolderDataType} data changed {value} X:{tmpValue.ToString("X")} diff:{Math.Abs(4294967295 - tmpValue)}");
+                    Console.WriteLine($"DeviceDataHolder type: {sender.HolderDataType} data changed {value} X:{correction.ToString("X")} diff:{Math.Abs(4294967295 - correction)}");
                 }
             }
 
@@ -482,16 +482,16 @@ namespace ModbusConnector.Impl.Device
 
                 var running = true;
                 IsRunning = true;
-                var _isFirstTime = true;
+                var isFirstTime = true;
                 do
                 {
                     _ordersToExecute.ToList().ForEach(o => o.SetResumed());
                     // The order gate keeps a register poll from running while an order holds
                     // exclusive use of the master.
                     _OrderExecuteSem.WaitOne();
-                    PrepareAndReadRegisters(_isFirstTime);
+                    PrepareAndReadRegisters(isFirstTime);
                     _OrderExecuteSem.Set();
-                    _isFirstTime = false;
+                    isFirstTime = false;
 
                     // Index 0 is a disconnect request and ends the loop; index 1 is a settings
                     // change that reloads the refresh time; a timeout just starts the next poll.
@@ -862,7 +862,7 @@ namespace ModbusConnector.Impl.Device
         protected bool ConnectWithTcp(IModbusFrameBuilder frameBuilder)
         {
             var connectionHolder = DataHolder(DeviceDataHolderType.ConnectionData);
-            var ipa = IPAddress.Parse(connectionHolder.DeviceDataWithType(DeviceDataType.AddressTCP).StringValue());
+            var ipAddress = IPAddress.Parse(connectionHolder.DeviceDataWithType(DeviceDataType.AddressTCP).StringValue());
             int port = int.Parse(connectionHolder.DeviceDataWithType(DeviceDataType.PortTCP).StringValue());
 
             TcpClient client = null;
@@ -877,10 +877,10 @@ namespace ModbusConnector.Impl.Device
             // configured answer time.
             client.ReceiveTimeout = 1000;
             client.SendTimeout = 1000;
-            client.Connect(ipa.ToString(), port);
+            client.Connect(ipAddress.ToString(), port);
             CheckBreakConnection();
             var devAddress = Convert.ToByte(connectionHolder.DeviceDataWithType(DeviceDataType.DevAddress).Value);
-            Console.WriteLine("Initialization: Reading registers with TCP/IP on " + ipa.ToString() + " for id " + devAddress);
+            Console.WriteLine("Initialization: Reading registers with TCP/IP on " + ipAddress.ToString() + " for id " + devAddress);
             InitializeDevice(connectionHolder);
             return true;
 
@@ -1014,8 +1014,8 @@ namespace ModbusConnector.Impl.Device
             var devAddress = Convert.ToByte(addressHolder.Value);
             IList<DeviceDataHolder> dataHolders = new List<DeviceDataHolder>();
             var infosHolder = DataHolder(DeviceDataHolderType.InfosData);
-            DeviceDataHolder infods_Holder = (infosHolder as DeviceDataHolder);
-            dataHolders.Add(infods_Holder);
+            DeviceDataHolder infoDataHolder = (infosHolder as DeviceDataHolder);
+            dataHolders.Add(infoDataHolder);
 
             _modbusMaster.Transport.LogEventIn += Transport_LogEventIn;
             _modbusMaster.Transport.LogEventOut += Transport_LogEventOut;
@@ -1028,10 +1028,10 @@ namespace ModbusConnector.Impl.Device
                 : DataByType(DeviceDataType.AppVersion).StringValue();
             Console.WriteLine("Connected with version " + appVersion);
 
-            addressHolder = infods_Holder.DeviceDataWithType(DeviceDataType.DevType);
+            addressHolder = infoDataHolder.DeviceDataWithType(DeviceDataType.DevType);
             // An info block at a register above 0 identifies an EN54C device; otherwise the type
             // comes from the device-type value read.
-            if (infods_Holder.StartRegister > 0)
+            if (infoDataHolder.StartRegister > 0)
             {
                 DeviceType = PulsarDeviceType.EN54C;
                 addressHolder.Value = (int)DeviceType;
@@ -1049,10 +1049,10 @@ namespace ModbusConnector.Impl.Device
             _modbusMaster.Transport.ReadTimeout = ansTime;
             _modbusMaster.Transport.WriteTimeout = ansTime;
 
-            addressHolder = infods_Holder.DeviceDataWithType(DeviceDataType.DevTypeName);
+            addressHolder = infoDataHolder.DeviceDataWithType(DeviceDataType.DevTypeName);
             Console.WriteLine($"Connected with device type name: {addressHolder.StringValue()}");
 
-            Console.WriteLine("Connected with mutation " + infods_Holder.DeviceDataWithType(DeviceDataType.Mutation).StringValue());
+            Console.WriteLine("Connected with mutation " + infoDataHolder.DeviceDataWithType(DeviceDataType.Mutation).StringValue());
             OnConnected();
         }
 
