@@ -747,7 +747,7 @@ namespace ModbusConnector.Impl.Device
         /// Drops every holder except user and info data, which survive reconnects; the factory
         /// refills the rest.
         /// </summary>
-        private void DropViolataileDataHolders()
+        private void DropVolatileDataHolders()
         {
             lock (_dataHolderLock)
             {
@@ -782,7 +782,7 @@ namespace ModbusConnector.Impl.Device
         {
             ConnectionProblem = false;
             IsConnected = true;
-            DropViolataileDataHolders();
+            DropVolatileDataHolders();
             PulsarDeviceFactory.Instance().FillWithDataHolders(this);
             PrepareAndReadRegisters();
             SetConnectionState(DeviceConnectionState.Connected);
