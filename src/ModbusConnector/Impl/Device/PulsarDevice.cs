@@ -1132,7 +1132,7 @@ namespace ModbusConnector.Impl.Device
                 // within one pass.
                 while (executeProgress < 100 &&
                   pulsarOrder.Continue &&
-                  WaitHandle.WaitAny(new WaitHandle[] { _keepConnectionSem }, 10) == 258)
+                  WaitHandle.WaitAny(new WaitHandle[] { _keepConnectionSem }, 10) == WaitHandle.WaitTimeout)
                 {
                     pulsarOrder.PauseIfSet();
                     try
@@ -1292,7 +1292,7 @@ namespace ModbusConnector.Impl.Device
                 // within one pass.
                 while (executeProgress < 100 &&
                   pulsarOrder.Continue &&
-                  WaitHandle.WaitAny(new WaitHandle[] { _keepConnectionSem }, 10) == 258)
+                  WaitHandle.WaitAny(new WaitHandle[] { _keepConnectionSem }, 10) == WaitHandle.WaitTimeout)
                 {
                     pulsarOrder.PauseIfSet();
 
