@@ -33,9 +33,9 @@ namespace WelriTro_3.Views
         /// Name binds with an explicit trigger, so edits reach the source only here; hidden boxes
         /// are skipped.
         /// </summary>
-        private void TextBoxLostFocus(TextBox text) {
-            if (text.Visibility == Visibility.Visible) {
-                var bindingExpression = BindingOperations.GetBindingExpression(text, TextBox.TextProperty);
+        private void TextBoxLostFocus(TextBox textBox) {
+            if (textBox.Visibility == Visibility.Visible) {
+                var bindingExpression = BindingOperations.GetBindingExpression(textBox, TextBox.TextProperty);
                 bindingExpression.UpdateSource();
             }
         }
@@ -51,10 +51,10 @@ namespace WelriTro_3.Views
         #region TextBox in TreeView Auto Focus
 
         private void OnTextBoxVisible(object sender, System.EventArgs e) {
-            var text = (TextBox)sender;
-            if (text.IsLoaded && text.Visibility == Visibility.Visible && FocusManager.GetFocusedElement(this) != text) {
-                text.Focus();
-                text.SelectAll();
+            var textBox = (TextBox)sender;
+            if (textBox.IsLoaded && textBox.Visibility == Visibility.Visible && FocusManager.GetFocusedElement(this) != textBox) {
+                textBox.Focus();
+                textBox.SelectAll();
             }
         }
 
@@ -63,10 +63,10 @@ namespace WelriTro_3.Views
         /// the focus check avoids reselecting while editing.
         /// </summary>
         private void etb_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) {
-            var text = (TextBox)sender;
-            if (text.IsLoaded && text.Visibility == Visibility.Visible && FocusManager.GetFocusedElement(this) != text) {
-                text.Focus();
-                text.SelectAll();
+            var textBox = (TextBox)sender;
+            if (textBox.IsLoaded && textBox.Visibility == Visibility.Visible && FocusManager.GetFocusedElement(this) != textBox) {
+                textBox.Focus();
+                textBox.SelectAll();
             }
         }
 
