@@ -105,21 +105,21 @@ namespace WelriTro_3.ViewModels
         private void UpdateState()
         {
             // ReSharper disable once InconsistentNaming
-            var im = DataBinder.DeviceModel;
+            var deviceModel = DataBinder.DeviceModel;
             // Disconnected or absent device: picture cleared and no areas built, so RectItems
             // stays empty.
-            if (im == null || !im.IsConnected)
+            if (deviceModel == null || !deviceModel.IsConnected)
             {
                 ImagePath = string.Empty;
                 return;
             }
             ImagePath = DataBinder.DeviceImage;
             
-            foreach (var device in DataBinder.GraphicHolder.Data)
+            foreach (var data in DataBinder.GraphicHolder.Data)
             {
                 // ReSharper disable once InconsistentNaming
-                var graph = device as DeviceConfigurator.Interfaces.IGraphicDeviceData;
-                DeviceConfigurator.Interfaces.IDeviceData connectedStat = null;
+                var graph = data as DeviceConfigurator.Interfaces.IGraphicDeviceData;
+                DeviceConfigurator.Interfaces.IDeviceData connectedData = null;
                 bool hasProblem = false;
                 bool isOrder = false;
                 bool isInput = false;
@@ -129,8 +129,8 @@ namespace WelriTro_3.ViewModels
                 {
                     try
                     {
-                        var dataHolder = im.DataHolder(graph.HolderId);
-                        connectedStat = dataHolder.DeviceData(graph.DataId);
+                        var dataHolder = deviceModel.DataHolder(graph.HolderId);
+                        connectedData = dataHolder.DeviceData(graph.DataId);
                         isOrder = dataHolder is DeviceConfigurator.Interfaces.IDeviceDataOrderHolder;
                         isInput = dataHolder.IsInput;
                     }
@@ -144,7 +144,7 @@ namespace WelriTro_3.ViewModels
                 var creator = new DeviceData.GraphicDataViewModel.Creator
                 {
                     Data = graph,
-                    ConnectedData = connectedStat,
+                    ConnectedData = connectedData,
                     DataProblem = hasProblem,
                     Enabled = true,
                     IsHitTestVisible = isOrder || isInput
@@ -160,7 +160,7 @@ namespace WelriTro_3.ViewModels
                 viewModel.ButtonPressedEvent += ViewModel_ButtonPressedEvent;
                 viewModel.ErrorIndicatorEvent += ViewModel_ErrorIndicatorEvent;
 
-                if (isOrder) im.OrderElementEnabledEvent += viewModel.Device_OrderElementEnabledEvent;
+                if (isOrder) deviceModel.OrderElementEnabledEvent += viewModel.Device_OrderElementEnabledEvent;
                 else DataBinder.DeviceModel.DataElementEnabledEvent += viewModel.Device_DataElementEnabledEvent;
 
                 RectItems.Add(viewModel);
@@ -168,7 +168,7 @@ namespace WelriTro_3.ViewModels
             // Runs after every item is in RectItems, so each item starts out with the full set
             // present.
             RectItems.ToList().ForEach(i => i.OnAfterConnectedToView());
-            im.OnAfterConnectedToView();
+            deviceModel.OnAfterConnectedToView();
         }
 
         /// <summary>
@@ -228,8 +228,8 @@ namespace WelriTro_3.ViewModels
             }
             else if (dataHolder is DeviceConfigurator.Interfaces.IDeviceDataOrderHolder)
             {
-                DeviceConfigurator.Interfaces.IDeviceDataOrderHolder orderData = dataHolder as DeviceConfigurator.Interfaces.IDeviceDataOrderHolder;
-                var order = ModbusConnector.Interfaces.Connector.FactoryInstance().CreateOrder(orderData.HolderImpl);
+                DeviceConfigurator.Interfaces.IDeviceDataOrderHolder orderHolder = dataHolder as DeviceConfigurator.Interfaces.IDeviceDataOrderHolder;
+                var order = ModbusConnector.Interfaces.Connector.FactoryInstance().CreateOrder(orderHolder.HolderImpl);
                 // Order holders always start a battery test when pressed.
                 order.SubType = DeviceConfigurator.Enums.OrderSubType.AkkuTest;
 
