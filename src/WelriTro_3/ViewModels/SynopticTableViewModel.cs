@@ -33,10 +33,10 @@ namespace WelriTro_3.ViewModels
                 case NotifyCollectionChangedAction.Remove:
                     foreach (var item in e.OldItems)
                     {
-                        var deviceElem1 = item as SynopticTableGroupViewModel;
-                        if (deviceElem1 != null)
+                        var group = item as SynopticTableGroupViewModel;
+                        if (group != null)
                         {
-                            ReleaseGroup(deviceElem1);
+                            ReleaseGroup(group);
                         }
                     }
                     break;
@@ -69,15 +69,15 @@ namespace WelriTro_3.ViewModels
                     // Path is the parent path, the separator and the group name, so nested groups
                     // carry their full path.
                     var newgroupPath = String.Format("{0}{1}{2}", path, SynopticTableGroupViewModel.GroupNameSeparator, groupElem.Name);
-                    SynopticTableGroupViewModel dev = new SynopticTableGroupViewModel(newgroupPath, groupElem, null, RegionManager, EventAggregator);
-                    members.Add(dev);
+                    SynopticTableGroupViewModel groupTile = new SynopticTableGroupViewModel(newgroupPath, groupElem, null, RegionManager, EventAggregator);
+                    members.Add(groupTile);
 
                     // subscribe for changes
                     groupElem.Members.CollectionChanged += Members_CollectionChanged;
 
                     // Recurses into the group's current members; later additions arrive through
                     // Members_CollectionChanged.
-                    AddElementsToGroup(newgroupPath, groupElem.Members.ToList(), dev.Members);
+                    AddElementsToGroup(newgroupPath, groupElem.Members.ToList(), groupTile.Members);
                 }
             }
         }
@@ -159,22 +159,22 @@ namespace WelriTro_3.ViewModels
         protected override IShareableDataModel GetDataModel(IShareableDataModel model)
         {
             // Unwraps device and group view models to their data models; anything else gives null.
-            var gmodel = model as SynopticTableDeviceViewModel;
-            if (gmodel == null)
+            var deviceTile = model as SynopticTableDeviceViewModel;
+            if (deviceTile == null)
             {
-                var gGmodel = model as SynopticTableGroupViewModel;
-                if (gGmodel == null)
+                var groupTile = model as SynopticTableGroupViewModel;
+                if (groupTile == null)
                 {
                     return null;
                 }
                 else
                 {
-                    return gGmodel.DataModel;
+                    return groupTile.DataModel;
                 }
             }
             else
             {
-                return gmodel.DataModel;
+                return deviceTile.DataModel;
             }
         }
     }
