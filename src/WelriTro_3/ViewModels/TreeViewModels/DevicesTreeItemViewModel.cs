@@ -214,8 +214,8 @@ namespace WelriTro_3.ViewModels.TreeViewModels
         /// </summary>
         private void dropAll()
         {
-            var dp = DataModel as IPulsarDevicesGroupDataModel;
-            if (dp != null && !dp.CanRemove)
+            var group = DataModel as IPulsarDevicesGroupDataModel;
+            if (group != null && !group.CanRemove)
             {
                 if (Parent != null)
                 {
@@ -378,9 +378,9 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                 var member = Members.GetItemAt(index);
                 while (member != null)
                 {
-                    var mi = member as DevicesTreeItemViewModel;
-                    mi.OnBeforeRemove();
-                    mi.RemoveMember();
+                    var memberItem = member as DevicesTreeItemViewModel;
+                    memberItem.OnBeforeRemove();
+                    memberItem.RemoveMember();
                     Members.Remove(member);
 
                     if (Members.Count > 0)
@@ -565,10 +565,10 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                 for (int i = 0; i < item.MembersCollectionImpl.Count; i++)
                 {
                     var m = item.MembersCollectionImpl[i];
-                    bool total = FindName(m, newName, internalId);
-                    if (total)
+                    bool found = FindName(m, newName, internalId);
+                    if (found)
                     {
-                        return total;
+                        return found;
                     }
                 }
             }
