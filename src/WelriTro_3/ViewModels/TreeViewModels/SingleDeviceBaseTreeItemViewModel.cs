@@ -261,10 +261,10 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                     // The tamper handler is added once per connection, while the list is empty. The
                     // tamper value is inverted: a value that converts to false reports the contact
                     // as opened.
-                    var tp = _device.DataByType(DeviceDataType.Tamper);
-                    if (tp != null && _valuesConnectedEventsList.Count == 0)
+                    var tamper = _device.DataByType(DeviceDataType.Tamper);
+                    if (tamper != null && _valuesConnectedEventsList.Count == 0)
                     {
-                        AddEvent(tp, (d, s) =>
+                        AddEvent(tamper, (d, s) =>
                             {
                                 this.IsTamperOpened = !Convert.ToBoolean(d.Value);
                             });
