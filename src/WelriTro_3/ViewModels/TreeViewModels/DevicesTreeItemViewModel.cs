@@ -305,7 +305,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                  {
                      if (!IsExpanded)
                      {
-                         DeviceHasProblem |= device.IsProbleState();
+                         DeviceHasProblem |= device.IsProblemState();
                      }
                      else
                      {
@@ -352,7 +352,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
                 var device = m as SingleDeviceBaseTreeItemViewModel;
                 if (device != null)
                 {
-                    retVal |= device.IsProbleState();
+                    retVal |= device.IsProblemState();
                 }
                 else
                 {

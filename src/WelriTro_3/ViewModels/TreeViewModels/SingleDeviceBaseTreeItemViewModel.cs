@@ -320,7 +320,7 @@ namespace WelriTro_3.ViewModels.TreeViewModels
         /// <summary>
         /// Only Alarm and Problem count; the IsProblem property plays no part here.
         /// </summary>
-        public bool IsProbleState()
+        public bool IsProblemState()
         {
             return DeviceConnectionState == DeviceModelConnectionState.Alarm || DeviceConnectionState == DeviceModelConnectionState.Problem;
         }
