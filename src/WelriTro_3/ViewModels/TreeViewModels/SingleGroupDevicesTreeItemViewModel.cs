@@ -279,10 +279,10 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				});
 			}
 
-			Items i = new Items("Typ urządzenia", _deviceTypes);
-			i.SelectMessage = "Proszę wybrać typ urządzenia";
-			i.MultiSelection = false;
-			EventAggregator.GetEvent<ItemsListEvent>().Publish(i);
+			Items items = new Items("Typ urządzenia", _deviceTypes);
+			items.SelectMessage = "Proszę wybrać typ urządzenia";
+			items.MultiSelection = false;
+			EventAggregator.GetEvent<ItemsListEvent>().Publish(items);
 			// Subscribed on each call and removed again in deviceTypeSelected after one selection.
 			EventAggregator.GetEvent<ItemsListSelectedEvent>().Subscribe(deviceTypeSelected);
 		}
@@ -331,10 +331,10 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 		/// </summary>
 		private SingleDeviceTreeItemViewModel CreateAndAddDevice(XElement element=null)
 		{
-			PulsarDeviceDataModel dm = new PulsarDeviceDataModel(Connector.FactoryInstance().CreateDevice(CreateDeviceType.EN54C));
+			PulsarDeviceDataModel deviceModel = new PulsarDeviceDataModel(Connector.FactoryInstance().CreateDevice(CreateDeviceType.EN54C));
 			if (element != null)
 			{
-				dm.LoadData(element);
+				deviceModel.LoadData(element);
 			}
 			else
 			{
@@ -342,14 +342,14 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				// Takes the highest default-name number in the whole tree and adds one. For
 				// example, with devices named with numbers 2 and 7, the new device gets number 8.
 				// Names that don't match count as 0.
-				int devFreeNumbver = FindDevFreeNumber(root.MembersCollectionImpl);
-				dm.Name = string.Format("{0} {1}", Properties.Resources.TreeDefaultDevName, ++devFreeNumbver);
+				int devFreeNumber = FindDevFreeNumber(root.MembersCollectionImpl);
+				deviceModel.Name = string.Format("{0} {1}", Properties.Resources.TreeDefaultDevName, ++devFreeNumber);
 				// A new device starts with the default connection parameters, which another device
 				// may already use.
-				EventAggregator.GetEvent<VerifyDeviceSameConnectionParams>().Publish(dm);
+				EventAggregator.GetEvent<VerifyDeviceSameConnectionParams>().Publish(deviceModel);
 			}
 			IEnumerable<DevicesTreeItemViewModel> devs = _members.TakeWhile(m => m is SingleDeviceTreeItemViewModel);
-			SingleDeviceTreeItemViewModel dev = new SingleDeviceTreeItemViewModel(_members.Count + 1, dm, this, RegionManager, EventAggregator);
+			SingleDeviceTreeItemViewModel dev = new SingleDeviceTreeItemViewModel(_members.Count + 1, deviceModel, this, RegionManager, EventAggregator);
 			_members.Insert(devs.Count(), dev);
 			return dev;
 		}
@@ -368,10 +368,10 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 				}
 				else
 				{
-					int devFreeNumbver = FindDevFreeNumber(m.MembersCollectionImpl);
-					if (devFreeNumbver > maxNumber)
+					int devFreeNumber = FindDevFreeNumber(m.MembersCollectionImpl);
+					if (devFreeNumber > maxNumber)
 					{
-						maxNumber = devFreeNumbver;
+						maxNumber = devFreeNumber;
 					}
 				}
 			});
@@ -620,8 +620,8 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			// Any other type is treated as a group, and a group element must contain Name, ID and
 			// Members.
 			Type type = typeof(PulsarDeviceDataModel);
-			string tmp = element.Element("Type").Value;
-			if (type.Name == tmp)
+			string typeName = element.Element("Type").Value;
+			if (type.Name == typeName)
 			{
 				CreateAndAddDevice(element);
 			}
@@ -733,11 +733,11 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			if (string.IsNullOrEmpty(groupName))
 			{
 				DevicesTreeItemViewModel root = FindRoot();
-				int groupFreeNumbver = FindGroupNumber(root.MembersCollectionImpl);
-				groupName = string.Format("{0} {1}", Properties.Resources.TreeDefaultGroupName, ++groupFreeNumbver);
+				int groupFreeNumber = FindGroupNumber(root.MembersCollectionImpl);
+				groupName = string.Format("{0} {1}", Properties.Resources.TreeDefaultGroupName, ++groupFreeNumber);
 			}
 
-			IPulsarDevicesGroupDataModel dm = null;
+			IPulsarDevicesGroupDataModel groupModel = null;
 			SingleGroupDevicesTreeItemViewModel grp = null;
 			// A saved group with an empty Guid ID is the root group itself. Its children are
 			// loaded into this instance instead of creating a new nested group, so the root is not
@@ -746,19 +746,19 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			{
 				if (null == element)
 				{
-					dm = new PulsarDevicesGroupDataModel(true) { Name = groupName };
+					groupModel = new PulsarDevicesGroupDataModel(true) { Name = groupName };
 				}
 				else
 				{
-					dm = new PulsarDevicesGroupDataModel(element.Element("ID").Value, true) { Name = groupName };
+					groupModel = new PulsarDevicesGroupDataModel(element.Element("ID").Value, true) { Name = groupName };
 				}
 
-				grp = new SingleGroupDevicesTreeItemViewModel(dm, this, RegionManager, EventAggregator);
+				grp = new SingleGroupDevicesTreeItemViewModel(groupModel, this, RegionManager, EventAggregator);
 				_members.Add(grp);
 			}
 			else
 			{
-				dm = _pulsarDevicesGroup;
+				groupModel = _pulsarDevicesGroup;
 				grp = this;
 			}
 			if (element != null)
@@ -771,10 +771,10 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			else
 			{
 				// select this newly created group
-				SelectMember(dm);
+				SelectMember(groupModel);
 			}
 
-			return dm;
+			return groupModel;
 		}
 		#endregion
 		#region drag and drop
