@@ -704,9 +704,8 @@ namespace WelriTro_3.ViewModels.TreeViewModels
 			}
 			else
 			{
-				DevicesTreeItemViewModel grp = elem as DevicesTreeItemViewModel;
 				writer.WriteStartElement("Members");
-				foreach (DevicesTreeItemViewModel member in grp.Members)
+				foreach (DevicesTreeItemViewModel member in elem.Members)
 				{
 					SaveElement(member, writer);
 				}
