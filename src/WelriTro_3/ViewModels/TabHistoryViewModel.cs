@@ -257,10 +257,9 @@ namespace WelriTro_3.ViewModels
         /// </summary>
         protected override void AddNewItems(System.Collections.IList orderRecords)
         {
-            System.Collections.IList orderRecordsLoc = orderRecords;
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                foreach (object obj in orderRecordsLoc)
+                foreach (object obj in orderRecords)
                 {
                     IOrderRecord rec = obj as IOrderRecord;
                     AddRecord(rec);
