@@ -81,24 +81,24 @@ namespace WelriTro_3.ViewModels
                 // the visible columns, then one row per record.
                 StringBuilder sb = new StringBuilder();
                 WelriTro_3.Interfaces.IDeviceInfo deviceInfo = _device.GetDeviceInfo();
-                string sbStr = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.Name });
-                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceName, sbStr));
-                sbStr = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.PoverVersion });
-                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceType, sbStr));
-                sbStr = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.CurrentAddres });
-                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceAddressType, sbStr));
-                sbStr = String.Join(ExportRecordDelimiter, new string[] { DateTime.Now.ToString() });
-                sb.AppendLine(string.Format("{0} {1}", Resources.ExportTime, sbStr));
+                string line = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.Name });
+                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceName, line));
+                line = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.PoverVersion });
+                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceType, line));
+                line = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.CurrentAddres });
+                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceAddressType, line));
+                line = String.Join(ExportRecordDelimiter, new string[] { DateTime.Now.ToString() });
+                sb.AppendLine(string.Format("{0} {1}", Resources.ExportTime, line));
 
-                sbStr = String.Join(ExportRecordDelimiter, Columns.Select(c => c.Header).ToArray());
-                sb.AppendLine(sbStr);
+                line = String.Join(ExportRecordDelimiter, Columns.Select(c => c.Header).ToArray());
+                sb.AppendLine(line);
                 foreach (RecordElement record in _members)
                 {
                     // Only visible elements are written, in element order, so each row lines up
                     // with the headers built in UpdateColumns. Filtered-out records are still
                     // exported, because the loop reads _members rather than the view.
-                    sbStr = String.Join(ExportRecordDelimiter, record.DataElements.Where(c => c.IsVisible).Select(c => c.Value).ToArray());
-                    sb.AppendLine(sbStr);
+                    line = String.Join(ExportRecordDelimiter, record.DataElements.Where(c => c.IsVisible).Select(c => c.Value).ToArray());
+                    sb.AppendLine(line);
                 }
 
                 using (StreamWriter sw = new StreamWriter(dlg.FileName))
