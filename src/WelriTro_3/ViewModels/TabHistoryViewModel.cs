@@ -34,7 +34,7 @@ namespace WelriTro_3.ViewModels
 
         public ObservableCollection<DataGridColumn> Columns { get; private set; } = new ObservableCollection<DataGridColumn>();
         private object _recordsLock = new object();
-        private object _chartsLock = new object();
+        private object _itemsLock = new object();
         private bool _disableFilters;
         private List<FilterItem> _filters;
         private ObservableCollection<FilterItem> _allFilters;
@@ -269,7 +269,7 @@ namespace WelriTro_3.ViewModels
 
         protected override void AddItems(IList<IOrderRecord> orderRecords)
         {
-            lock (_chartsLock)
+            lock (_itemsLock)
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(() => orderRecords.ToList().ForEach(r =>
                 {
