@@ -143,12 +143,12 @@ namespace WelriTro_3.ViewModels
             {
                 using (StreamWriter file = new StreamWriter(saveFileDialog.OpenFile()))
                 {
-                    List<Logging.Impl.LogEntry> tmp = null;
+                    List<Logging.Impl.LogEntry> entries = null;
                     lock (_lockLog)
                     {
-                        tmp = this.LogEntries.ToList();
+                        entries = this.LogEntries.ToList();
                     }
-                    foreach (var row in tmp)
+                    foreach (var row in entries)
                     {
                         var line = row.ToString();
                         file.WriteLine(line);
