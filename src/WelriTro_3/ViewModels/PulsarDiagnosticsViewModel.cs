@@ -113,11 +113,11 @@ namespace WelriTro_3.ViewModels
         {
             // The navigation parameter must be an IPulsarDeviceDataModel; the cast throws on any
             // other type.
-            var value = (IPulsarDeviceDataModel)navigationContext.Parameters[DataModelHelper.DataModelNavigationKey];
-            var tab = FindTab(value);
+            var device = (IPulsarDeviceDataModel)navigationContext.Parameters[DataModelHelper.DataModelNavigationKey];
+            var tab = FindTab(device);
             if(tab == null)
             {
-                var newTab = new LogTabViewModel(RegionManager, EventAggregator) { DataModel = value };
+                var newTab = new LogTabViewModel(RegionManager, EventAggregator) { DataModel = device };
                 _logViews.Add(newTab);
                 // A new tab is always appended, so its index is Count - 1.
                 SelectedIndex = _logViews.Count - 1;
