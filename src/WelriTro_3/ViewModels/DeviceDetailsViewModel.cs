@@ -744,7 +744,7 @@ namespace WelriTro_3.ViewModels
         /// Mirrors the device's filter list on the UI thread and then rebuilds the selection list
         /// after every change. Only the first changed item is taken, as with errors.
         /// </summary>
-        void DeviceDetailsViewModel_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        void Filters_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -930,7 +930,7 @@ namespace WelriTro_3.ViewModels
             }
         }
 
-        void _order_CancelledExecution(IOrder order, bool success)
+        void Order_CancelledExecution(IOrder order, bool success)
         {
             Console.WriteLine("Order {0} {1} cancelled with {2}", order.OrderType, order.SubType, success);
         }
@@ -939,7 +939,7 @@ namespace WelriTro_3.ViewModels
         /// Clears the running flag and re-enables export once the order ends, whether it succeeded
         /// or not.
         /// </summary>
-        void _order_FinishedExecution(IOrder order, bool success)
+        void Order_FinishedExecution(IOrder order, bool success)
         {
             Console.WriteLine("Order {0} {1} executed with {2}", order.OrderType, order.SubType, success);
             UpdateStopIcon(order.SubType, false);
@@ -994,8 +994,8 @@ namespace WelriTro_3.ViewModels
                     // unhooked.
                     Percentage(order, 0);
                     order.ProgressChanged -= Order_ProgressChanged;
-                    order.FinishedExecution -= _order_FinishedExecution;
-                    order.CancelledExecution -= _order_CancelledExecution;
+                    order.FinishedExecution -= Order_FinishedExecution;
+                    order.CancelledExecution -= Order_CancelledExecution;
                 }
             }
         }
@@ -1010,8 +1010,8 @@ namespace WelriTro_3.ViewModels
             Orders.Add(order.SubType, order);
             Percentage(order, order.Progress);
             order.ProgressChanged += Order_ProgressChanged;
-            order.FinishedExecution += _order_FinishedExecution;
-            order.CancelledExecution += _order_CancelledExecution;
+            order.FinishedExecution += Order_FinishedExecution;
+            order.CancelledExecution += Order_CancelledExecution;
         }
 
         #endregion
@@ -1111,7 +1111,7 @@ namespace WelriTro_3.ViewModels
                 _device.StatusChanged -= _device_StatusChanged;
                 _device.FiltersChangedEvent -= _device_FiltersChangedEvent;
                 _device.PropertyChanged -= _device_PropertyChanged;
-                _device.Filters.CollectionChanged -= DeviceDetailsViewModel_CollectionChanged;
+                _device.Filters.CollectionChanged -= Filters_CollectionChanged;
                 _device.Errors.CollectionChanged -= Errors_CollectionChanged;
                 _device.DeviceLCDEvent -= _device_DeviceLCDEvent;
                 _device.AlarmRaisedEvent -= _device_AlarmRaisedEvent;
@@ -1128,7 +1128,7 @@ namespace WelriTro_3.ViewModels
             _device.DeviceLCDEvent += _device_DeviceLCDEvent;
             _device.AlarmRaisedEvent += _device_AlarmRaisedEvent;
 
-            _device.Filters.CollectionChanged += DeviceDetailsViewModel_CollectionChanged;
+            _device.Filters.CollectionChanged += Filters_CollectionChanged;
             // Handlers are attached before the current contents are copied, so items added in
             // between are not lost. An item could, however, be added twice.
             _device.Filters.ToList().ForEach(f => this._filtersCollection.Add(f));
