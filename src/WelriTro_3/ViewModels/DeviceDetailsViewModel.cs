@@ -356,7 +356,7 @@ namespace WelriTro_3.ViewModels
 
         /// <summary>
         /// The dictionary is keyed by order subtype, which means only one order per subtype is
-        /// tracked at a time. Both stopLoadData and RemoveOrder read it under _orderLock.
+        /// tracked at a time. Both loadStopLoadData and RemoveOrder read it under _orderLock.
         /// </summary>
         protected Dictionary<OrderSubType, IOrder> Orders
         {
@@ -383,7 +383,7 @@ namespace WelriTro_3.ViewModels
             this.BreakConnection = new DelegateCommand(this.breakConnectionDevice);
             // The string parameter is the name of an OrderSubType value, and it is parsed with
             // Enum.Parse. Availability depends only on IsConnected, whatever kind is passed.
-            this.LoadStopLoadData = new DelegateCommand<string>(this.stopLoadData, this.CanLoadData);
+            this.LoadStopLoadData = new DelegateCommand<string>(this.loadStopLoadData, this.CanLoadData);
             this.SetFilters = new DelegateCommand(this.selectFilters, this.hasFilters);
             this.ResetFilters = new DelegateCommand(this.resetFilters, this.isAllFilterSelected);
             this.AboutDevice = new DelegateCommand(this.aboutDevice);
@@ -781,7 +781,7 @@ namespace WelriTro_3.ViewModels
         /// This toggles: if an order of this subtype is still running, it is cancelled. Otherwise a
         /// new order is built from the device's configured order holders and queued.
         /// </summary>
-        private void stopLoadData(string kind)
+        private void loadStopLoadData(string kind)
         {
             OrderSubType subType = (OrderSubType)Enum.Parse(typeof(OrderSubType), kind);
 
