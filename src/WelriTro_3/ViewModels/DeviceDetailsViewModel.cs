@@ -1204,11 +1204,11 @@ namespace WelriTro_3.ViewModels
         private void UpdateLcdVisibility()
         {
             IsChartVisible = _device.LCDPresent;
-            ShowPrewIfLcdIsnotPresent();
+            ShowPreviewIfLcdIsNotPresent();
             this.SetFilters.RaiseCanExecuteChanged();
         }
 
-        private void ShowPrewIfLcdIsnotPresent()
+        private void ShowPreviewIfLcdIsNotPresent()
         {
             // The chart tab, index 2, is left for the preview once the device reports no LCD.
             if (!IsChartVisible && SelectedIndex == 2)
