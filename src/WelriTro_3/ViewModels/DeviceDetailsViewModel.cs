@@ -123,10 +123,10 @@ namespace WelriTro_3.ViewModels
             }
             set
             {
-                bool visSet = SetProperty(ref _isConfigurationVisible, value);
+                bool changed = SetProperty(ref _isConfigurationVisible, value);
                 // The tab is only moved when the flag actually changes to true. Setting it to true
                 // again, or setting it to false, leaves the current tab alone.
-                if (visSet && value)
+                if (changed && value)
                 {
                     this.SelectedIndex = _selectedIndexTest;
                 }
@@ -141,8 +141,8 @@ namespace WelriTro_3.ViewModels
             }
             set 
             {
-                bool visSet = SetProperty(ref _isPreviewVisible, value);
-                if (visSet && value)
+                bool changed = SetProperty(ref _isPreviewVisible, value);
+                if (changed && value)
                 {
                     this.SelectedIndex = 1;
                 }
@@ -181,8 +181,8 @@ namespace WelriTro_3.ViewModels
             }
             set 
             {
-                bool visSet = SetProperty(ref _isHistoryVisible, value);
-                if (visSet && value)
+                bool changed = SetProperty(ref _isHistoryVisible, value);
+                if (changed && value)
                 {
                     this.SelectedIndex = 4;
                 }
@@ -197,8 +197,8 @@ namespace WelriTro_3.ViewModels
             }
             set 
             { 
-                bool visSet = SetProperty(ref _isScreenVisible, value);
-                if (visSet && value)
+                bool changed = SetProperty(ref _isScreenVisible, value);
+                if (changed && value)
                 {
                     this.SelectedIndex = 5;
                 }
@@ -222,11 +222,11 @@ namespace WelriTro_3.ViewModels
             get { return _selectedIndex; }
             set
             {
-                bool visSet = SetProperty(ref _selectedIndex, value);
+                bool changed = SetProperty(ref _selectedIndex, value);
                 // The tab flags are rebuilt only when the index really changes. OnNavigatedTo
                 // therefore calls UpdateSelectedTab itself afterwards, so the flags are refreshed
                 // even when the index stays the same.
-                if (visSet)
+                if (changed)
                 {
                     UpdateSelectedTab();
                 }
