@@ -37,7 +37,7 @@ namespace WelriTro_3.ViewModels
         /// This value is static, so every instance shares it. Showing configuration selects
         /// whatever index it holds, and since nothing shown writes to it, that is tab 0.
         /// </summary>
-        private static int _selectedIndexTest = 0;
+        private static int _configurationTabIndex = 0;
         private bool _isExtendedChartVisible;
         private bool _isConfigurationVisible;
         private bool _isPreviewVisible;
@@ -128,7 +128,7 @@ namespace WelriTro_3.ViewModels
                 // again, or setting it to false, leaves the current tab alone.
                 if (changed && value)
                 {
-                    this.SelectedIndex = _selectedIndexTest;
+                    this.SelectedIndex = _configurationTabIndex;
                 }
             }
         }
