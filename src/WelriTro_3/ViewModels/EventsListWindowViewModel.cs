@@ -48,7 +48,7 @@ namespace WelriTro_3.ViewModels
                 // the previous one is kept.
                 if(value is Notification)
                 {
-                    _notification = value as Notification;
+                    _notification = value;
                     base.RaisePropertyChanged("Notification");
                     // Reload happens after the change notice, so every opening of the window reads
                     // the definitions fresh.
