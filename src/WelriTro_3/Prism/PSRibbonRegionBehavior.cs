@@ -32,10 +32,10 @@ namespace WelriTro_3.Prism
                 var selected = true;
                 foreach (var newView in e.NewItems)
                 {
-                    var viewVm = newView as IView;
+                    var view = newView as IView;
                     // Tabs are built once per view; a view that already holds tabs is left as is
                     // when it is activated again.
-                    if (viewVm != null && viewVm.RibbonTabs.Count <= 0)
+                    if (view != null && view.RibbonTabs.Count <= 0)
                     {
                         var tabs = GetCustomAttributes<RibbonTabAttribute>(newView.GetType());
                         foreach (var ribbonTab in tabs)
@@ -43,8 +43,8 @@ namespace WelriTro_3.Prism
                             // The attribute's Type must derive from PSRibbonTabItem and have a
                             // public parameterless constructor, or this cast or creation throws.
                             var tab = (PSRibbonTabItem)Activator.CreateInstance(ribbonTab.Type);
-                            tab.ViewModel = viewVm.DataModel;
-                            viewVm.RibbonTabs.Add(tab);
+                            tab.ViewModel = view.DataModel;
+                            view.RibbonTabs.Add(tab);
                             tab.IsSelected = selected;
                             if (selected)
                                 selected = false;
