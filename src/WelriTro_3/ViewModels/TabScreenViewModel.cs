@@ -95,12 +95,12 @@ namespace WelriTro_3.ViewModels
                     var myByte = segment[byteIndex];
                     // BitArray from a byte is least significant bit first, so bit 0 becomes the
                     // top row of the segment.
-                    BitArray tmpArray = new BitArray(new byte[] { myByte });
-                    for (int bitIndex = 0; bitIndex < tmpArray.Count; bitIndex++)
+                    BitArray byteBits = new BitArray(new byte[] { myByte });
+                    for (int bitIndex = 0; bitIndex < byteBits.Count; bitIndex++)
                     {
                         // Each byte is one column of 8 vertical pixels: e.g. segment 2, byte 5,
                         // bit 3 sets row 19, column 5.
-                        returnVal[bitIndex + segmentIndex*8].Set(byteIndex, tmpArray[bitIndex]);
+                        returnVal[bitIndex + segmentIndex*8].Set(byteIndex, byteBits[bitIndex]);
                     }
                 }
             }
