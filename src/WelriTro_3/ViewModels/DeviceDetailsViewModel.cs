@@ -37,7 +37,7 @@ namespace WelriTro_3.ViewModels
         /// This value is static, so every instance shares it. Showing configuration selects
         /// whatever index it holds, and since nothing shown writes to it, that is tab 0.
         /// </summary>
-        private static int _selectedIndexTest = 0;
+        private static int _configurationTabIndex = 0;
         private bool _isExtendedChartVisible;
         private bool _isConfigurationVisible;
         private bool _isPreviewVisible;
@@ -123,12 +123,12 @@ namespace WelriTro_3.ViewModels
             }
             set
             {
-                bool visSet = SetProperty(ref _isConfigurationVisible, value);
+                bool changed = SetProperty(ref _isConfigurationVisible, value);
                 // The tab is only moved when the flag actually changes to true. Setting it to true
                 // again, or setting it to false, leaves the current tab alone.
-                if (visSet && value)
+                if (changed && value)
                 {
-                    this.SelectedIndex = _selectedIndexTest;
+                    this.SelectedIndex = _configurationTabIndex;
                 }
             }
         }
@@ -141,8 +141,8 @@ namespace WelriTro_3.ViewModels
             }
             set 
             {
-                bool visSet = SetProperty(ref _isPreviewVisible, value);
-                if (visSet && value)
+                bool changed = SetProperty(ref _isPreviewVisible, value);
+                if (changed && value)
                 {
                     this.SelectedIndex = 1;
                 }
@@ -181,8 +181,8 @@ namespace WelriTro_3.ViewModels
             }
             set 
             {
-                bool visSet = SetProperty(ref _isHistoryVisible, value);
-                if (visSet && value)
+                bool changed = SetProperty(ref _isHistoryVisible, value);
+                if (changed && value)
                 {
                     this.SelectedIndex = 4;
                 }
@@ -197,8 +197,8 @@ namespace WelriTro_3.ViewModels
             }
             set 
             { 
-                bool visSet = SetProperty(ref _isScreenVisible, value);
-                if (visSet && value)
+                bool changed = SetProperty(ref _isScreenVisible, value);
+                if (changed && value)
                 {
                     this.SelectedIndex = 5;
                 }
@@ -222,11 +222,11 @@ namespace WelriTro_3.ViewModels
             get { return _selectedIndex; }
             set
             {
-                bool visSet = SetProperty(ref _selectedIndex, value);
+                bool changed = SetProperty(ref _selectedIndex, value);
                 // The tab flags are rebuilt only when the index really changes. OnNavigatedTo
                 // therefore calls UpdateSelectedTab itself afterwards, so the flags are refreshed
                 // even when the index stays the same.
-                if (visSet)
+                if (changed)
                 {
                     UpdateSelectedTab();
                 }
@@ -356,7 +356,7 @@ namespace WelriTro_3.ViewModels
 
         /// <summary>
         /// The dictionary is keyed by order subtype, which means only one order per subtype is
-        /// tracked at a time. Both stopLoadData and RemoveOrder read it under _orderLock.
+        /// tracked at a time. Both loadStopLoadData and RemoveOrder read it under _orderLock.
         /// </summary>
         protected Dictionary<OrderSubType, IOrder> Orders
         {
@@ -383,7 +383,7 @@ namespace WelriTro_3.ViewModels
             this.BreakConnection = new DelegateCommand(this.breakConnectionDevice);
             // The string parameter is the name of an OrderSubType value, and it is parsed with
             // Enum.Parse. Availability depends only on IsConnected, whatever kind is passed.
-            this.LoadStopLoadData = new DelegateCommand<string>(this.stopLoadData, this.CanLoadData);
+            this.LoadStopLoadData = new DelegateCommand<string>(this.loadStopLoadData, this.CanLoadData);
             this.SetFilters = new DelegateCommand(this.selectFilters, this.hasFilters);
             this.ResetFilters = new DelegateCommand(this.resetFilters, this.isAllFilterSelected);
             this.AboutDevice = new DelegateCommand(this.aboutDevice);
@@ -744,7 +744,7 @@ namespace WelriTro_3.ViewModels
         /// Mirrors the device's filter list on the UI thread and then rebuilds the selection list
         /// after every change. Only the first changed item is taken, as with errors.
         /// </summary>
-        void DeviceDetailsViewModel_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        void Filters_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -781,7 +781,7 @@ namespace WelriTro_3.ViewModels
         /// This toggles: if an order of this subtype is still running, it is cancelled. Otherwise a
         /// new order is built from the device's configured order holders and queued.
         /// </summary>
-        private void stopLoadData(string kind)
+        private void loadStopLoadData(string kind)
         {
             OrderSubType subType = (OrderSubType)Enum.Parse(typeof(OrderSubType), kind);
 
@@ -930,7 +930,7 @@ namespace WelriTro_3.ViewModels
             }
         }
 
-        void _order_CancelledExecution(IOrder order, bool success)
+        void Order_CancelledExecution(IOrder order, bool success)
         {
             Console.WriteLine("Order {0} {1} cancelled with {2}", order.OrderType, order.SubType, success);
         }
@@ -939,7 +939,7 @@ namespace WelriTro_3.ViewModels
         /// Clears the running flag and re-enables export once the order ends, whether it succeeded
         /// or not.
         /// </summary>
-        void _order_FinishedExecution(IOrder order, bool success)
+        void Order_FinishedExecution(IOrder order, bool success)
         {
             Console.WriteLine("Order {0} {1} executed with {2}", order.OrderType, order.SubType, success);
             UpdateStopIcon(order.SubType, false);
@@ -994,8 +994,8 @@ namespace WelriTro_3.ViewModels
                     // unhooked.
                     Percentage(order, 0);
                     order.ProgressChanged -= Order_ProgressChanged;
-                    order.FinishedExecution -= _order_FinishedExecution;
-                    order.CancelledExecution -= _order_CancelledExecution;
+                    order.FinishedExecution -= Order_FinishedExecution;
+                    order.CancelledExecution -= Order_CancelledExecution;
                 }
             }
         }
@@ -1010,8 +1010,8 @@ namespace WelriTro_3.ViewModels
             Orders.Add(order.SubType, order);
             Percentage(order, order.Progress);
             order.ProgressChanged += Order_ProgressChanged;
-            order.FinishedExecution += _order_FinishedExecution;
-            order.CancelledExecution += _order_CancelledExecution;
+            order.FinishedExecution += Order_FinishedExecution;
+            order.CancelledExecution += Order_CancelledExecution;
         }
 
         #endregion
@@ -1111,7 +1111,7 @@ namespace WelriTro_3.ViewModels
                 _device.StatusChanged -= _device_StatusChanged;
                 _device.FiltersChangedEvent -= _device_FiltersChangedEvent;
                 _device.PropertyChanged -= _device_PropertyChanged;
-                _device.Filters.CollectionChanged -= DeviceDetailsViewModel_CollectionChanged;
+                _device.Filters.CollectionChanged -= Filters_CollectionChanged;
                 _device.Errors.CollectionChanged -= Errors_CollectionChanged;
                 _device.DeviceLCDEvent -= _device_DeviceLCDEvent;
                 _device.AlarmRaisedEvent -= _device_AlarmRaisedEvent;
@@ -1128,7 +1128,7 @@ namespace WelriTro_3.ViewModels
             _device.DeviceLCDEvent += _device_DeviceLCDEvent;
             _device.AlarmRaisedEvent += _device_AlarmRaisedEvent;
 
-            _device.Filters.CollectionChanged += DeviceDetailsViewModel_CollectionChanged;
+            _device.Filters.CollectionChanged += Filters_CollectionChanged;
             // Handlers are attached before the current contents are copied, so items added in
             // between are not lost. An item could, however, be added twice.
             _device.Filters.ToList().ForEach(f => this._filtersCollection.Add(f));
@@ -1204,11 +1204,11 @@ namespace WelriTro_3.ViewModels
         private void UpdateLcdVisibility()
         {
             IsChartVisible = _device.LCDPresent;
-            ShowPrewIfLcdIsnotPresent();
+            ShowPreviewIfLcdIsNotPresent();
             this.SetFilters.RaiseCanExecuteChanged();
         }
 
-        private void ShowPrewIfLcdIsnotPresent()
+        private void ShowPreviewIfLcdIsNotPresent()
         {
             // The chart tab, index 2, is left for the preview once the device reports no LCD.
             if (!IsChartVisible && SelectedIndex == 2)

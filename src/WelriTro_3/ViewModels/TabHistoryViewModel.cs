@@ -34,7 +34,7 @@ namespace WelriTro_3.ViewModels
 
         public ObservableCollection<DataGridColumn> Columns { get; private set; } = new ObservableCollection<DataGridColumn>();
         private object _recordsLock = new object();
-        private object _chartsLock = new object();
+        private object _itemsLock = new object();
         private bool _disableFilters;
         private List<FilterItem> _filters;
         private ObservableCollection<FilterItem> _allFilters;
@@ -81,24 +81,24 @@ namespace WelriTro_3.ViewModels
                 // the visible columns, then one row per record.
                 StringBuilder sb = new StringBuilder();
                 WelriTro_3.Interfaces.IDeviceInfo deviceInfo = _device.GetDeviceInfo();
-                string sbStr = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.Name });
-                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceName, sbStr));
-                sbStr = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.PoverVersion });
-                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceType, sbStr));
-                sbStr = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.CurrentAddres });
-                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceAddressType, sbStr));
-                sbStr = String.Join(ExportRecordDelimiter, new string[] { DateTime.Now.ToString() });
-                sb.AppendLine(string.Format("{0} {1}", Resources.ExportTime, sbStr));
+                string line = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.Name });
+                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceName, line));
+                line = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.PoverVersion });
+                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceType, line));
+                line = String.Join(ExportRecordDelimiter, new string[] { deviceInfo.CurrentAddres });
+                sb.AppendLine(string.Format("{0} {1}", Resources.DeviceAddressType, line));
+                line = String.Join(ExportRecordDelimiter, new string[] { DateTime.Now.ToString() });
+                sb.AppendLine(string.Format("{0} {1}", Resources.ExportTime, line));
 
-                sbStr = String.Join(ExportRecordDelimiter, Columns.Select(c => c.Header).ToArray());
-                sb.AppendLine(sbStr);
+                line = String.Join(ExportRecordDelimiter, Columns.Select(c => c.Header).ToArray());
+                sb.AppendLine(line);
                 foreach (RecordElement record in _members)
                 {
                     // Only visible elements are written, in element order, so each row lines up
                     // with the headers built in UpdateColumns. Filtered-out records are still
                     // exported, because the loop reads _members rather than the view.
-                    sbStr = String.Join(ExportRecordDelimiter, record.DataElements.Where(c => c.IsVisible).Select(c => c.Value).ToArray());
-                    sb.AppendLine(sbStr);
+                    line = String.Join(ExportRecordDelimiter, record.DataElements.Where(c => c.IsVisible).Select(c => c.Value).ToArray());
+                    sb.AppendLine(line);
                 }
 
                 using (StreamWriter sw = new StreamWriter(dlg.FileName))
@@ -257,10 +257,9 @@ namespace WelriTro_3.ViewModels
         /// </summary>
         protected override void AddNewItems(System.Collections.IList orderRecords)
         {
-            System.Collections.IList orderRecordsLoc = orderRecords;
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                foreach (object obj in orderRecordsLoc)
+                foreach (object obj in orderRecords)
                 {
                     IOrderRecord rec = obj as IOrderRecord;
                     AddRecord(rec);
@@ -270,7 +269,7 @@ namespace WelriTro_3.ViewModels
 
         protected override void AddItems(IList<IOrderRecord> orderRecords)
         {
-            lock (_chartsLock)
+            lock (_itemsLock)
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(() => orderRecords.ToList().ForEach(r =>
                 {
