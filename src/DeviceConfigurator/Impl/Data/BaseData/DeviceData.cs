@@ -13,7 +13,6 @@ using ModbusConnector.Interfaces;
 
 namespace DeviceConfigurator.Impl.Data.BaseData
 {
-    using Tools = DeviceConfigurator.Impl;
     /// <summary>
     /// Base for every device value: holds the raw object in Data, decodes it from Modbus bit or
     /// register data, encodes it back to bits and raises change and visibility events.
@@ -299,7 +298,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
             }
             var bitData = new BitArray(bytes);
             double val = -1;
-            offset = Tools.Tools.GetIntFromBitArray(ref val, bitData, DataEndIndex, offset % 8);
+            offset = Tools.GetIntFromBitArray(ref val, bitData, DataEndIndex, offset % 8);
             if (IsThisToDiagnose())
             {
                 Console.WriteLine($"Diagnose Parsing data with byte {InternalId}");
@@ -413,7 +412,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
             else
             {
                 var bitData = new BitArray(bytes);
-                offset = Tools.Tools.GetIntFromBitArray(ref val, bitData, DataEndIndex, offset % 16);
+                offset = Tools.GetIntFromBitArray(ref val, bitData, DataEndIndex, offset % 16);
             }
             // For diagnosed ids the parsed value is replaced: while the timer flag is off the real
             // value is latched, while it is on the latched or toggled test signal is returned
@@ -455,7 +454,7 @@ namespace DeviceConfigurator.Impl.Data.BaseData
                         break;
                     default:
                         var bitData = new BitArray(bytes);
-                        offset = Tools.Tools.GetIntFromBitArray(ref val, bitData, DataEndIndex, offset % 16);
+                        offset = Tools.GetIntFromBitArray(ref val, bitData, DataEndIndex, offset % 16);
                         break;
                 }
             }
@@ -484,24 +483,24 @@ namespace DeviceConfigurator.Impl.Data.BaseData
             switch (DataEndIndex)
             {
                 case EndIndex.Single:
-                     Tools.Tools.SetIntToBitArray(Convert.ToByte(Value), array, DataEndIndex, 0);
+                     Tools.SetIntToBitArray(Convert.ToByte(Value), array, DataEndIndex, 0);
                      break;
                 case EndIndex.Double:
-                    Tools.Tools.SetIntToBitArray(Convert.ToByte(Value), array, DataEndIndex, 0);
+                    Tools.SetIntToBitArray(Convert.ToByte(Value), array, DataEndIndex, 0);
                     break;
                 case EndIndex.Triple:
                 case EndIndex.Quatro:
                 case EndIndex.Octa:
-                    Tools.Tools.SetIntToBitArray(Convert.ToByte(Value), array, DataEndIndex, 0);
+                    Tools.SetIntToBitArray(Convert.ToByte(Value), array, DataEndIndex, 0);
                     break;
                 case EndIndex.Dec:
-                    Tools.Tools.SetIntToBitArray(Convert.ToInt16(Value), array, DataEndIndex, 0);
+                    Tools.SetIntToBitArray(Convert.ToInt16(Value), array, DataEndIndex, 0);
                     break;
                 case EndIndex.Hexa:
-                    Tools.Tools.SetIntToBitArray(Convert.ToInt16(Value), array, DataEndIndex, 0);
+                    Tools.SetIntToBitArray(Convert.ToInt16(Value), array, DataEndIndex, 0);
                     break;
                 case EndIndex.DblHexa:
-                    Tools.Tools.SetIntToBitArray(Convert.ToInt32(Value), array, DataEndIndex, 0);
+                    Tools.SetIntToBitArray(Convert.ToInt32(Value), array, DataEndIndex, 0);
                     break;
                 default:
                     throw new IndexOutOfRangeException($"No such value supported {DataEndIndex}");
